@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.IO;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
@@ -58,7 +57,8 @@ internal sealed class YaziSatiri
 internal static class PdfYazi
 {
     private static readonly object Kilit = new();
-    private static readonly ConcurrentDictionary<(string, double, XFontStyleEx), XFont> Fontlar = new();
+    // Per thread: fonts and the measuring context are not shared between documents rendered in parallel.
+    [ThreadStatic] private static Dictionary<(string, double, XFontStyleEx), XFont>? fontlar;
     [ThreadStatic] private static XGraphics? olcer;
 
     /// <summary>Installs the font resolver once; PDFsharp allows only one per process.</summary>
@@ -72,7 +72,9 @@ internal static class PdfYazi
     {
         Kur();
         var stil = (kalin ? XFontStyleEx.Bold : XFontStyleEx.Regular) | (ustuCizili ? XFontStyleEx.Strikeout : 0);
-        return Fontlar.GetOrAdd((aile, boyut, stil), k => new XFont(k.Item1, k.Item2, k.Item3));
+        fontlar ??= [];
+        if (!fontlar.TryGetValue((aile, boyut, stil), out var f)) fontlar[(aile, boyut, stil)] = f = new XFont(aile, boyut, stil);
+        return f;
     }
 
     public static double Olc(string metin, XFont f) =>
