@@ -66,19 +66,4 @@ public sealed class KasaGirdisi
 public sealed record SilinenSatir(string Ad, decimal Miktar, decimal Tutar);
 
 public sealed record FisSatiri(string Ad, string MiktarFiyat, string Tutar);
-
-public sealed partial record FisVerisi(
-    string FirmaAdi,
-    IReadOnlyList<string> FirmaSatirlari,
-    bool Iade,
-    string FisNo,
-    string TarihSaat,
-    string Kasiyer,
-    IReadOnlyList<FisSatiri> Satirlar,
-    IReadOnlyList<(string Etiket, string Deger, bool Buyuk)> Toplamlar,
-    IReadOnlyList<(string Etiket, string Deger)> Kdv,
-    IReadOnlyList<(string Etiket, string Deger)> Odemeler,
-    string? Musteri,
-    string? MusteriBakiye,
-    string? OkcFisNo);
 }

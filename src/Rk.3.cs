@@ -152,53 +152,8 @@ public static partial class Rk
         if (s.Metin("durum") is "tamamlandi" or "iade")
         {
             var iade = s.Metin("durum") == "iade";
-            Sistem(() =>
-            {
-                foreach (Kayit k in app.Kalemler("satis", id))
-                {
-                    var miktar = k.Ondalik("miktar");
-                    var miktarStok = k.Ondalik("miktar_stok");
-                    // A sale lowers stock and a return raises it. For example, a stock quantity of
-                    // 2 gives -2 on a sale and +2 on a return.
-                    var fark = iade ? miktarStok : -miktarStok;
-                    app.Db.Ekle("stok_hareket", new Kayit
-                    {
-                        ["urun_id"] = k.Tam("urun_id"),
-                        ["parti_id"] = k.Tam("parti_id") != 0 ? k.Tam("parti_id") : null,
-                        ["tarih_saat"] = s["tarih_saat"],
-                        ["hareket_tur"] = iade ? "satis_iade" : "satis",
-                        ["miktar"] = fark,
-                        ["birim_maliyet"] = k.Ondalik("birim_maliyet"),
-                        ["kaynak_tur"] = "satis",
-                        ["kaynak_id"] = id,
-                        ["satir_id"] = k.Id,
-                        ["kullanici"] = s.Tam("kasiyer") != 0 ? s.Tam("kasiyer") : null,
-                        ["aciklama"] = (iade ? "Satış iadesi: " : "Satış: ") + s.Metin("fis_no"),
-                    });
-                    // When the line quantity differs from the stock quantity, the difference is
-                    // posted as a separate "arti" movement. On a return its sign is flipped, like
-                    // the main movement, so a return reverses the sale exactly.
-                    if (miktar != miktarStok)
-                    {
-                        app.Db.Ekle("stok_hareket", new Kayit
-                        {
-                            ["urun_id"] = k.Tam("urun_id"),
-                            ["parti_id"] = k.Tam("parti_id") != 0 ? k.Tam("parti_id") : null,
-                            ["tarih_saat"] = s["tarih_saat"],
-                            ["hareket_tur"] = "arti",
-                            ["miktar"] = iade ? -(miktar - miktarStok) : (miktar - miktarStok),
-                            ["birim_maliyet"] = k.Ondalik("birim_maliyet"),
-                            ["kaynak_tur"] = "satis",
-                            ["kaynak_id"] = id,
-                            ["satir_id"] = k.Id,
-                            ["kullanici"] = s.Tam("kasiyer") != 0 ? s.Tam("kasiyer") : null,
-                            ["aciklama"] = "Satıştaki adet artışı: " + s.Metin("fis_no"),
-                        });
-                    }
-                }
-                // This runs after every line is posted, inside the same Sistem call.
-                app.KayitlarTemizle();
-            });
+            // Posted per FEFO batch with the movement type everything else reads.
+            Sistem(() => SatisStokIsle(app, id, db, s, iade));
         }
     }
 

@@ -166,8 +166,8 @@ public static partial class Rk
         var maliyet = urun.Ondalik("ortalama_maliyet") * (1 + urun.Ondalik("kdv_orani") / 100m);
         return new SktIndirimi(oran, indli, maliyet > 0 && indli < maliyet, gun);
     }
-    /// <summary>Satılamayan (SKT geçmiş) partiyi imha eder: imha ve fire kaydı açılır, partinin
-    /// kalanı düşülür, ürün stoku yeniden kurulur.</summary>
+    /// <summary>Satılamayan (SKT geçmiş) partiyi imha eder: fire kaydı açılır, partinin
+    /// kalanı düşülür ve imha bilgisi yazılır, ürün stoku yeniden kurulur.</summary>
     public static void PartiImha(Uygulama app, long partiId, decimal? miktar = null,
         string neden = "SKT geçti", string? tarih = null)
     {
@@ -180,22 +180,9 @@ public static partial class Rk
         if (m <= 0) throw new CY.Veri.Hata("Partide imha edilecek miktar yok.");
         tarih = string.IsNullOrEmpty(tarih) ? Tr.Simdi() : tarih;
         var urun = app.Bul("urun", p.Tam("urun_id"));
-        // The disposal record, the waste movement and the batch update are committed together, so
-        // stock is never left half-written.
-        app.Db.Islem(() =>
-        {
-            app.Kaydet("imha", new CY.Veri.Kayit {
-                ["tarih"] = tarih, ["urun_id"] = urun?.Id, ["parti_id"] = p.Id,
-                ["miktar"] = m, ["birim_maliyet"] = urun?.Ondalik("ortalama_maliyet") ?? 0, ["neden"] = neden });
-            app.Kaydet("stok_hareket", new CY.Veri.Kayit {
-                ["tarih"] = tarih, ["urun_id"] = urun?.Id, ["parti_id"] = p.Id,
-                ["tur"] = "fire", ["miktar"] = -m, ["referans"] = "imha", ["ref_id"] = p.Id, ["aciklama"] = neden });
-            app.Kaydet("parti_skt", new CY.Veri.Kayit
-                { ["kalan_miktar"] = kalan - m, ["durum"] = kalan - m <= 0 ? "bitti" : p.Metin("durum") }, p.Id);
-            // Product stock is rebuilt after the waste movement, inside the same transaction, so
-            // it includes that movement.
-            if (urun != null) StokYenile(app, urun.Id);
-        });
+        // The waste movement and the batch's disposal fields are committed together, so stock is
+        // never left half-written.
+        app.Db.Islem(() => PartiImhaKaydet(app, p.Id, p, urun, m, kalan, neden, tarih));
     }
 
     public static void PartiIndirim(Uygulama app, long partiId, decimal fiyat)
@@ -291,7 +278,7 @@ public static partial class Rk
 
     /// <summary>Kapalı kasa gününe işlenen kayıt için denetim: yetkisiz kullanıcı engellenir,
     /// yetkili kullanıcıya (sistem bağlamı dışında) uyarı bildirilir.</summary>
-    public static void KilitDenetle(Uygulama app, IEnumerable<object> kasaIdleri)
+    public static void KilitDenetle(Uygulama app, params object[] kasaIdleri)
     {
         // Ids that convert to 0 are skipped, and duplicates are checked only once.
         foreach (var id in kasaIdleri.Select(Cevir.Tam).Where(x => x != 0).Distinct())
@@ -383,6 +370,7 @@ public static partial class Rk
     // Paylaşılan yardımcılar — her kayıt formunda tekrar eden kalıplar    //
     // ================================================================= //
 
+    [ThreadStatic] private static Dictionary<string, object?>? _ctx;
     private static Dictionary<string, object?> CtxSozluk => _ctx ??= new(StringComparer.Ordinal);
     public static object? Ctx(string k) => CtxSozluk.TryGetValue(k, out var v) ? v : null;
     public static void CtxYaz(string k, object? v) => CtxSozluk[k] = v;

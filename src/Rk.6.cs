@@ -5,8 +5,6 @@ namespace RafKasaMarket;
 
 public static partial class Rk
 {
-    public sealed partial record Eslesme(long? UrunId, decimal? Carpan, string Yontem, int Benzerlik);
-
     /// <summary>
     /// One parsed electronic invoice line, holding quantity, unit code, unit price, two discounts,
     /// VAT rate and line amount as read, with no checks or derivation here.

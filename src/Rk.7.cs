@@ -36,7 +36,7 @@ public static partial class Rk
         string FisNo,
         string Ozet,
         string Kullanici,
-        decimal? Tutar);
+        decimal? Tutar = null);
 
     /// <summary>
     /// Fields of a scale barcode: Kg or Tutar is filled depending on Mod, so one of them may be

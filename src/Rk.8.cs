@@ -1,4 +1,4 @@
-using ALMERO.Veri;
+using CY.Veri;
 
 namespace RafKasaMarket;
 
