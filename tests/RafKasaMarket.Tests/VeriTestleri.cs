@@ -54,4 +54,24 @@ public class VeriTestleri
         Assert.Equal(12.44m, db.DegerOndalik("SELECT SUM(`tutar`) FROM `t` WHERE `id` IN (?, ?)", idler));
         Assert.Equal(2, db.Satirlar("SELECT * FROM `t` WHERE `tarih` >= ?", "2026-12-14").Count);
     }
+
+    [Fact]
+    public void KaydetKancadakiHatayiGeriAlirVeKosulOperatorleriniUygular()
+    {
+        var d = new Davranis();
+        d.KaydetSonra("gider", (g, eski, app, _) => { if (g.Ondalik("tutar") > 100) throw new Hata("çok"); });
+        using var app = TestOrtami.YeniUygulama(d);
+        foreach (var tutar in new[] { 10m, 20m, 30m })
+            app.Kaydet("gider", new Kayit { ["tarih"] = "2026-12-0" + (int)(tutar / 10), ["tutar"] = tutar, ["tur"] = "kira" }, Secenek: KaydetSecenek.SessizSecenek);
+        Assert.Equal("çok", Assert.Throws<Hata>(() => app.Kaydet("gider", new Kayit { ["tarih"] = "2026-12-04", ["tutar"] = 500 })).Message);
+        Assert.Equal(3, app.Say("gider"));
+        Assert.Equal(3, app.Db.DegerTam("SELECT COUNT(*) FROM `sistem_kayit` WHERE `islem` = 'ekle'"));
+        Assert.IsType<DogrulamaHatasi>(Assert.ThrowsAny<Hata>(() => app.Kaydet("gider", new Kayit { ["tutar"] = 1 })));
+
+        var taban = new Kosul { ["tarih >="] = "2026-12-02" };
+        Assert.Equal(50m, app.Topla("gider", "tutar", taban));
+        Assert.Equal(new[] { 20m }, app.Listele("gider", taban + new Kosul { ["tutar !="] = 30 }).Select(g => g.Ondalik("tutar")));
+        Assert.Equal(2, app.Say("gider", new Kosul { { "tutar", new[] { 10, 30 } }, "(`tur` = 'kira')" }));
+        Assert.Equal(2, app.Say("gider", taban));
+    }
 }
