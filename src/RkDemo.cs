@@ -78,6 +78,20 @@ public static class RkDemo
         ("sigara", new("tutun", "bayi", "Sigara 20'li (Kırmızı)", "Örnek Tütün", "adet", 105.00m, 81.40m, 20m, "adet", 30, 10, 60, "Kasa arkası", 1, null, 7))
     ];
 
+    // Section names of the product table: the categories, and the suppliers its tuples point at.
+    private static readonly (string, string)[] Kategoriler =
+    [
+        ("sut", "Süt ürünleri"), ("sarkuteri", "Şarküteri"), ("temel", "Temel gıda"), ("atistirmalik", "Atıştırmalıklar"),
+        ("icecek", "İçecek ve su"), ("temizlik", "Temizlik malzemeleri"), ("manav", "Meyve sebze"), ("firin", "Fırın"),
+        ("alkol", "Alkollü içecekler"), ("tutun", "Sigara"),
+    ];
+
+    private static readonly (string, string)[] Tedarikciler =
+    [
+        ("uludag", "Uludağ Süt Ürünleri"), ("marmara", "Marmara Temel Gıda"), ("erciyes", "Erciyes Şarküteri"), ("nilufer", "Nilüfer İçecek"),
+        ("hijyen", "Hijyen Temizlik"), ("hal", "Hal Meyve Sebze"), ("firin", "Gündoğdu Fırın"), ("bayi", "Bayi (içki ve sigara)"),
+    ];
+
     // Yardımcılar
     private static string Gun(int n)
     {
@@ -184,12 +198,17 @@ public static class RkDemo
     private sealed record FaturaSatiri(string K, decimal Miktar, decimal Carpan, decimal Fiyat,
         decimal Isk = 0, int? SktGun = null, string? Kod = null, decimal? Uygula = null, string? Parti = null);
 
-    public static void Kur(Uygulama app)
+    public static void Yukle(Uygulama app)
     {
         var T = app.Db.Sir;
         // Field names written before this setup runs are reported, so writes that come too early
         // show up.
         Rk.HayaletYaz(app, "RkDemo dolmadan ÖNCE yazılmış alan \"{0}\"", "marka", "net", "urunolcu", "critical_stock");
+        // The categories and suppliers the product table names are created first, under stable keys.
+        foreach (var (k, ad) in Kategoriler)
+            app.Kaydet("urun_kategori", new Kayit { ["ad"] = ad, ["alkol_mu"] = k == "alkol" ? 1 : 0, ["tutun_mu"] = k == "tutun" ? 1 : 0 }, Rk.Id($"kategori:{k}"), null, S);
+        foreach (var (k, unvan) in Tedarikciler)
+            T[k] = app.Bul("tedarikci", app.Kaydet("tedarikci", new Kayit { ["unvan"] = unvan, ["aktif"] = 1 }, Rk.Id($"tedarikci:{k}"), null, S));
 
         // ToDictionary throws on a repeated key, so each product key in Urunler must be unique.
         var tanim = Urunler.ToDictionary(x => x.Item1, x => x.Item2);
@@ -205,20 +224,21 @@ public static class RkDemo
             {
                 ["barkod"] = barkodlar[k],
                 ["urun_kodu"] = u.Plu?.ToString(Inv) ?? $"MG-{u.Ted[0]}{u.Kat[0]}{RkVeri.Cf($"urun:{k}:urun_kodu"):D3}",
-                ["urun_adi"] = u.Ad, ["xml_urun_adi"] = Tr.TrBuyuk(u.Ad), ["marka"] = u.Marka, ["kategori_id"] = Rk.Id($"kategori:{u.Kat}"),
-                ["satis_fiyati"] = u.Fiyat, ["alis_fiyati"] = u.Maliyet,
-                ["stok_miktari"] = u.Acilis, ["kritik_miktar"] = u.Kritik,
+                ["ad"] = u.Ad, ["xml_urun_adi"] = Tr.TrBuyuk(u.Ad), ["marka"] = u.Marka, ["kategori_id"] = Rk.Id($"kategori:{u.Kat}"),
+                ["varsayilan_tedarikci_id"] = T[u.Ted]!.Id, ["aktif"] = 1,
+                ["satis_fiyati"] = u.Fiyat, ["son_alis_maliyeti"] = u.Maliyet,
+                ["acilis_stogu"] = u.Acilis, ["kritik_stok"] = u.Kritik,
                 ["raf_yeri"] = u.Raf,
-                ["birim"] = u.Plu is > 0 ? "kg" : "adet",
+                ["satis_birimi"] = u.Plu is > 0 ? "kg" : "adet",
                 ["stoklu_urun"] = 1,
                 ["kdv_orani"] = 1,
                 ["netice_adisyon_urun_sayisi"] = 0,
-                ["koli_icerik_sayisi"] = u.Koli,
-                ["agirlik"] = u.Net ?? (u.Plu is > 0 ? 1.0m : 0),
-                ["urunolcu"] = u.Olcu,
-                ["hizli_satis"] = u.Hizli,
+                ["koli_ici_adet"] = u.Koli,
+                ["net_miktar"] = u.Net ?? (u.Plu is > 0 ? 1.0m : 0),
+                ["olcu_birimi"] = u.Olcu,
+                ["sik_satilan"] = u.Hizli,
                 ["plu_kodu"] = u.Plu,
-                ["skt_uyari_gun"] = u.Sure
+                ["tedarik_suresi_gun"] = u.Sure
             }, Rk.Id($"urun:{k}"), null, S);
         }
 

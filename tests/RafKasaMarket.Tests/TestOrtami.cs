@@ -64,6 +64,7 @@ public static class TestOrtami
         d.BelgeKosulu("tahsilat-makbuzu", (k, app) => k.Metin("tur") == "tahsilat");
         d.BelgeKosulu("imha-tutanagi", (g, app) =>
             g.Metin("durum") == "imha" || g.Ondalik("imha_miktari") > 0);
+        d.Demo(RkDemo.Yukle);
         RkTestler.Kaydet(d);
         return d;
     }
