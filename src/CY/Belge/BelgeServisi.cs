@@ -29,21 +29,15 @@ public static class BelgeServisi
         lock (Kayitli) return Kayitli.TryGetValue(d, out var s) && s.TryGetValue(belge, out var y) ? y : null;
     }
 
-    /// <summary>Codes registered on d, in registration order.</summary>
-    public static IReadOnlyList<string> Belgeler(Davranis d)
-    {
-        lock (Kayitli) return Kayitli.TryGetValue(d, out var s) ? [.. s.Keys] : [];
-    }
-
     /// <summary>A readable heading for a document code: "gun-sonu-raporu" → "Gün sonu raporu".</summary>
     public static string Baslik(string belge) => Basliklar.TryGetValue(belge, out var b) ? b
         : belge.Length == 0 ? belge : char.ToUpper(belge[0], CultureInfo.GetCultureInfo("tr-TR")) + belge[1..].Replace('-', ' ').Replace('_', ' ');
 
-    /// <summary>Renders the registered document belge for record varlik/id: heading from the code,
+    /// <summary>Renders the document registered as belge on app.Davranis for record varlik/id: heading from the code,
     /// the record's display name as subtitle, the firm name, today's date.</summary>
-    public static byte[] Pdf(Davranis d, Uygulama app, string belge, string varlik, long id)
+    public static byte[] Pdf(Uygulama app, string belge, string varlik, long id)
     {
-        var yaz = Bul(d, belge) ?? throw new InvalidOperationException("Tanımsız belge: " + belge);
+        var yaz = Bul(app.Davranis, belge) ?? throw new InvalidOperationException("Tanımsız belge: " + belge);
         var k = app.Bul(varlik, id) ?? throw new InvalidOperationException("Kayıt bulunamadı: " + varlik + " #" + id);
         var b = Yazici(app, Baslik(belge), app.GorunumAdi(varlik, id), null, Saat.Bugun);
         yaz(b, k, app);
