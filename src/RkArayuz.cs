@@ -106,7 +106,7 @@ namespace RafKasaMarket {
             d.Children.Add(YaslandirmaSatiri(yas));
             long mid = m.Id;
             var islemler = new System.Windows.Controls.WrapPanel();
-            Ekle(islemler, Ui.Buton("Tahsilat al", "ana", "para", () => Gezgin.Sayfa("veresiye-defteri", new { musteri_id = mid })));
+            Ekle(islemler, Ui.Buton("Tahsilat al", "ana", "para", () => Gezgin.Sayfa("veresiye-defteri", new { id = mid })));
             Ekle(islemler, Ui.Buton("Ekstre yazdır", "ikincil", "yazdir", () => Gezgin.Yazdir("musteri", mid, "veresiye-ekstresi")));
             // A null link means no reminder can be offered. The note below is shown only when the
             // customer has a positive balance and the reminder consent flag is not set.
@@ -248,7 +248,7 @@ namespace RafKasaMarket {
                 Ui.Izgara([Ui.Istatistik("Borcumuz", Tr.ParaBicim(bakiye), "cuzdan", bakiye > 0 ? "turuncu" : "yesil"),
                            Ui.Istatistik("Vadesi geçen", Tr.ParaBicim(vadesiGecen), "uyari", vadesiGecen > 0 ? "kirmizi" : "gri"),
                            Ui.Istatistik("7 gün içinde vade", Tr.ParaBicim(yedi), "takvim", "sari"),
-                           Ui.Istatistik("Sipariş önerisi", onerilen + " ürün", "sepet", "mavi", null, () => Gezgin.Sayfa("siparis-onerisi", new { tedarikci_id = id }))]),
+                           Ui.Istatistik("Sipariş önerisi", onerilen + " ürün", "sepet", "mavi", null, () => Gezgin.Sayfa("siparis-onerisi", new { tedarikci = id }))]),
                 Ui.Buton("Cari ekstre", "ikincil", "yazdir", () => Gezgin.Yazdir("tedarikci", id, "tedarikci-ekstresi"))));
         }
 
@@ -443,7 +443,7 @@ namespace RafKasaMarket {
                 idler.Add(t.Id);
                 satirlar.Add(new object[] { t.Metin("unvan"), Ui.Rozet(bugunmu ? "Bugün" : "Yarın", bugunmu ? "turuncu" : "mavi", true), onerilen > 0 ? Ui.Rozet(onerilen + " ürün", "kirmizi", true) : null });
             }
-            return Ui.Tablo([new("Tedarikçi", false, "*", 0, true), new("Ziyaret"), new("Sipariş önerisi")], satirlar, bos: "Bugün ya da yarın ziyaret edecek tedarikçi yok.", satirTiklama: i => Gezgin.Sayfa("siparis-onerisi", new { tedarikci_id = idler[i] }));
+            return Ui.Tablo([new("Tedarikçi", false, "*", 0, true), new("Ziyaret"), new("Sipariş önerisi")], satirlar, bos: "Bugün ya da yarın ziyaret edecek tedarikçi yok.", satirTiklama: i => Gezgin.Sayfa("siparis-onerisi", new { tedarikci = idler[i] }));
         }
 
         /// <summary>
@@ -717,7 +717,7 @@ namespace RafKasaMarket {
             => b.Al("v") == varlik ? Id(b, "id") : Id(b, parametre);
 
         /// <summary>Sayfa parametrelerini değiştirip sayfayı yeniden açar.</summary>
-        public static void Git(SayfaBaglami b, object parametreler) {
+        public static void Git(SayfaBaglami b, object parametreler = null) {
             // Parameters are cleared first so old values do not survive; null values are skipped
             // rather than stored.
             b.Parametreler.Clear();

@@ -97,7 +97,7 @@ public static class SayimGirisiSayfasi
                 app.Bildir("basari", urun.Metin("ad") + ": +" + Tr.SayiKisa(miktarSon) + " sayıldı.");
                 // Passes the product id as well, so that the page reopens with this row marked
                 // with the green "son" badge (read at the top as `son`).
-                RkArayuz.Git(b, new ai<long, long>(sid, urun.Id));
+                RkArayuz.Git(b, new { sayim = sid, son = urun.Id });
             }
             barkod.Kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Okut(); } };
             miktar.Kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Okut(); } };
@@ -106,7 +106,7 @@ public static class SayimGirisiSayfasi
             barkod.Loaded += (_, _) => barkod.Dispatcher.BeginInvoke(() => barkod.Kutu.Focus(), DispatcherPriority.Input);
             kok.Children.Add(Ui.Kart(Ui.Dikey(12,
                 Ui.Form((barkod, AlanGenisligi.Cok), (miktar, AlanGenisligi.Normal)),
-                RkArayuz.Cubuk(Ui.Buton("Ekle", "ana", "ekle", Okut), Ui.Yazi("Aynı ürünü tekrar okutmak miktarı artırır. Rafta ayrı yerlerdeki aynı ürünü ayrı ayrı okutabilirsiniz.", muted: true, boyut: 12)))));
+                RkArayuz.Cubuk(Ui.Buton("Ekle", "ana", "ekle", Okut), Ui.Yazi("Aynı ürünü tekrar okutmak miktarı artırır. Rafta ayrı yerlerdeki aynı ürünü ayrı ayrı okutabilirsiniz.", gri: true, boyut: 12)))));
         }
 
         // Okutulanlar (son okutulan yeşil rozetle)
@@ -148,7 +148,7 @@ public static class SayimGirisiSayfasi
                     })) return;
                     KayitIslemleri.Duyur("sayim", 0);
                     app.Bildir("basari", yeniM is null or < 0 ? "Ürün sayımdan çıkarıldı." : "Sayılan miktar düzeltildi.");
-                    RkArayuz.Git(b, new aj<long>(sid));
+                    RkArayuz.Git(b, new { sayim = sid });
                 }
                 kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Duzelt(); } };
                 var satir = Ui.Yatay(4, kutu, Ui.SimgeButon("kaydet", "Kaydet", Duzelt));
@@ -160,7 +160,7 @@ public static class SayimGirisiSayfasi
             string alt = (u?.Metin("barkod") ?? "") + (u is not null && !u.Bos("raf_yeri") ? " · raf " + u.Metin("raf_yeri") : "");
             okutulan.Add(new object?[]
             {
-                RkArayuz.IkiSatirOge(uid == son ? RkArayuz.Cubuk(Ui.Rozet("son", "yesil"), Ui.Yazi(ad, bold: false)) : (object)Ui.Yazi(ad, bold: false), alt.Trim(' ', '·')),
+                RkArayuz.IkiSatirOge(uid == son ? RkArayuz.Cubuk(Ui.Rozet("son", "yesil"), Ui.Yazi(ad, kalin: false)) : (object)Ui.Yazi(ad, kalin: false), alt.Trim(' ', '·')),
                 Tr.SayiKisa(k["sistem_miktar"]), miktarOge,
                 Math.Abs(fark) < 0.0005m ? Ui.Rozet("tutuyor", "yesil") : Ui.Rozet((fark > 0 ? "+" : "") + Tr.SayiKisa(fark), fark > 0 ? "mavi" : "kirmizi"),
                 Tr.ParaBicim(k["fark_tutar"], "₺")
@@ -228,11 +228,11 @@ public static class SayimGirisiSayfasi
         var acik = app.Listele("sayim", new Kosul { ["durum"] = "taslak" }, "tarih DESC", 20);
         var satirlar = acik.Select(s => { long sid = s.Id; return new object?[] { RkArayuz.Kalin(s.Metin("sayim_no")), Tr.TarihBicim(s["tarih"]),
                 app.Goster("sayim", "kapsam", s["kapsam"]) + (s.Bos("raf_yeri") ? "" : " · " + s.Metin("raf_yeri")) + (s.Bos("kategori_id") ? "" : " · " + app.GorunumAdi("urun_kategori", s.Tam("kategori_id"))),
-                Tr.SayiBicim(s["kalem_adedi"], 0), Ui.Buton("Devam et", "ana", "ara", () => RkArayuz.Git(b, new aj<long>(sid))) }; }).ToList();
+                Tr.SayiBicim(s["kalem_adedi"], 0), Ui.Buton("Devam et", "ana", "ara", () => RkArayuz.Git(b, new { sayim = sid })) }; }).ToList();
         var kok = Ui.Dikey(16, hata, Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Sayım"), new TabloSutunu("Tarih"),
                 new TabloSutunu("Kapsam", false, "*", 0, true), new TabloSutunu("Sayılan ürün", true), new TabloSutunu("") },
             satirlar, null,
-            i => RkArayuz.Git(b, new aj<long>(acik[i].Id)), "Devam eden sayım yok."), "Devam eden sayımlar"));
+            i => RkArayuz.Git(b, new { sayim = acik[i].Id }), "Devam eden sayım yok."), "Devam eden sayımlar"));
         if (yazabilir)
         {
             var kapsam = Ui.Secim("Kapsam", new[] { new SecimOgesi("tam", "Tam sayım"), new SecimOgesi("kategori", "Kategori"), new SecimOgesi("raf", "Raf") }, "raf");
@@ -256,7 +256,7 @@ public static class SayimGirisiSayfasi
                     })) return;
                     KayitIslemleri.Duyur("sayim", 0); app.Bildir("basari", "Sayım başlatıldı. Barkodları okutun.");
                     // The id returned by the save opens the new count straight away for scanning.
-                    RkArayuz.Git(b, new aj<long>(yeni));
+                    RkArayuz.Git(b, new { sayim = yeni });
                 }))), "Yeni sayım başlat"));
         }
         return new SayfaIcerigi(kok) { Aksiyonlar = { Ui.Buton("Tüm sayımlar", "hayalet", "liste", () => Gezgin.Liste("sayim")) } };

@@ -14,7 +14,7 @@ public static class VeresiyeDefteriSayfasi
 
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
-        var odakMusteri = RkArayuz.KayitId(b, "musteri", "musteri");
+        var odakMusteri = RkArayuz.Id(b, "id");
         // An unknown or missing tab value falls back to the debtor list, so the switch below only
         // ever sees a name from Sekmeler.
         var sekme = b.Al<string>("sekme") is { } sk && Sekmeler.Contains(sk) ? sk : "borclular";
@@ -115,7 +115,7 @@ public static class VeresiyeDefteriSayfasi
         // order as that list.
         var liste = Ui.Tablo([new("Müşteri", false, "*", 160, true), new("Telefon"), new("Borç", true),
             new("Limit kullanımı"), new("En eski borç"), new("Ödeme tarihi"), new("Son tahsilat"), new(string.Empty)],
-            tablo, index: i => RkArayuz.Git(b, new { id = musteriler[i].Id, sekme }), bos: "Bu listede müşteri yok.");
+            tablo, satirTiklama: i => RkArayuz.Git(b, new { id = musteriler[i].Id, sekme }), bos: "Bu listede müşteri yok.");
 
         pano.Children.Add(Ui.Dikey(10, filtre, Ui.Kart(liste)));
         pano.Children.Add(Ui.Yazi("Tahsilat en eski borçtan başlayarak düşülür (FIFO). WhatsApp hatırlatması yalnızca borç hatırlatma izni olan müşterilerde, " +
@@ -178,7 +178,7 @@ public static class VeresiyeDefteriSayfasi
                 {
                     ["musteri_id"] = mid, ["tarih_saat"] = Tr.Simdi(), ["tur"] = "tahsilat", ["tutar"] = tur,
                     ["odeme_sekli"] = odemeSekli, ["aciklama"] = Rk.BosaNull(aciklama.Deger) ?? "Veresiye tahsilatı",
-                }, secenek: KaydetSecenek.SessizSecenek);
+                }, Secenek: KaydetSecenek.SessizSecenek);
             }, hata)) return;
             // The customer is re-read after saving so the success message shows the balance as it
             // stands after the collection, not the value loaded when the page was drawn; if the
@@ -219,6 +219,6 @@ public static class VeresiyeDefteriSayfasi
         var form = Ui.Form((tutar, AlanGenisligi.UcteBir), (sekil, AlanGenisligi.UcteBir), (aciklama, AlanGenisligi.UcteBir));
         return Ui.Dikey(16, Ui.Kart(Ui.Dikey(14, odak, form, eylem), $"Tahsilat — {m.Metin("ad_soyad")}", Ui.Buton("Listeye dön", "hayalet", "geri", () => RkArayuz.Git(b, new { sekme }))),
             Ui.Kart(Ui.Tablo([new("Tarih"), new("Belge"), new("Hareket"), new("Açıklama", false, "*", 0, true), new("Borç", true), new("Alacak", true), new("Açık kalan", true)],
-                tablo, index: i => Gezgin.Ac("veresiye_hareket", hareketler[i].Id), bos: "Hareket yok."), "Son hareketler"));
+                tablo, satirTiklama: i => Gezgin.Ac("veresiye_hareket", hareketler[i].Id), bos: "Hareket yok."), "Son hareketler"));
     }
 }
