@@ -273,7 +273,7 @@ public static class HizliSatisSayfasi
                               * (1 - kl.Ondalik("indirim_yuzde") / 100m)));
                 iadeAlan = miktar;
             }
-            else iadeAlan = Ui.Yazi("iade edildi", soluk: true, boyut: 13);
+            else iadeAlan = Ui.Yazi("iade edildi", gri: true, boyut: 13);
 
             satirlar.Add(new object[]
             {

@@ -323,7 +323,7 @@ public sealed class KasaEkrani : UserControl
             RkArayuz.Ekle(satir, Yazi("Fiş " + Tr.SayiBicim(acikSatir["fis_sayisi"], 0), true, 13, false, false));
             RkArayuz.Ekle(satir, RkArayuz.Paragraf(("Net satış ", false), (Tr.ParaBicim(acikSatir["toplam_satis"]), true)));
             RkArayuz.Ekle(satir, RkArayuz.Paragraf(("Kasada olması gereken ", false), (Tr.ParaBicim(acikSatir["beklenen_nakit"]), true)));
-            RkArayuz.Ekle(satir, Buton("Gün sonu", "hayalet", "hesap", () => Gezgin.Sayfa("gun-sonu", new { kasaGun = kid })));
+            RkArayuz.Ekle(satir, Buton("Gün sonu", "hayalet", "hesap", () => Gezgin.Sayfa("gun-sonu", new { id = kid })));
             return Kart(satir);
         }
 
@@ -393,7 +393,7 @@ public sealed class KasaEkrani : UserControl
             var satir = new Grid();
             satir.ColumnDefinitions.Add(new ColumnDefinition());
             satir.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var baglan = RkArayuz.IkiSatirOge(Baglanti(s.Metin("fis_no") + "  " + Tr.ParaBicim(s["toplam"]), () => RkArayuz.Git(_b, new { bekleyen = id })),
+            var baglan = RkArayuz.IkiSatirOge(Baglanti(s.Metin("fis_no") + "  " + Tr.ParaBicim(s["toplam"]), () => RkArayuz.Git(_b, new { cagir = id })),
                 Rk.Metin(s["tarih_saat"]).Length >= 16 ? s.Metin("tarih_saat")[11..16] + (s.Bos("musteri_id") ? "" : " · " + _app.GorunumAdi("musteri", s.Tam("musteri_id"))) : null);
             satir.Children.Add(baglan);
             var sil = SimgeButon("kapat", "Bekleyen sepeti sil", () =>
@@ -999,7 +999,7 @@ public sealed class KasaEkrani : UserControl
             return;
         }
 
-        RkArayuz.Git(_b, new { iade = no });
+        RkArayuz.Git(_b, new { iade_fis = no });
     }
 
     private void BarkodTusu(object sender, KeyEventArgs e)

@@ -234,12 +234,12 @@ public sealed class RafKasaMarketSektoru : ArayuzSektoru
         if (sonSatis is not null)
         {
             yield return new("sayfa-hizli-satis-fis", "s:hizli-satis", new { fis = sonSatis.Id });
-            yield return new("sayfa-hizli-satis-iade", "s:hizli-satis", new { iade = sonSatis.Metin("fis_no") });
+            yield return new("sayfa-hizli-satis-iade", "s:hizli-satis", new { iade_fis = sonSatis.Metin("fis_no") });
         }
         Kayit bekleyen = app.Listele("satis", new Kosul { ["durum"] = "beklemede" },
             "id DESC", 1).FirstOrDefault();
         if (bekleyen is not null)
-            yield return new("sayfa-hizli-satis-cagir", "s:hizli-satis", new { bekleyen = bekleyen.Id });
+            yield return new("sayfa-hizli-satis-cagir", "s:hizli-satis", new { cagir = bekleyen.Id });
         // The latest closed day is chosen by date alone, with no id tie-break.
         Kayit gun = app.Listele("kasa_gun", new Kosul { ["durum"] = "kapandi" },
             "tarih DESC", 1).FirstOrDefault();
@@ -250,7 +250,7 @@ public sealed class RafKasaMarketSektoru : ArayuzSektoru
         Kayit veresiyeli = app.Listele("musteri", new Kosul { ["bakiye >"] = 0 },
             "bakiye DESC", 1).FirstOrDefault();
         if (veresiyeli is not null)
-            yield return new("sayfa-veresiye-defteri-musteri", "s:veresiye-defteri", new { musteri = veresiyeli.Id });
+            yield return new("sayfa-veresiye-defteri-musteri", "s:veresiye-defteri", new { id = veresiyeli.Id });
         Kayit alisTaslak = app.Listele("alis_fatura", new Kosul { ["durum"] = "taslak" },
             "id DESC", 1).FirstOrDefault();
         if (alisTaslak is not null)
@@ -262,7 +262,7 @@ public sealed class RafKasaMarketSektoru : ArayuzSektoru
         Kayit parti = app.Listele("parti_skt", new Kosul { ["durum"] = "indirimde", ["kalan_miktar >"] = 0 },
             "skt ASC", 1).FirstOrDefault();
         if (parti is not null)
-            yield return new("sayfa-skt-takip-indirimde", "s:skt-takip", new { filtre = "indirimde", id = parti.Id });
+            yield return new("sayfa-skt-takip-indirimde", "s:skt-takip", new { sekme = "indirimde", id = parti.Id });
         // Expired batches that still have stock and are still marked on sale or discounted are
         // picked, earliest expiry first. Batches already taken off sale are excluded by the status
         // list.
@@ -272,7 +272,7 @@ public sealed class RafKasaMarketSektoru : ArayuzSektoru
             ["durum"] = new string[] { "satista", "indirimde" },
         }, "skt ASC", 1).FirstOrDefault();
         if (partiGecen is not null)
-            yield return new("sayfa-skt-takip-gecen", "s:skt-takip", new { filtre = "gecen", id = partiGecen.Id });
+            yield return new("sayfa-skt-takip-gecen", "s:skt-takip", new { sekme = "gecen", id = partiGecen.Id });
         yield return new("sayfa-siparis-onerisi-kritik", "s:siparis-onerisi", new { kritik = 1 });
         Kayit sayim = app.Listele("sayim", new Kosul { ["durum"] = "taslak" },
             "id DESC", 1).FirstOrDefault();

@@ -21,7 +21,7 @@ namespace RafKasaMarket
             // Any tab value not in Sekmeler, including a missing one, falls back to "yaklasan", so
             // the switch below only ever sees one of the four known tabs.
             string sekme = Sekmeler.Contains(b.Al("sekme")) ? b.Al("sekme") : "yaklasan";
-            long odakId = RkArayuz.KayitId(b, "parti_skt", "parti");
+            long odakId = RkArayuz.Id(b, "id");
             bool yaz = app.Kimlik.Izin("parti_skt", "yaz");
             var hata = RkArayuz.HataAlani();
             // Caches product lookups for this draw only, so a product shared by many batches is
