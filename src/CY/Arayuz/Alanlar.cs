@@ -161,7 +161,13 @@ public class AramaliSecimAlani : EtiketliAlan
             if (_kutu.Text.Trim().Length == 0 && _secili != null) Sec(null);
             else _kutu.Text = _secili?.Etiket ?? string.Empty;
         };
-        _liste.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((_, _) => Sec((_liste.SelectedItem as ListBoxItem)?.Tag as SecimOgesi)), true);
+        _liste.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((_, e) =>
+        {
+            // Only a click on an item picks; the scroll bar is part of the list too.
+            if (ItemsControl.ContainerFromElement(_liste, e.OriginalSource as DependencyObject) is not ListBoxItem oge) return;
+            Sec(oge.Tag as SecimOgesi);
+            _kutu.Focus();
+        }), true);
         Yerlestir(new Grid { Children = { IpucuKatmani(_kutu, ipucu), _acilir } });
     }
 
@@ -195,7 +201,7 @@ public class AramaliSecimAlani : EtiketliAlan
         {
             e.Handled = true;
             if (!_acilir.IsOpen) Listele();
-            else _liste.SelectedIndex = Math.Clamp(_liste.SelectedIndex + (e.Key == Key.Down ? 1 : -1), 0, _liste.Items.Count - 1);
+            else if (_liste.Items.Count > 0) _liste.SelectedIndex = Math.Clamp(_liste.SelectedIndex + (e.Key == Key.Down ? 1 : -1), 0, _liste.Items.Count - 1);
             if (_liste.SelectedItem != null) _liste.ScrollIntoView(_liste.SelectedItem);
         }
         else if (e.Key == Key.Enter && _acilir.IsOpen)

@@ -63,6 +63,8 @@ public sealed class TabloGorunumu : Border
             var zemin = new Border { BorderThickness = new Thickness(0, tur == 2 ? 1 : 0, 0, tur != 2 && cizgiler ? 1 : 0) };
             zemin.SetResourceReference(BorderBrushProperty, "LineBrush");
             if (tur == 0) zemin.SetResourceReference(BackgroundProperty, "BackgroundBrush");
+            // A clear background makes the gaps between cells part of the row for clicks.
+            else zemin.Background = Brushes.Transparent;
             Grid.SetRow(zemin, no);
             Grid.SetColumnSpan(zemin, kolonSayisi);
             g.Children.Add(zemin);
@@ -104,8 +106,6 @@ public sealed class TabloGorunumu : Border
         if (satirTiklama != null && sayi > 0)
         {
             g.Cursor = Cursors.Hand;
-            // A background makes the gaps between cells clickable too.
-            g.Background = Brushes.Transparent;
             g.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((_, e) =>
             {
                 var d = e.OriginalSource as DependencyObject;

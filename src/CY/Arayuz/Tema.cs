@@ -44,7 +44,7 @@ public static class Tema
         var s = new ResourceDictionary();
         void Firca(string anahtar, string renk) => s[anahtar] = Donmus(renk);
         Firca("TextBrush", "#111827"); Firca("MutedBrush", "#6B7280"); Firca("LineBrush", "#E5E7EB");
-        Firca("SurfaceBrush", "#FFFFFF"); Firca("BackgroundBrush", "#F3F4F6"); Firca("HoverBrush", "#F9FAFB");
+        Firca("SurfaceBrush", "#FFFFFF"); Firca("BackgroundBrush", "#F3F4F6");
         Firca("DangerBrush", "#DC2626"); Firca("DangerLightBrush", "#FEE2E2");
         Firca("WarnBrush", "#B45309"); Firca("WarnLightBrush", "#FEF3C7");
         Firca("OkBrush", "#15803D"); Firca("OkLightBrush", "#DCFCE7");

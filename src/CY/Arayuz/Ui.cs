@@ -270,10 +270,10 @@ public static class Ui
 
     // ---- buttons ----
 
-    /// <summary>A button in a theme style: ana, ikincil, hayalet, tehlike or basari.</summary>
+    /// <summary>A button in a theme style: ana, ikincil, hayalet, tehlike or basari. It keeps its own width unless a page stretches it.</summary>
     public static Button Buton(string metin, string stil = "ikincil", string? simge = null, Action? acilinca = null)
     {
-        var b = new Button { Content = simge == null ? metin : Yatay(6, Simge(simge), new TextBlock { Text = metin, VerticalAlignment = VerticalAlignment.Center }) };
+        var b = new Button { HorizontalAlignment = HorizontalAlignment.Left, Content = simge == null ? metin : Yatay(6, Simge(simge), new TextBlock { Text = metin, VerticalAlignment = VerticalAlignment.Center }) };
         b.SetResourceReference(FrameworkElement.StyleProperty, "Buton." + stil);
         if (acilinca != null) b.Click += (_, _) => acilinca();
         return b;
@@ -294,6 +294,7 @@ public static class Ui
         var b = Buton(metin, "hayalet", null, tikla);
         b.SetResourceReference(Control.ForegroundProperty, "AccentBrush");
         b.FontWeight = FontWeights.Normal;
+        b.HorizontalContentAlignment = HorizontalAlignment.Left;
         b.Padding = new Thickness(4, 2, 4, 2);
         return b;
     }
