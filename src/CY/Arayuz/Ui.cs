@@ -93,13 +93,17 @@ public static class Ui
         return g;
     }
 
-    /// <summary>Equal cells, <paramref name="kolon"/> per row; fewer when a cell would get narrower than <paramref name="minGenislik"/>.</summary>
-    public static UIElement Izgara(IEnumerable<UIElement> ogeler, int kolon = 4, double bosluk = 16, double minGenislik = 0)
+    /// <summary>
+    /// Equal cells, <paramref name="kolon"/> per row (0: one per cell, at most four); fewer when a
+    /// cell would get narrower than <paramref name="minGenislik"/>.
+    /// </summary>
+    public static UIElement Izgara(IEnumerable<UIElement> ogeler, int kolon = 0, double bosluk = 16, double minGenislik = 0)
     {
-        var enCok = Math.Max(1, kolon);
+        var liste = ogeler.ToList();
+        var enCok = kolon > 0 ? kolon : Math.Clamp(liste.Count, 1, 4);
         // The negative margin takes back the outer half-gap of the edge cells.
         var g = new UniformGrid { Columns = enCok, Margin = new Thickness(-bosluk / 2) };
-        foreach (var o in ogeler) g.Children.Add(new Border { Child = o, Margin = new Thickness(bosluk / 2) });
+        foreach (var o in liste) g.Children.Add(new Border { Child = o, Margin = new Thickness(bosluk / 2) });
         if (minGenislik > 0)
             g.SizeChanged += (_, e) => g.Columns = Math.Clamp((int)(e.NewSize.Width / (minGenislik + bosluk)), 1, enCok);
         return g;
