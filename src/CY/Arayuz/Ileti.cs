@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using CY.Belge;
 using CY.Veri;
 
 namespace CY.Arayuz;
@@ -84,6 +85,9 @@ public static class DisaAktar
         app.Bildir("basari", baslik + " dışa aktarıldı: " + yol);
         Ileti.Baglanti(yol);
     }
+
+    /// <summary>Writes a built document as a PDF into the documents folder and opens it.</summary>
+    public static void Pdf(Uygulama app, BelgeYazici b, string dosya) => Yazdirici.Ac(BelgeServisi.Dosya(app, b.Pdf(), dosya));
 
     private static string Hucre(object? d)
     {

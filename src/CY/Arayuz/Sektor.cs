@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Windows;
+using CY.Belge;
 using CY.Veri;
 
 namespace CY.Arayuz;
@@ -77,4 +78,7 @@ public static class ArayuzUzantilari
     public static void Sayfa(this Davranis d, string ad, Func<Uygulama, SayfaBaglami, object> ciz) => d.EkranKayitlari().Sayfalar[ad] = ciz;
 
     public static void Rapor(this Davranis d, string ad, Func<Uygulama, SayfaBaglami, object> ciz) => d.EkranKayitlari().Raporlar[ad] = ciz;
+
+    /// <summary>Registers the writer of a printable document; Gezgin.Yazdir turns it into a PDF for a record.</summary>
+    public static void BelgeYaz(this Davranis d, string belge, Action<BelgeYazici, Kayit, Uygulama> yaz) => BelgeServisi.Kaydet(d, belge, yaz);
 }
