@@ -26,7 +26,8 @@ public static class Sema
             Ondalik("ortalama_maliyet", "Ortalama maliyet"), Ondalik("son_alis_maliyeti", "Son alış maliyeti"), Ondalik("hedef_marj", "Hedef marj (%)"),
             Bool("skt_takibi", "SKT takibi"), Bool("etiket_bekliyor", "Etiket bekliyor"), Tarih("son_fiyat_degisim", "Son fiyat değişimi"),
             Bool("aktif", "Satışta", true), Bool("sik_satilan", "Hızlı düğme"), Metin("raf_yeri", "Raf yeri"),
-            Tam("koli_ici_adet", "Koli içi adet"), Tam("tedarik_suresi_gun", "Tedarik süresi (gün)"));
+            Tam("koli_ici_adet", "Koli içi adet"), Tam("tedarik_suresi_gun", "Tedarik süresi (gün)"))
+        { Liste = Kolonlar("ad barkod kategori_id satis_fiyati stok_miktari kritik_stok aktif") };
 
         yield return new("urun_kategori", "Kategori", "Kategoriler", "ad", "`sira` ASC, `ad` ASC",
             Metin("ad", "Kategori", true), Tam("sira", "Sıra"), Ondalik("varsayilan_kdv", "Varsayılan KDV (%)"),
@@ -40,6 +41,7 @@ public static class Sema
             new("ziyaret_gunleri", "coklu", "Ziyaret günleri") { Secenekler = Rk.GunNo.ToDictionary(g => g.Key, g => Rk.GunKisa(g.Value)) },
             Bool("aktif", "Aktif", true), Sanal("bakiye", "Bakiye"))
         {
+            Liste = Kolonlar("unvan yetkili telefon vade_gun ziyaret_gunleri aktif"),
             Belgeler = new[] { ("tedarikci-ekstresi", "Tedarikçi ekstresi") },
         };
 
@@ -61,6 +63,7 @@ public static class Sema
             Tarih("sonraki_odeme", "Sonraki ödeme"), Tarih("son_tahsilat", "Son tahsilat"), Tarih("son_alisveris", "Son alışveriş"),
             Sanal("gecikme_gun", "Gecikme (gün)"))
         {
+            Liste = Kolonlar("ad_soyad telefon durum kredi_limiti bakiye sonraki_odeme"),
             Belgeler = new[] { ("veresiye-ekstresi", "Veresiye ekstresi") },
         };
 
@@ -72,6 +75,7 @@ public static class Sema
             Ref("kasa_gun_id", "Kasa günü", "kasa_gun"), Ref("satis_id", "Satış fişi", "satis"), Ref("kullanici", "Kullanıcı", "sistem_kullanici"),
             Metin("aciklama", "Açıklama"))
         {
+            Liste = Kolonlar("belge_no musteri_id tarih_saat tur tutar kapanmamis_tutar odeme_sekli"),
             Numara = ("belge_no", "VH"),
             Belgeler = new[] { ("tahsilat-makbuzu", "Tahsilat makbuzu") },
         };
@@ -87,6 +91,7 @@ public static class Sema
             Para("alinan_nakit", "Alınan nakit"), Para("para_ustu", "Para üstü"),
             Secim("odeme_turu", "Ödeme", "nakit=Nakit:yesil;kart=Kart:mavi;veresiye=Veresiye:turuncu;karma=Karma:mor"))
         {
+            Liste = Kolonlar("fis_no tarih_saat durum musteri_id toplam odeme_turu kasiyer"),
             KalemTablosu = "satis_kalem",
             KalemAnahtari = "satis_id",
             Numara = ("fis_no", "S"),
@@ -104,7 +109,7 @@ public static class Sema
             Miktar("miktar", "Miktar"), Miktar("miktar_stok", "Stok miktarı"), Para("birim_fiyat", "Birim fiyat"),
             Ondalik("indirim_yuzde", "İndirim (%)"), Ondalik("kdv_orani", "KDV (%)"), Para("tutar", "Tutar"),
             Ondalik("birim_maliyet", "Birim maliyet"), Ref("parti_id", "Parti", "parti_skt"))
-        { Sistem = true };
+        { Liste = Kolonlar("urun_id miktar birim_fiyat indirim_yuzde kdv_orani tutar"), Sistem = true };
 
         yield return new("alis_fatura", "Alış faturası", "Alış faturaları", "fatura_no", "`fatura_tarihi` DESC, `id` DESC",
             Metin("belge_no", "Belge no"), Ref("tedarikci_id", "Tedarikçi", "tedarikci", true), Metin("fatura_no", "Fatura no"),
@@ -115,6 +120,7 @@ public static class Sema
             Para("odenen", "Ödenen"), Para("ara_toplam", "Ara toplam"), Para("kdv_toplam", "KDV"), Para("genel_toplam", "Genel toplam"),
             Para("xml_toplam", "XML toplamı"), Metin("xml_dosya", "XML dosyası"), Metin("aciklama", "Açıklama"))
         {
+            Liste = Kolonlar("belge_no tedarikci_id fatura_no fatura_tarihi durum odeme_durumu genel_toplam"),
             KalemTablosu = "alis_kalem",
             KalemAnahtari = "alis_fatura_id",
             Numara = ("belge_no", "AF"),
@@ -133,7 +139,7 @@ public static class Sema
             Secim("eslesme", "Eşleşme", "hafiza=Hafıza:yesil;barkod=Barkod:mavi;ad=Ürün adı:turkuaz;benzer=Benzer ad — kontrol edin:sari;elle=Elle:gri"),
             Tarih("skt", "SKT"), Secim("tarih_tipi", "Tarih tipi", "skt=SKT;tett=TETT", "skt"), Metin("parti_no", "Parti no"),
             Ref("parti_skt_id", "Parti", "parti_skt"))
-        { Sistem = true };
+        { Liste = Kolonlar("urun_id xml_urun_adi miktar birim_fiyat kdv_orani tutar eslesme skt"), Sistem = true };
 
         yield return new("stok_hareket", "Stok hareketi", "Stok hareketleri", "tarih_saat", "`tarih_saat` DESC, `id` DESC",
             Ref("urun_id", "Ürün", "urun", true), Ref("parti_id", "Parti", "parti_skt"), TarihSaat("tarih_saat", "Tarih", true),
@@ -149,6 +155,7 @@ public static class Sema
             Para("indirimli_fiyat", "İndirimli fiyat"), Tarih("imha_tarihi", "İmha tarihi"), Miktar("imha_miktari", "İmha miktarı"),
             Metin("imha_nedeni", "İmha nedeni"), Sanal("kalan_gun", "Kalan gün"))
         {
+            Liste = Kolonlar("kod urun_id skt kalan_miktar durum indirimli_fiyat"),
             Numara = ("kod", "P"),
             Islemler = new IslemTanimi[] { new("İndirim / imha", "yuzde", "skt-takip", k => new { v = "parti_skt", id = k.Id }) },
             Belgeler = new[] { ("imha-tutanagi", "İmha tutanağı") },
@@ -165,6 +172,7 @@ public static class Sema
             Para("tedarikci_odeme", "Tedarikçi ödemesi"), Para("toplam_satis", "Toplam satış"), Para("beklenen_nakit", "Beklenen nakit"),
             Para("fark", "Kasa farkı"), Para("okc_fark", "ÖKC farkı"))
         {
+            Liste = Kolonlar("tarih kasa_no kasiyer durum toplam_satis fark okc_fark"),
             Islemler = new IslemTanimi[]
             {
                 new("Say ve kapat", "hesap", "gun-sonu", k => new { id = k.Id }),
@@ -186,6 +194,7 @@ public static class Sema
             Secim("durum", "Durum", "taslak=Sayılıyor (taslak):sari;onaylandi=Onaylandı:yesil", "taslak"),
             Metin("aciklama", "Açıklama"), Tam("kalem_adedi", "Kalem"))
         {
+            Liste = Kolonlar("sayim_no tarih kapsam durum kalem_adedi sayan"),
             KalemTablosu = "sayim_kalem",
             KalemAnahtari = "sayim_id",
             Numara = ("sayim_no", "SY"),
@@ -203,7 +212,8 @@ public static class Sema
             Secim("sebep", "Sebep", "yeni_urun=Yeni ürün;manuel=Elle;fatura=Alış faturası;toplu=Toplu fiyat;enflasyon_duzeltme=Enflasyon düzeltmesi;manuel_zam=Elle zam;tedarikci_degisimi=Tedarikçi değişimi;tedarikci_zammi=Tedarikçi zammı;pazarlama_kampanyasi=Kampanya"),
             Metin("kaynak_belge", "Kaynak belge"),
             Secim("onay_durumu", "Onay", "onay_bekliyor=Onay bekliyor:sari;onaylandi=Onaylandı:yesil;reddedildi=Reddedildi:gri"),
-            Bool("etiket_basildi", "Etiket basıldı"), TarihSaat("etiket_basim_tarihi", "Etiket basım"), Ref("kullanici", "Kullanıcı", "sistem_kullanici"));
+            Bool("etiket_basildi", "Etiket basıldı"), TarihSaat("etiket_basim_tarihi", "Etiket basım"), Ref("kullanici", "Kullanıcı", "sistem_kullanici"))
+        { Liste = Kolonlar("urun_id tarih_saat eski_fiyat yeni_fiyat sebep onay_durumu etiket_basildi") };
 
         yield return new("mevzuat_takip", "Mevzuat kaydı", "Mevzuat takibi", "ad", "`bitis_tarihi` ASC",
             Metin("ad", "Belge / izin", true), Metin("belge_no", "Belge no"), Tarih("bitis_tarihi", "Bitiş tarihi"), Uzun("aciklama", "Açıklama"));
@@ -257,6 +267,8 @@ public static class Sema
         f["kdv_toplam"] = kalemler.Sum(k => k.Ondalik("kdv_tutar"));
         f["genel_toplam"] = f.Ondalik("ara_toplam") + f.Ondalik("kdv_toplam");
     }
+
+    private static string[] Kolonlar(string alanlar) => alanlar.Split(' ');
 
     private static AlanTanimi Metin(string ad, string etiket, bool zorunlu = false) => new(ad, "metin", etiket) { Zorunlu = zorunlu };
     private static AlanTanimi Uzun(string ad, string etiket) => new(ad, "uzun", etiket);

@@ -81,6 +81,9 @@ public sealed class VarlikTanimi
     /// <summary>Documents offered on the record page: registered code and label.</summary>
     public IReadOnlyList<(string Kod, string Ad)> Belgeler { get; init; } = Array.Empty<(string, string)>();
 
+    /// <summary>Columns of the generic list; null takes the first plain fields.</summary>
+    public IReadOnlyList<string>? Liste { get; init; }
+
     /// <summary>System tables stay out of the ordinary menus.</summary>
     public bool Sistem { get; init; }
 

@@ -1,0 +1,315 @@
+using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
+using CY.Veri;
+
+namespace CY.Arayuz;
+
+/// <summary>
+/// The screens every entity gets from its definition (<see cref="VarlikTanimi"/>): a list, a record
+/// page and a new-record / edit form. Saves and deletes go through Uygulama, so every rule runs.
+/// </summary>
+public static class KayitEkranlari
+{
+    private const int EnCok = 500;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+    // ---- list ----
+
+    public static SayfaIcerigi Liste(Uygulama app, string varlik)
+    {
+        var v = Okunur(app, varlik);
+        var alanlar = Sutunlar(v, null);
+        var adlar = new Dictionary<(string, long), string>();
+        // Display texts are built once; the elements are made anew at each filter, as an element has one parent.
+        var satirlar = app.Listele(varlik, null, null, EnCok)
+            .Select(k => (Kayit: k, Ton: app.Davranis.Renk(varlik, k, app), Metinler: alanlar.Select(a => Metin(app, v, a, k, adlar)).ToList())).ToList();
+        var govde = new ContentControl { Focusable = false };
+        var filtre = Ui.Metin(null, null, "Ara…");
+        filtre.Width = 320;
+        filtre.HorizontalAlignment = HorizontalAlignment.Left;
+        var sutunlar = alanlar.Select(a => new TabloSutunu(a.Etiket, Sayisal(a))).Prepend(new TabloSutunu("")).ToList();
+        void Ciz()
+        {
+            var aranan = filtre.Deger.Trim();
+            var gorunen = satirlar.Where(s => aranan.Length == 0 || s.Metinler.Any(m => m.Contains(aranan, StringComparison.CurrentCultureIgnoreCase))).ToList();
+            var hucreler = gorunen.Select(s => (IReadOnlyList<object?>)alanlar.Select((a, i) => Oge(a, s.Kayit, s.Metinler[i])).Prepend(Nokta(s.Ton)).ToList());
+            govde.Content = Ui.Kart(Ui.Tablo(sutunlar, hucreler, null, i => Gezgin.Ac(varlik, gorunen[i].Kayit.Id)));
+        }
+        filtre.Kutu.TextChanged += (_, _) => Ciz();
+        Ciz();
+        var sayfa = new SayfaIcerigi(Ui.Dikey(12, filtre, govde), v.Cogul)
+        {
+            AltBaslik = satirlar.Count >= EnCok ? "İlk " + EnCok + " kayıt gösteriliyor" : satirlar.Count + " kayıt",
+        };
+        if (app.Kimlik.Izin(varlik, "yaz"))
+            sayfa.Aksiyonlar.Add(Ui.Buton("Yeni " + v.Tekil.ToLower(new CultureInfo("tr-TR")), "ana", "ekle", () =>
+            {
+                if (Gezgin.YeniKayit(varlik) is long id) Gezgin.Ac(varlik, id);
+            }));
+        return sayfa;
+    }
+
+    // ---- record page ----
+
+    public static SayfaIcerigi Kayit(Uygulama app, string varlik, long id, Action yenile)
+    {
+        var v = Okunur(app, varlik);
+        var d = app.Davranis;
+        var k = app.Bul(varlik, id) ?? throw new Hata(v.Tekil + " bulunamadı.");
+        var adlar = new Dictionary<(string, long), string>();
+        var hata = new ContentControl { Focusable = false };
+        var alanlar = v.Alanlar.Where(a => a.Tur != "sifre").Select(a => new KeyValuePair<string, object?>(a.Etiket, Oge(a, k, Metin(app, v, a, k, adlar), true)));
+        var y = Ui.Dikey(16, hata, Ui.Kart(Ui.TanimListesi(alanlar, 3)));
+        if (v.KalemTablosu is { } kt)
+        {
+            var kv = app.Varlik(kt);
+            var ks = Sutunlar(kv, v.KalemAnahtari);
+            var kalemler = app.Kalemler(varlik, id).Select(kk => (IReadOnlyList<object?>)ks.Select(a => Oge(a, kk, Metin(app, kv, a, kk, adlar), true)).ToList());
+            y.Children.Add(Ui.Kart(Ui.Tablo(ks.Select(a => new TabloSutunu(a.Etiket, Sayisal(a))), kalemler, null, null, "Kalem yok."), kv.Cogul));
+        }
+        foreach (var ek in app.Davranis.EkranKayitlari().DetayEkler.GetValueOrDefault(varlik) ?? new())
+            if (ek(k, app) is { } bolum) y.Children.Add(Ui.Kart(bolum));
+
+        var sayfa = new SayfaIcerigi(y, v.Tekil + " · " + app.GorunumAdi(varlik, id));
+        // Record actions by slot; a slot's condition decides whether its button works.
+        for (var i = 0; i < v.Islemler.Count; i++)
+        {
+            var islem = v.Islemler[i];
+            var b = Ui.Buton(islem.Etiket, "ikincil", islem.Simge, () => Gezgin.Sayfa(islem.Sayfa, islem.Parametreler(k)));
+            b.IsEnabled = d.IslemAcik(varlik, i, k, app);
+            sayfa.Aksiyonlar.Add(b);
+        }
+        foreach (var (kod, ad) in v.Belgeler.Where(b => d.BelgeAcik(b.Kod, k, app)))
+            sayfa.Aksiyonlar.Add(Ui.Buton(ad, "ikincil", "yazdir", () => Gezgin.Yazdir(varlik, id, kod)));
+        if (!app.Kimlik.Izin(varlik, "yaz")) return sayfa;
+        sayfa.Aksiyonlar.Add(Ui.Buton("Düzenle", "ikincil", "duzenle", () =>
+        {
+            if (Form(app, varlik, k) != null) yenile();
+        }));
+        sayfa.Aksiyonlar.Add(Ui.Buton("Sil", "tehlike", "sil", () =>
+        {
+            if (!Ileti.Sor(v.Tekil + " silinecek: " + app.GorunumAdi(varlik, id) + ". Emin misiniz?", "Kaydı sil", "Sil", "Vazgeç")) return;
+            try
+            {
+                app.Sil(varlik, id);
+                Gezgin.Liste(varlik);
+            }
+            catch (Hata e)
+            {
+                hata.Content = Ui.Uyari(e.Message, "hata");
+            }
+        }));
+        return sayfa;
+    }
+
+    // ---- form ----
+
+    /// <summary>
+    /// A modal form for a new record (<paramref name="eski"/> null) or an edit; the saved id, or null
+    /// when cancelled. A rule's refusal is shown in the form and the entries stay.
+    /// </summary>
+    public static long? Form(Uygulama app, string varlik, Kayit? eski)
+    {
+        var v = app.Varlik(varlik);
+        var okuyucular = new List<Func<Kayit, string?>>();
+        var alanlar = new List<(UIElement, AlanGenisligi)>();
+        // The auto number is filled on save; virtual fields are computed.
+        foreach (var a in v.Alanlar.Where(a => a.Saklanir && a.Ad != v.Numara?.Alan))
+        {
+            var (oge, oku) = Alan(app, v, a, eski == null ? Baslangic(v, a) : eski[a.Ad]);
+            alanlar.Add((oge, a.Tur is "uzun" or "coklu" ? AlanGenisligi.Tam : AlanGenisligi.Yarim));
+            okuyucular.Add(oku);
+        }
+        var sahip = Application.Current?.MainWindow is { IsVisible: true } w ? w : null;
+        var pencere = new Window
+        {
+            Title = eski == null ? "Yeni " + v.Tekil.ToLower(new CultureInfo("tr-TR")) : v.Tekil + " · " + app.GorunumAdi(varlik, eski.Id),
+            Width = 760, SizeToContent = SizeToContent.Height, MaxHeight = SystemParameters.WorkArea.Height * 0.9, ShowInTaskbar = false,
+            Owner = sahip, WindowStartupLocation = sahip != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
+        };
+        pencere.SetResourceReference(Control.BackgroundProperty, "SurfaceBrush");
+        var hata = new ContentControl { Focusable = false, Margin = new Thickness(20, 16, 20, 0) };
+        long? sonuc = null;
+        var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", () =>
+        {
+            var k = new Kayit();
+            var hatalar = okuyucular.Select(o => o(k)).OfType<string>().ToList();
+            if (hatalar.Count > 0)
+            {
+                hata.Content = Ui.Uyari(string.Join(" ", hatalar), "hata");
+                return;
+            }
+            // A new record leaves empty fields out, so the defaults of the definition apply.
+            if (eski == null)
+                foreach (var bos in k.Where(p => p.Value == null).Select(p => p.Key).ToList()) k.Remove(bos);
+            try
+            {
+                sonuc = app.Kaydet(varlik, k, eski?.Id);
+                pencere.Close();
+            }
+            catch (Hata e)
+            {
+                hata.Content = Ui.Uyari(e.Message, "hata");
+            }
+        });
+        var vazgec = Ui.Buton("Vazgeç", "ikincil", null, pencere.Close);
+        vazgec.IsCancel = true;
+        var dugmeler = Ui.Yatay(8, kaydet, vazgec);
+        dugmeler.HorizontalAlignment = HorizontalAlignment.Right;
+        dugmeler.Margin = new Thickness(20, 12, 20, 16);
+        DockPanel.SetDock(hata, Dock.Top);
+        DockPanel.SetDock(dugmeler, Dock.Bottom);
+        var kaydir = new ScrollViewer { Content = Ui.Form(alanlar.ToArray()), Padding = new Thickness(20, 16, 20, 4), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        pencere.Content = new DockPanel { Children = { hata, dugmeler, kaydir } };
+        pencere.ShowDialog();
+        return sonuc;
+    }
+
+    // One control per field type, with a reader that writes the value (or returns what is wrong).
+    private static (UIElement Oge, Func<Kayit, string?> Oku) Alan(Uygulama app, VarlikTanimi v, AlanTanimi a, object? d)
+    {
+        switch (a.Tur)
+        {
+            case "bool":
+                var onay = Ui.OnayKutusu(a.Etiket, Cevir.Bool(d));
+                onay.VerticalAlignment = VerticalAlignment.Bottom;
+                return (onay, k => Yaz(k, a, onay.Deger ? 1L : 0L));
+            case "secim":
+                var secim = Ui.Secim(a.Etiket, Secenekler(a), Cevir.MetinVeyaNull(d), a.Zorunlu ? null : "—");
+                return (secim, k => Yaz(k, a, secim.SeciliDeger));
+            case "coklu":
+                var secili = Cevir.Metin(d).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToHashSet();
+                var kutular = Secenekler(a).Select(s => (s.Deger, Kutu: Ui.OnayKutusu(s.Etiket, secili.Contains(s.Deger!)))).ToList();
+                var sira = new WrapPanel();
+                foreach (var s in kutular)
+                {
+                    s.Kutu.Margin = new Thickness(0, 0, 14, 4);
+                    sira.Children.Add(s.Kutu);
+                }
+                var etiket = new TextBlock { Text = a.Etiket, Margin = new Thickness(0, 0, 0, 5) };
+                etiket.SetResourceReference(FrameworkElement.StyleProperty, "FieldLabel");
+                return (Ui.Dikey(0, etiket, sira), k => Yaz(k, a, string.Join(",", kutular.Where(s => s.Kutu.Deger).Select(s => s.Deger)) is { Length: > 0 } m ? m : null));
+            case "ref":
+                var rv = app.Varlik(a.Ref!);
+                // Straight from the table: the references need names only, not the virtual fields of every row.
+                var ogeler = app.Db.Satirlar("SELECT * FROM `" + rv.Ad + "` ORDER BY " + rv.Sira + " LIMIT 2000")
+                    .Select(r => new SecimOgesi(r.Id.ToString(Inv), Ad(rv, r)));
+                var arama = Ui.AramaliSecim(a.Etiket, ogeler, Cevir.TamVeyaNull(d)?.ToString(Inv), "Ara…", a.Zorunlu);
+                return (arama, k => Yaz(k, a, arama.SeciliDeger is { } id ? long.Parse(id, Inv) : null));
+            case "tarih":
+            case "tarihsaat":
+                var eskiTarih = Cevir.Tarih(d);
+                var tarih = Ui.Tarih(a.Etiket, eskiTarih);
+                return (tarih, k =>
+                {
+                    if (tarih.Deger is not { } t) return Yaz(k, a, null);
+                    // A date-time keeps its stored time of day; a new one takes the current time.
+                    var saat = eskiTarih is { } e && Cevir.Metin(d).Length > 10 ? e.TimeOfDay : Saat.Simdi.TimeOfDay;
+                    return Yaz(k, a, a.Tur == "tarih" ? t.ToString("yyyy-MM-dd", Inv) : (t.Date + saat).ToString("yyyy-MM-dd HH:mm:ss", Inv));
+                });
+            case "sifre":
+                var sifre = Ui.Sifre(a.Etiket + (d == null ? "" : " (boş: değişmez)"));
+                return (sifre, k => sifre.Deger.Length > 0 ? Yaz(k, a, sifre.Deger) : null);
+            case "tam":
+            case "ondalik":
+            case "para":
+            case "miktar":
+                // No thousands separators: "1.234" would read back as a decimal point.
+                var sayi = Ui.Metin(a.Etiket + (a.Tur == "para" ? " (₺)" : ""),
+                    Cevir.NullVeyaBos(d) ? null : a.Tur == "tam" ? Cevir.Tam(d).ToString(Inv) : Cevir.Ondalik(d).ToString("G29", Inv).Replace('.', ','), null, a.Zorunlu);
+                return (sayi, k =>
+                {
+                    var s = sayi.Deger.Trim();
+                    if (s.Length == 0) return Yaz(k, a, null);
+                    if (Tr.SayiCoz(s) is not { } n) return a.Etiket + ": sayı okunamadı.";
+                    if (a.Tur != "tam") return Yaz(k, a, n);
+                    return n == Math.Round(n) ? Yaz(k, a, (long)n) : a.Etiket + ": tam sayı olmalı.";
+                });
+            default:
+                var metin = a.Tur == "uzun" ? Ui.UzunMetin(a.Etiket, Cevir.MetinVeyaNull(d)) : Ui.Metin(a.Etiket, Cevir.MetinVeyaNull(d), null, a.Zorunlu);
+                return (metin, k => Yaz(k, a, metin.Deger.Trim() is { Length: > 0 } m ? m : null));
+        }
+    }
+
+    private static string? Yaz(Kayit k, AlanTanimi a, object? deger)
+    {
+        k[a.Ad] = deger;
+        return null;
+    }
+
+    // Defaults of a new record: the definition's, today for a required date, now for the record's first date-time.
+    private static object? Baslangic(VarlikTanimi v, AlanTanimi a) => a.Varsayilan ?? a.Tur switch
+    {
+        "tarih" when a.Zorunlu => Tr.Bugun(),
+        "tarihsaat" when v.Alanlar.First(x => x.Tur == "tarihsaat") == a => Tr.Simdi(),
+        _ => null,
+    };
+
+    // ---- shared ----
+
+    private static VarlikTanimi Okunur(Uygulama app, string varlik) =>
+        app.Kimlik.Izin(varlik, "oku") ? app.Varlik(varlik) : throw new Hata("Bu kayıtları görme yetkiniz yok.");
+
+    // The entity's list columns, or its first plain fields; virtual fields always join.
+    private static List<AlanTanimi> Sutunlar(VarlikTanimi v, string? haric)
+    {
+        var alanlar = v.Liste?.Select(v.Alan).OfType<AlanTanimi>().ToList()
+            ?? v.Alanlar.Where(a => a.Saklanir && a.Ad != haric && a.Tur is not ("uzun" or "sifre" or "coklu")).Take(7).ToList();
+        return alanlar.Concat(v.Alanlar.Where(a => !a.Saklanir && !alanlar.Contains(a))).ToList();
+    }
+
+    private static bool Sayisal(AlanTanimi a) => a.Tur is "tam" or "ondalik" or "para" or "miktar" or "sanal";
+
+    private static IEnumerable<SecimOgesi> Secenekler(AlanTanimi a) =>
+        (a.Secenekler ?? new Dictionary<string, string>()).Select(p => new SecimOgesi(p.Key, p.Value, a.Renkler?.GetValueOrDefault(p.Key)));
+
+    private static string Ad(VarlikTanimi v, Kayit k)
+    {
+        var ad = v.Alan(v.Gorunum)?.Tur is "tarih" or "tarihsaat" ? Tr.TarihBicim(k[v.Gorunum]) : k.Metin(v.Gorunum);
+        return ad.Length > 0 ? ad : "#" + k.Id.ToString(Inv);
+    }
+
+    /// <summary>A field's value as shown: choice labels, reference names, Turkish numbers and dates.</summary>
+    private static string Metin(Uygulama app, VarlikTanimi v, AlanTanimi a, Kayit k, Dictionary<(string, long), string> adlar)
+    {
+        var d = k[a.Ad];
+        if (Cevir.NullVeyaBos(d)) return string.Empty;
+        switch (a.Tur)
+        {
+            case "secim" or "coklu": return app.Goster(v.Ad, a.Ad, d);
+            case "ref":
+                var anahtar = (a.Ref!, Cevir.Tam(d));
+                if (!adlar.TryGetValue(anahtar, out var ad)) adlar[anahtar] = ad = app.GorunumAdi(anahtar.Item1, anahtar.Item2);
+                return ad;
+            case "para": return Tr.ParaBicim(d);
+            case "ondalik" or "miktar": return Tr.SayiKisa(d);
+            case "tarih": return Tr.TarihBicim(d);
+            case "tarihsaat": return Tr.TarihSaatBicim(d);
+            case "bool": return Cevir.Bool(d) ? "Evet" : "Hayır";
+            case "sanal" when d is decimal or double: return Tr.SayiKisa(d, 2);
+            default: return Cevir.Metin(d);
+        }
+    }
+
+    // A cell: a toned choice as a badge, a reference as a link on record pages, else the text.
+    private static object? Oge(AlanTanimi a, Kayit k, string metin, bool bag = false)
+    {
+        if (metin.Length == 0) return null;
+        if (a.Tur == "secim" && a.Renkler?.GetValueOrDefault(k.Metin(a.Ad)) is { } ton) return Ui.Rozet(metin, ton, true);
+        var id = k.Tam(a.Ad);
+        if (!bag || a.Tur != "ref" || id <= 0) return metin;
+        var b = Ui.Baglanti(metin, () => Gezgin.Ac(a.Ref!, id));
+        b.Padding = new Thickness(0);
+        return b;
+    }
+
+    // The row tone as a dot before the row.
+    private static UIElement? Nokta(string? ton)
+    {
+        if (ton == null) return null;
+        var n = new Border { Width = 8, Height = 8, CornerRadius = new CornerRadius(4), VerticalAlignment = VerticalAlignment.Center };
+        n.SetResourceReference(Border.BackgroundProperty, RenkPaleti.Anahtar(ton));
+        return n;
+    }
+}
