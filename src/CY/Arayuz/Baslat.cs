@@ -33,11 +33,11 @@ public static class Baslat
         if (args.Contains("--test")) return Test(d, marka);
 
         using var app = new Uygulama(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), marka.AsciiAd), d);
+        // Date pickers and number formats of controls follow Turkish, whatever the OS language.
+        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage("tr-TR")));
         // Dialogs come before Run; closing them must not end the application.
         var wpf = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         wpf.Resources.MergedDictionaries.Add(Tema.Sozluk(marka.Renk));
-        // Date pickers and number formats of controls follow Turkish, whatever the OS language.
-        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage("tr-TR")));
 
         var ekran = Array.IndexOf(args, "--ekran");
         if (ekran >= 0)

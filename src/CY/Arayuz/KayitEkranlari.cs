@@ -43,7 +43,7 @@ public static class KayitEkranlari
             AltBaslik = satirlar.Count >= EnCok ? "İlk " + EnCok + " kayıt gösteriliyor" : satirlar.Count + " kayıt",
         };
         if (app.Kimlik.Izin(varlik, "yaz"))
-            sayfa.Aksiyonlar.Add(Ui.Buton("Yeni " + v.Tekil.ToLower(new CultureInfo("tr-TR")), "ana", "ekle", () =>
+            sayfa.Aksiyonlar.Add(Ui.Buton("Yeni " + Kucuk(v.Tekil), "ana", "ekle", () =>
             {
                 if (Gezgin.YeniKayit(varlik) is long id) Gezgin.Ac(varlik, id);
             }));
@@ -68,8 +68,9 @@ public static class KayitEkranlari
             var kalemler = app.Kalemler(varlik, id).Select(kk => (IReadOnlyList<object?>)ks.Select(a => Oge(a, kk, Metin(app, kv, a, kk, adlar), true)).ToList());
             y.Children.Add(Ui.Kart(Ui.Tablo(ks.Select(a => new TabloSutunu(a.Etiket, Sayisal(a))), kalemler, null, null, "Kalem yok."), kv.Cogul));
         }
+        // A failing section shows its error in its place; the record stays readable.
         foreach (var ek in app.Davranis.EkranKayitlari().DetayEkler.GetValueOrDefault(varlik) ?? new())
-            if (ek(k, app) is { } bolum) y.Children.Add(Ui.Kart(bolum));
+            if (AnaPencere.Guvenli(() => (object?)ek(k, app) ?? "") is UIElement bolum) y.Children.Add(Ui.Kart(bolum));
 
         var sayfa = new SayfaIcerigi(y, v.Tekil + " · " + app.GorunumAdi(varlik, id));
         // Record actions by slot; a slot's condition decides whether its button works.
@@ -124,7 +125,7 @@ public static class KayitEkranlari
         var sahip = Application.Current?.MainWindow is { IsVisible: true } w ? w : null;
         var pencere = new Window
         {
-            Title = eski == null ? "Yeni " + v.Tekil.ToLower(new CultureInfo("tr-TR")) : v.Tekil + " · " + app.GorunumAdi(varlik, eski.Id),
+            Title = eski == null ? "Yeni " + Kucuk(v.Tekil) : v.Tekil + " · " + app.GorunumAdi(varlik, eski.Id),
             Width = 760, SizeToContent = SizeToContent.Height, MaxHeight = SystemParameters.WorkArea.Height * 0.9, ShowInTaskbar = false,
             Owner = sahip, WindowStartupLocation = sahip != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
         };
@@ -176,11 +177,11 @@ public static class KayitEkranlari
                 onay.VerticalAlignment = VerticalAlignment.Bottom;
                 return (onay, k => Yaz(k, a, onay.Deger ? 1L : 0L));
             case "secim":
-                var secim = Ui.Secim(a.Etiket, Secenekler(a), Cevir.MetinVeyaNull(d), a.Zorunlu ? null : "—");
+                var secim = Ui.Secim(a.Etiket, Secenekler(a, Cevir.MetinVeyaNull(d)), Cevir.MetinVeyaNull(d), a.Zorunlu ? null : "—");
                 return (secim, k => Yaz(k, a, secim.SeciliDeger));
             case "coklu":
                 var secili = Cevir.Metin(d).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToHashSet();
-                var kutular = Secenekler(a).Select(s => (s.Deger, Kutu: Ui.OnayKutusu(s.Etiket, secili.Contains(s.Deger!)))).ToList();
+                var kutular = Secenekler(a, null).Select(s => (s.Deger, Kutu: Ui.OnayKutusu(s.Etiket, secili.Contains(s.Deger!)))).ToList();
                 var sira = new WrapPanel();
                 foreach (var s in kutular)
                 {
@@ -194,7 +195,10 @@ public static class KayitEkranlari
                 var rv = app.Varlik(a.Ref!);
                 // Straight from the table: the references need names only, not the virtual fields of every row.
                 var ogeler = app.Db.Satirlar("SELECT * FROM `" + rv.Ad + "` ORDER BY " + rv.Sira + " LIMIT 2000")
-                    .Select(r => new SecimOgesi(r.Id.ToString(Inv), Ad(rv, r)));
+                    .Select(r => new SecimOgesi(r.Id.ToString(Inv), Ad(rv, r))).ToList();
+                // The stored reference stays choosable even beyond the limit, so an edit does not drop it.
+                if (Cevir.TamVeyaNull(d) is { } refId && !ogeler.Any(o => o.Deger == refId.ToString(Inv)))
+                    ogeler.Add(new SecimOgesi(refId.ToString(Inv), app.GorunumAdi(rv.Ad, refId)));
                 var arama = Ui.AramaliSecim(a.Etiket, ogeler, Cevir.TamVeyaNull(d)?.ToString(Inv), "Ara…", a.Zorunlu);
                 return (arama, k => Yaz(k, a, arama.SeciliDeger is { } id ? long.Parse(id, Inv) : null));
             case "tarih":
@@ -259,10 +263,18 @@ public static class KayitEkranlari
         return alanlar.Concat(v.Alanlar.Where(a => !a.Saklanir && !alanlar.Contains(a))).ToList();
     }
 
+    // Lower case with the Turkish dotted and dotless i, independent of the machine's culture data.
+    private static string Kucuk(string metin) => metin.Replace('I', 'ı').Replace('İ', 'i').ToLowerInvariant();
+
     private static bool Sayisal(AlanTanimi a) => a.Tur is "tam" or "ondalik" or "para" or "miktar" or "sanal";
 
-    private static IEnumerable<SecimOgesi> Secenekler(AlanTanimi a) =>
-        (a.Secenekler ?? new Dictionary<string, string>()).Select(p => new SecimOgesi(p.Key, p.Value, a.Renkler?.GetValueOrDefault(p.Key)));
+    // The field's choices; a stored value outside them is kept as a choice of its own.
+    private static List<SecimOgesi> Secenekler(AlanTanimi a, string? deger)
+    {
+        var liste = (a.Secenekler ?? new Dictionary<string, string>()).Select(p => new SecimOgesi(p.Key, p.Value, a.Renkler?.GetValueOrDefault(p.Key))).ToList();
+        if (deger != null && liste.All(o => o.Deger != deger)) liste.Add(new SecimOgesi(deger, deger));
+        return liste;
+    }
 
     private static string Ad(VarlikTanimi v, Kayit k)
     {
