@@ -60,7 +60,9 @@ public static class Baslat
             app.Bildir("hata", h.Message);
             e.Handled = true;
         };
+        // WPF took the first dialog as the main window; closing this one must end the program.
         var pencere = new AnaPencere(app, sektor, d);
+        wpf.MainWindow = pencere;
         wpf.ShutdownMode = ShutdownMode.OnMainWindowClose;
         return wpf.Run(pencere);
     }
