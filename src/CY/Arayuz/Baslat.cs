@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using CY.Veri;
-using Microsoft.Data.Sqlite;
 
 namespace CY.Arayuz;
 
@@ -76,8 +75,6 @@ public static class Baslat
         foreach (var (ad, hata) in sonuclar.Where(s => s.Hata != null)) Console.WriteLine("FAIL " + ad + ": " + hata);
         var kalan = sonuclar.Count(s => s.Hata != null);
         Console.WriteLine((sonuclar.Count - kalan) + " passed, " + kalan + " failed");
-        // Pooled connections keep the file open; release them so the folder can go.
-        SqliteConnection.ClearAllPools();
         try
         {
             Directory.Delete(klasor, true);

@@ -66,8 +66,7 @@ public static class DisaAktar
     /// </summary>
     public static void Tablo(Uygulama app, string dosya, string baslik, IEnumerable<string> basliklar, IEnumerable<IReadOnlyList<object?>> satirlar)
     {
-        var yasak = Path.GetInvalidFileNameChars();
-        var yol = Path.Combine(app.Yollar.BelgelerKlasoru, string.Concat(dosya.Select(c => yasak.Contains(c) ? '-' : c)) + ".csv");
+        var yol = Path.Combine(app.Yollar.BelgelerKlasoru, BelgeBicim.GuvenliDosyaAdi(dosya) + ".csv");
         var sb = new StringBuilder();
         sb.AppendLine(string.Join(";", basliklar.Select(Hucre)));
         foreach (var s in satirlar) sb.AppendLine(string.Join(";", s.Select(Hucre)));

@@ -195,7 +195,7 @@ public static class KayitEkranlari
                 var rv = app.Varlik(a.Ref!);
                 // Straight from the table: the references need names only, not the virtual fields of every row.
                 var ogeler = app.Db.Satirlar("SELECT * FROM `" + rv.Ad + "` ORDER BY " + rv.Sira + " LIMIT 2000")
-                    .Select(r => new SecimOgesi(r.Id.ToString(Inv), Ad(rv, r))).ToList();
+                    .Select(r => new SecimOgesi(r.Id.ToString(Inv), Uygulama.GorunumAdi(rv, r))).ToList();
                 // The stored reference stays choosable even beyond the limit, so an edit does not drop it.
                 if (Cevir.TamVeyaNull(d) is { } refId && !ogeler.Any(o => o.Deger == refId.ToString(Inv)))
                     ogeler.Add(new SecimOgesi(refId.ToString(Inv), app.GorunumAdi(rv.Ad, refId)));
@@ -274,12 +274,6 @@ public static class KayitEkranlari
         var liste = (a.Secenekler ?? new Dictionary<string, string>()).Select(p => new SecimOgesi(p.Key, p.Value, a.Renkler?.GetValueOrDefault(p.Key))).ToList();
         if (deger != null && liste.All(o => o.Deger != deger)) liste.Add(new SecimOgesi(deger, deger));
         return liste;
-    }
-
-    private static string Ad(VarlikTanimi v, Kayit k)
-    {
-        var ad = v.Alan(v.Gorunum)?.Tur is "tarih" or "tarihsaat" ? Tr.TarihBicim(k[v.Gorunum]) : k.Metin(v.Gorunum);
-        return ad.Length > 0 ? ad : "#" + k.Id.ToString(Inv);
     }
 
     /// <summary>A field's value as shown: choice labels, reference names, Turkish numbers and dates.</summary>

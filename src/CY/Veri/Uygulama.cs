@@ -168,7 +168,8 @@ public class Uygulama : IDisposable
         return k == null ? "#" + id.ToString(CultureInfo.InvariantCulture) : GorunumAdi(Varlik(tablo), k);
     }
 
-    private static string GorunumAdi(VarlikTanimi v, Kayit k)
+    /// <summary>The display name of a row already at hand.</summary>
+    public static string GorunumAdi(VarlikTanimi v, Kayit k)
     {
         var alan = v.Alan(v.Gorunum);
         var ad = alan?.Tur is "tarih" or "tarihsaat" ? Tr.TarihBicim(k[v.Gorunum]) : k.Metin(v.Gorunum);
