@@ -7,7 +7,6 @@ namespace RafKasaMarket.Tests;
 /// <summary>The receipt and the shelf-label sheets, made from rule-made records and read back from the PDF.</summary>
 public class BaskiTestleri : IDisposable
 {
-    private static readonly KaydetSecenek S = KaydetSecenek.SessizSecenek;
     private readonly Uygulama _app = TestOrtami.YeniUygulama();
 
     public void Dispose() => _app.Dispose();
@@ -18,12 +17,8 @@ public class BaskiTestleri : IDisposable
         return (d.NumberOfPages, d.GetPage(1).Width, string.Join(" ", d.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text)));
     }
 
-    private Kayit Urun(string ad, decimal fiyat, int kdv = 10, string? barkod = null)
-    {
-        var k = new Kayit { ["ad"] = ad, ["satis_fiyati"] = fiyat, ["kdv_orani"] = kdv, ["son_alis_maliyeti"] = 5, ["acilis_stogu"] = 50, ["aktif"] = 1 };
-        if (barkod != null) k["barkod"] = barkod;
-        return _app.Bul("urun", _app.Kaydet("urun", k, Secenek: S))!;
-    }
+    private Kayit Urun(string ad, decimal fiyat, int kdv = 10, string? barkod = null) =>
+        _app.Bul("urun", TestOrtami.Urun(_app, 50, new Kayit { ["ad"] = ad, ["satis_fiyati"] = fiyat, ["kdv_orani"] = kdv, ["barkod"] = barkod }))!;
 
     private List<RkBaski.Etiket> Etiketler(int adet, RkBaski.EtiketIndirimi? ilkIndirim = null) =>
         Enumerable.Range(1, adet).Select(i => new RkBaski.Etiket(Urun("Gofret " + i, 10 + i, 10, Rk.EanYap("869000000" + i.ToString("D3"))),

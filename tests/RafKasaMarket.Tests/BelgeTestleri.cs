@@ -34,17 +34,9 @@ public class BelgeTestleri : IDisposable
         return string.Join(" ", pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
     }
 
-    private long Urun(decimal acilis = 10m, Kayit? ek = null)
-    {
-        var k = new Kayit { ["ad"] = "Baldo Pirinç 1 kg", ["satis_fiyati"] = 100, ["kdv_orani"] = 10, ["son_alis_maliyeti"] = 50, ["acilis_stogu"] = acilis, ["aktif"] = 1 };
-        return _app.Kaydet("urun", ek == null ? k : k.Birlestir(ek), Secenek: S);
-    }
+    private long Urun(decimal acilis = 10m, Kayit? ek = null) => TestOrtami.Urun(_app, acilis, ek);
 
-    private long Sat(long urun, string miktar, long musteri = 0, string? veresiye = null) =>
-        Rk.KasaSatisi(_app, new Rk.KasaGirdisi
-        {
-            MusteriId = musteri, Veresiye = veresiye!, Kalemler = new[] { new Rk.SepetGirdisi(urun, miktar, null!, null!, null!) },
-        }, "tamamla");
+    private long Sat(long urun, string miktar, long musteri = 0, string? veresiye = null) => TestOrtami.Sat(_app, urun, miktar, musteri: musteri, veresiye: veresiye);
 
     private (long Musteri, long Tahsilat) VeresiyeliMusteri()
     {
@@ -100,7 +92,7 @@ public class BelgeTestleri : IDisposable
     [Fact]
     public void SayimTutanagiFarklariYazar()
     {
-        var urun = Urun();
+        var urun = Urun(ek: new Kayit { ["ad"] = "Baldo Pirinç 1 kg" });
         var sid = _app.Kaydet("sayim", new Kayit { ["tarih"] = Tr.Bugun(), ["kapsam"] = "tam", ["durum"] = "taslak" }, null, new List<Kayit>(), S);
         _app.Kaydet("sayim", new Kayit(), sid, new[] { new Kayit { ["urun_id"] = urun, ["sayilan_miktar"] = 7 } }, S);
         _app.Kaydet("sayim", new Kayit { ["durum"] = "onaylandi" }, sid, null, S);

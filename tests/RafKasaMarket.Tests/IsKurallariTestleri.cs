@@ -10,17 +10,11 @@ public class IsKurallariTestleri : IDisposable
 
     public void Dispose() => _app.Dispose();
 
-    private long Urun(decimal fiyat = 100m, decimal acilis = 10m, Kayit? ek = null)
-    {
-        var k = new Kayit { ["ad"] = "Ürün " + Guid.NewGuid().ToString("N")[..6], ["satis_fiyati"] = fiyat, ["kdv_orani"] = 10, ["son_alis_maliyeti"] = 50, ["acilis_stogu"] = acilis, ["aktif"] = 1 };
-        if (ek != null) k.Birlestir(ek);
-        return _app.Kaydet("urun", k, Secenek: KaydetSecenek.SessizSecenek);
-    }
+    private long Urun(decimal acilis = 10m, Kayit? ek = null) => TestOrtami.Urun(_app, acilis, ek);
 
     private decimal Stok(long urun) => _app.Bul("urun", urun)!.Ondalik("stok_miktari");
 
-    private long Sat(long urun, string miktar, string islem = "tamamla", long satisId = 0) =>
-        Rk.KasaSatisi(_app, new Rk.KasaGirdisi { Kalemler = new[] { new Rk.SepetGirdisi(urun, miktar, null!, null!, null!) }, SatisId = satisId }, islem);
+    private long Sat(long urun, string miktar, string islem = "tamamla", long satisId = 0) => TestOrtami.Sat(_app, urun, miktar, islem, satisId);
 
     [Fact]
     public void KasaSatisiOdemeyiBolerVeParaUstunuVerir()

@@ -69,6 +69,20 @@ public static class TestOrtami
         return d;
     }
 
+    /// <summary>An active product (price 100, VAT 10 %, cost 50) with opening stock; <paramref name="ek"/> overrides fields.</summary>
+    public static long Urun(Uygulama app, decimal acilis = 10m, Kayit? ek = null)
+    {
+        var k = new Kayit { ["ad"] = "Ürün " + Guid.NewGuid().ToString("N")[..6], ["satis_fiyati"] = 100, ["kdv_orani"] = 10, ["son_alis_maliyeti"] = 50, ["acilis_stogu"] = acilis, ["aktif"] = 1 };
+        return app.Kaydet("urun", ek == null ? k : k.Birlestir(ek), Secenek: KaydetSecenek.SessizSecenek);
+    }
+
+    /// <summary>A till checkout of one product, as the till screen hands it to the rules.</summary>
+    public static long Sat(Uygulama app, long urun, string miktar, string islem = "tamamla", long satisId = 0, long musteri = 0, string? veresiye = null) =>
+        Rk.KasaSatisi(app, new Rk.KasaGirdisi
+        {
+            MusteriId = musteri, Veresiye = veresiye!, SatisId = satisId, Kalemler = new[] { new Rk.SepetGirdisi(urun, miktar, null!, null!, null!) },
+        }, islem);
+
     /// <summary>A new data set in its own temporary folder, opened as the start does.</summary>
     public static Uygulama YeniUygulama(Davranis? d = null) =>
         new(Path.Combine(Path.GetTempPath(), "rafkasa-test-" + Guid.NewGuid().ToString("N")), d ?? Davranislar());
