@@ -111,6 +111,25 @@ public class IsKurallariTestleri : IDisposable
     }
 
     [Fact]
+    public void ElleGirilenFaturaTaslakKalirVeIslenir()
+    {
+        var (un, yag) = (Urun(), Urun());
+        var ted = _app.Kaydet("tedarikci", new Kayit { ["unvan"] = "Marmara Gıda" }, Secenek: KaydetSecenek.SessizSecenek);
+        // What the record form hands over: the header's entries and its two rows.
+        var fid = _app.Kaydet("alis_fatura", new Kayit { ["tedarikci_id"] = ted, ["fatura_no"] = "EL-1", ["fatura_tarihi"] = Tr.Bugun() }, null, new[]
+        {
+            new Kayit { ["urun_id"] = un, ["miktar"] = 5m, ["birim_fiyat"] = 20m, ["kdv_orani"] = 10m, ["skt"] = null, ["tarih_tipi"] = "skt" },
+            new Kayit { ["urun_id"] = yag, ["miktar"] = 2m, ["birim_fiyat"] = 50m, ["kdv_orani"] = 20m, ["skt"] = null, ["tarih_tipi"] = "skt" },
+        });
+        Assert.Equal(("taslak", 2, 10m), (_app.Bul("alis_fatura", fid)!.Metin("durum"), _app.Kalemler("alis_fatura", fid).Count, Stok(un)));
+
+        // fatura-isle posts the draft with its stored lines.
+        _app.Kaydet("alis_fatura", new Kayit { ["durum"] = "islendi" }, fid, _app.Kalemler("alis_fatura", fid).Select(k => k.Kopya()).ToList());
+        Assert.Equal((15m, 12m), (Stok(un), Stok(yag)));
+        Assert.Equal(230m, Rk.TedarikciBakiye(_app, ted));
+    }
+
+    [Fact]
     public void OnaylananSayimFarkiStogaIsler()
     {
         var urun = Urun();

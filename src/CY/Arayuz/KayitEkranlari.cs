@@ -122,6 +122,7 @@ public static class KayitEkranlari
             alanlar.Add((oge, a.Tur is "uzun" or "coklu" ? AlanGenisligi.Tam : AlanGenisligi.Yarim));
             okuyucular.Add(oku);
         }
+        var satirlar = v.KalemTablosu != null ? Satirlar(app, v, eski) : default;
         var sahip = Application.Current?.MainWindow is { IsVisible: true } w ? w : null;
         var pencere = new Window
         {
@@ -136,6 +137,7 @@ public static class KayitEkranlari
         {
             var k = new Kayit();
             var hatalar = okuyucular.Select(o => o(k)).OfType<string>().ToList();
+            var kalemler = satirlar.Oku?.Invoke(hatalar);
             if (hatalar.Count > 0)
             {
                 hata.Content = Ui.Uyari(string.Join(" ", hatalar), "hata");
@@ -146,7 +148,7 @@ public static class KayitEkranlari
                 foreach (var bos in k.Where(p => p.Value == null).Select(p => p.Key).ToList()) k.Remove(bos);
             try
             {
-                sonuc = app.Kaydet(varlik, k, eski?.Id);
+                sonuc = app.Kaydet(varlik, k, eski?.Id, kalemler);
                 pencere.Close();
             }
             catch (Hata e)
@@ -161,10 +163,70 @@ public static class KayitEkranlari
         dugmeler.Margin = new Thickness(20, 12, 20, 16);
         DockPanel.SetDock(hata, Dock.Top);
         DockPanel.SetDock(dugmeler, Dock.Bottom);
-        var kaydir = new ScrollViewer { Content = Ui.Form(alanlar.ToArray()), Padding = new Thickness(20, 16, 20, 4), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        var kaydir = new ScrollViewer { Content = Ui.Dikey(20, Ui.Form(alanlar.ToArray()), satirlar.Oge), Padding = new Thickness(20, 16, 20, 4), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         pencere.Content = new DockPanel { Children = { hata, dugmeler, kaydir } };
         pencere.ShowDialog();
         return sonuc;
+    }
+
+    /// <summary>
+    /// The lines of an entity with a line table: a row per line with the line entity's own fields
+    /// (not the parent key, not what the rules compute), read like the header. The reader returns
+    /// null when an edit left the lines as they were, so a header-only edit sends none.
+    /// </summary>
+    private static (UIElement Oge, Func<List<string>, List<Kayit>?> Oku) Satirlar(Uygulama app, VarlikTanimi v, Kayit? eski)
+    {
+        var kv = app.Varlik(v.KalemTablosu!);
+        var alanlar = kv.Alanlar.Where(a => a.Saklanir && a.Ad != v.KalemAnahtari && !kv.Hesaplanan.Contains(a.Ad)).ToList();
+        var satirlar = new List<(Kayit Kaynak, Kayit Ilk, List<Func<Kayit, string?>> Okuyucular)>();
+        var liste = new StackPanel();
+        var silindi = false;
+        void Ekle(Kayit kaynak)
+        {
+            var okuyucular = new List<Func<Kayit, string?>>();
+            var sira = new WrapPanel();
+            foreach (var a in alanlar)
+            {
+                var (oge, oku) = Alan(app, kv, a, kaynak.Id > 0 ? kaynak[a.Ad] : Baslangic(kv, a));
+                sira.Children.Add(new Border { Child = oge, Width = 160, Margin = new Thickness(0, 0, 10, 8) });
+                okuyucular.Add(oku);
+            }
+            // What the row holds before any edit, to tell a changed row from an untouched one.
+            var ilk = new Kayit();
+            okuyucular.ForEach(o => o(ilk));
+            var satir = (kaynak, ilk, okuyucular);
+            var cerceve = new Border { Child = sira, BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 8, 0, 0) };
+            cerceve.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
+            var kaldir = Ui.SimgeButon("sil", "Satırı kaldır", () =>
+            {
+                satirlar.Remove(satir);
+                liste.Children.Remove(cerceve);
+                silindi |= kaynak.Id > 0;
+            });
+            kaldir.VerticalAlignment = VerticalAlignment.Center;
+            sira.Children.Add(kaldir);
+            satirlar.Add(satir);
+            liste.Children.Add(cerceve);
+        }
+        // A new record starts with one empty row, an edit with its stored lines.
+        foreach (var k in eski == null ? new List<Kayit> { new() } : app.Kalemler(v.Ad, eski.Id)) Ekle(k);
+        var oge = Ui.Dikey(8, Ui.Baslik(kv.Cogul, 3), liste, Ui.Buton("Satır ekle", "ikincil", "ekle", () => Ekle(new Kayit())));
+        return (oge, hatalar =>
+        {
+            var okunan = new List<Kayit>();
+            var degisti = silindi;
+            for (var i = 0; i < satirlar.Count; i++)
+            {
+                var (kaynak, ilk, okuyucular) = satirlar[i];
+                var k = kaynak.Kopya();
+                hatalar.AddRange(okuyucular.Select(o => o(k)).OfType<string>().Select(h => (i + 1) + ". satır: " + h));
+                var farkli = ilk.Any(p => !Equals(p.Value, k[p.Key]));
+                degisti |= farkli;
+                // An untouched new row is no line.
+                if (farkli || kaynak.Id > 0) okunan.Add(k);
+            }
+            return eski == null || degisti ? okunan : null;
+        });
     }
 
     // One control per field type, with a reader that writes the value (or returns what is wrong).

@@ -109,7 +109,7 @@ public static class Sema
             Miktar("miktar", "Miktar"), Miktar("miktar_stok", "Stok miktarı"), Para("birim_fiyat", "Birim fiyat"),
             Ondalik("indirim_yuzde", "İndirim (%)"), Ondalik("kdv_orani", "KDV (%)"), Para("tutar", "Tutar"),
             Ondalik("birim_maliyet", "Birim maliyet"), Ref("parti_id", "Parti", "parti_skt"))
-        { Liste = Kolonlar("urun_id miktar birim_fiyat indirim_yuzde kdv_orani tutar"), Sistem = true };
+        { Liste = Kolonlar("urun_id miktar birim_fiyat indirim_yuzde kdv_orani tutar"), Hesaplanan = Kolonlar("miktar_stok tutar birim_maliyet"), Sistem = true };
 
         yield return new("alis_fatura", "Alış faturası", "Alış faturaları", "fatura_no", "`fatura_tarihi` DESC, `id` DESC",
             Metin("belge_no", "Belge no"), Ref("tedarikci_id", "Tedarikçi", "tedarikci", true), Metin("fatura_no", "Fatura no"),
@@ -139,7 +139,11 @@ public static class Sema
             Secim("eslesme", "Eşleşme", "hafiza=Hafıza:yesil;barkod=Barkod:mavi;ad=Ürün adı:turkuaz;benzer=Benzer ad — kontrol edin:sari;elle=Elle:gri"),
             Tarih("skt", "SKT"), Secim("tarih_tipi", "Tarih tipi", "skt=SKT;tett=TETT", "skt"), Metin("parti_no", "Parti no"),
             Ref("parti_skt_id", "Parti", "parti_skt"))
-        { Liste = Kolonlar("urun_id xml_urun_adi miktar birim_fiyat kdv_orani tutar eslesme skt"), Sistem = true };
+        {
+            Liste = Kolonlar("urun_id xml_urun_adi miktar birim_fiyat kdv_orani tutar eslesme skt"),
+            Hesaplanan = Kolonlar("stok_miktari tutar kdv_tutar net_birim_maliyet eski_maliyet maliyet_degisim onerilen_satis_fiyati eslesme parti_skt_id"),
+            Sistem = true,
+        };
 
         yield return new("stok_hareket", "Stok hareketi", "Stok hareketleri", "tarih_saat", "`tarih_saat` DESC, `id` DESC",
             Ref("urun_id", "Ürün", "urun", true), Ref("parti_id", "Parti", "parti_skt"), TarihSaat("tarih_saat", "Tarih", true),
@@ -205,7 +209,7 @@ public static class Sema
         yield return new("sayim_kalem", "Sayım satırı", "Sayım satırları", "id", "`id` ASC",
             Ref("sayim_id", "Sayım", "sayim"), Ref("urun_id", "Ürün", "urun", true), Miktar("sistem_miktar", "Sistemdeki"),
             Miktar("sayilan_miktar", "Sayılan"), Miktar("fark", "Fark"), Ondalik("birim_maliyet", "Birim maliyet"), Para("fark_tutar", "Fark tutarı"))
-        { Sistem = true };
+        { Hesaplanan = Kolonlar("sistem_miktar fark birim_maliyet fark_tutar"), Sistem = true };
 
         yield return new("fiyat_degisim", "Fiyat değişimi", "Fiyat değişimleri", "tarih_saat", "`tarih_saat` DESC, `id` DESC",
             Ref("urun_id", "Ürün", "urun", true), TarihSaat("tarih_saat", "Tarih"), Para("eski_fiyat", "Eski fiyat"), Para("yeni_fiyat", "Yeni fiyat"),

@@ -84,6 +84,9 @@ public sealed class VarlikTanimi
     /// <summary>Columns of the generic list; null takes the first plain fields.</summary>
     public IReadOnlyList<string>? Liste { get; init; }
 
+    /// <summary>Fields the rules compute; the record form leaves them out.</summary>
+    public IReadOnlyList<string> Hesaplanan { get; init; } = Array.Empty<string>();
+
     /// <summary>System tables stay out of the ordinary menus.</summary>
     public bool Sistem { get; init; }
 
