@@ -208,7 +208,7 @@ public static class RkDemo
         foreach (var (k, ad) in Kategoriler)
             app.Kaydet("urun_kategori", new Kayit { ["ad"] = ad, ["alkol_mu"] = k == "alkol" ? 1 : 0, ["tutun_mu"] = k == "tutun" ? 1 : 0 }, Rk.Id($"kategori:{k}"), null, S);
         foreach (var (k, unvan) in Tedarikciler)
-            T[k] = app.Bul("tedarikci", app.Kaydet("tedarikci", new Kayit { ["unvan"] = unvan, ["aktif"] = 1 }, Rk.Id($"tedarikci:{k}"), null, S));
+            T[k] = app.Bul("tedarikci", app.Kaydet("tedarikci", new Kayit { ["unvan"] = unvan, ["vkn"] = RkVeri.Cf($"tedarikci:{k}:vkn").ToString("D10", Inv), ["aktif"] = 1 }, Rk.Id($"tedarikci:{k}"), null, S));
 
         // ToDictionary throws on a repeated key, so each product key in Urunler must be unique.
         var tanim = Urunler.ToDictionary(x => x.Item1, x => x.Item2);
@@ -310,5 +310,29 @@ public static class RkDemo
         decimal Fg(string k) => app.Db.DegerOndalik("SELECT `genel_toplam` FROM `alis_fatura` WHERE `id` = ?", F[k]);
 
         decimal Sk(string k) => app.Db.DegerOndalik("SELECT `stok_miktari` FROM `urun` WHERE `id` = ?", U[k]);
+
+        // Processed invoices: batches near and past their dates, supplier codes for the matching
+        // memory, a sale price taken from the invoice, goods bought by the box.
+        F["uludag"] = Fatura("uludag", -6, [new("sut1", 2, 12, 384.00m, SktGun: 2, Parti: "UL-2412"), new("yogurt", 6, 1, 72.00m, SktGun: -1), new("ayran", 1, 12, 309.60m, SktGun: 9)]);
+        F["marmara"] = Fatura("marmara", -9, [new("makarna", 3, 20, 292.00m, Kod: "MG-1003"), new("salca", 1, 12, 690.00m, Uygula: 82.50m), new("pirinc", 10, 1, 67.50m, Isk: 5, Kod: "MG-4002")]);
+        F["nilufer"] = Fatura("nilufer", -4, [new("kola", 4, 6, 302.40m, Kod: "NL-25"), new("su", 10, 2, 39.60m)]);
+
+        void Ode(string k, decimal tutar, int g, string sekil) => app.Kaydet("tedarikci_hareket", new Kayit
+        {
+            ["tedarikci_id"] = ted[k], ["tarih"] = Gun(g), ["tur"] = "odeme", ["tutar"] = tutar, ["odeme_sekli"] = sekil, ["alis_fatura_id"] = F[k],
+        }, null, null, S);
+        Ode("nilufer", Fg("nilufer"), -2, "havale");
+
+        // Yesterday's till: opened with change, part of a supplier invoice paid from it, counted and closed.
+        var kasa = app.Kaydet("kasa_gun", new Kayit { ["tarih"] = Gun(-1), ["kasa_no"] = "kasa_1", ["acilis_nakit"] = 2500m }, null, null, S);
+        Ode("marmara", 1000m, -1, "kasadan_nakit");
+        app.Kaydet("kasa_gun", new Kayit { ["sayilan_nakit"] = 1500m, ["nakit_dokumu"] = BanknotMetni(1500m), ["durum"] = "kapandi" }, kasa, null, S);
+
+        // A dairy count in progress, its quantities read off the stock, two of them off.
+        app.Kaydet("sayim", new Kayit { ["tarih"] = Gun(0), ["kapsam"] = "kategori", ["kategori_id"] = Rk.Id("kategori:sut"), ["durum"] = "taslak" }, null,
+            new[] { ("sut1", 0m), ("yogurt", -2m), ("ayran", 1m), ("tereyag", 0m) }.Select(x => new Kayit { ["urun_id"] = U[x.Item1], ["sayilan_miktar"] = Sk(x.Item1) + x.Item2 }).ToList(), S);
+
+        // An e-invoice waiting in the inbox: makarna by memory, salça by barcode, nohut unmatched.
+        Rk.FaturaXmlAl(app, OrnekXml(T["marmara"]!, barkodlar["salca"]), null);
     }
 }

@@ -167,7 +167,7 @@ public static class Baslat
             Ui.Yazi("İşletmenizin adını yazın; belgelerde ve fişlerde bu ad görünür.", true, 13, false, true), firma, hata, basla);
         if (d.DemoYukleyici is { } yukle)
             form.Children.Add(Ui.Dikey(4, Ui.Buton("Örnek verilerle dene", "ikincil", "kutu", () => Kur(sektor.DemoFirmaAdi, yukle)),
-                Ui.Ipucu("\"" + sektor.DemoFirmaAdi + "\" adıyla örnek kategoriler, tedarikçiler ve ürünler kurulur.")));
+                Ui.Ipucu("\"" + sektor.DemoFirmaAdi + "\" adıyla örnek kategoriler, tedarikçiler, ürünler, faturalar, bir sayım ve kapanmış bir kasa günü kurulur.")));
         pencere.Content = Duzen(sektor, form);
         pencere.Loaded += (_, _) => firma.Odaklan();
         pencere.ShowDialog();
