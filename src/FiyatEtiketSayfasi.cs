@@ -70,19 +70,27 @@ public static class FiyatEtiketSayfasi
             var d = Tr.SayiCoz(deger.Deger);
             if (y != "oneri" && d is null) throw new Hata("Yüzde ya da fiyat değerini girin.");
             var degisen = 0;
-            foreach (var u in secilen)
+            // One transaction: a rule refusing one product leaves none of them changed.
+            app.Db.Islem(() =>
             {
-                var yeni = Rk.TopluFiyat(app, u, y, d ?? 0m);
-                if (Math.Abs(yeni - u.Ondalik("satis_fiyati")) < 0.005m) continue;
-                // The reason goes through the context, so the price history row and the label
-                // queue follow from the product's own save rules.
-                Rk.Baglamda(new Dictionary<string, object?> { ["fiyat_sebep"] = sebep.SeciliDeger ?? "toplu" },
-                    () => app.Kaydet("urun", new Kayit { ["satis_fiyati"] = yeni }, u.Id, null, KaydetSecenek.SessizSecenek));
-                degisen++;
-            }
-            return degisen + " ürünün fiyatı değişti" + (Rk.Yetkili(app) ? "; etiketleri kuyrukta." : "; yeni fiyatlar patron onayına gönderildi.");
+                degisen = 0;
+                foreach (var u in secilen)
+                {
+                    var yeni = Rk.TopluFiyat(app, u, y, d ?? 0m);
+                    if (Math.Abs(yeni - u.Ondalik("satis_fiyati")) < 0.005m) continue;
+                    // The reason goes through the context, so the price history row and the label
+                    // queue follow from the product's own save rules.
+                    Rk.Baglamda(new Dictionary<string, object?> { ["fiyat_sebep"] = sebep.SeciliDeger ?? "toplu" },
+                        () => app.Kaydet("urun", new Kayit { ["satis_fiyati"] = yeni }, u.Id, null, KaydetSecenek.SessizSecenek));
+                    degisen++;
+                }
+            });
+            // The rules hold a change for approval only for the reyon role under the fiyat_onayi setting.
+            var onayda = app.Kimlik.Rol == "reyon" && app.SektorAyarBool("fiyat_onayi", true);
+            return degisen + " ürünün fiyatı değişti" + (onayda ? "; yeni fiyatlar patron onayına gönderildi." : "; etiketleri kuyrukta.");
         }, new { sekme = "etiket" }));
-        return Ui.Dikey(12, Ui.Kart(Ui.Dikey(12,
+        // Without write right on products the bulk change is hidden, as the other pages do.
+        return Ui.Dikey(12, !app.Kimlik.Izin("urun", "yaz") ? null : Ui.Kart(Ui.Dikey(12,
                 Ui.Form((kategoriSec, AlanGenisligi.Ucte), (yontem, AlanGenisligi.Ucte), (deger, AlanGenisligi.Ucte), (sebep, AlanGenisligi.Ucte)),
                 RkArayuz.Cubuk(uygula, Ui.Yazi("Yüzde ve önerilen fiyat kategorinin yuvarlama kuralıyla yuvarlanır.", true, 12))), "Toplu fiyat değişikliği"),
             Ui.Kart(tablo, "Ürünler (" + urunler.Count + ")"));
@@ -130,7 +138,7 @@ public static class FiyatEtiketSayfasi
             ? app.Bul("urun", urunId) is { } tek ? new List<Kayit> { tek } : new List<Kayit>()
             : app.Listele("urun", new() { ["etiket_bekliyor"] = 1, ["aktif"] = 1 }, "ad ASC", 200);
         if (urunler.Count == 0) return Ui.Bos("Basılacak etiket yok. Fiyatı değişen ürünler buraya düşer.", "etiket");
-        var sablon = Ui.Secim("Şablon", [new("3x8", "A4 · 3x8 (63x37 mm)"), new("4x10", "A4 · 4x10 (48x29 mm)")], "3x8");
+        var sablon = Ui.Secim("Şablon", [new("3x8", "A4 · 3x8 (70x37 mm)"), new("4x10", "A4 · 4x10 (52,5x29,7 mm)")], "3x8");
         var bas = Ui.Buton("Etiketleri bas (" + urunler.Count + ")", "ana", "yazdir", () =>
         {
             var pdf = RkBaski.EtiketPdf(urunler.Select(u => new RkBaski.Etiket(u)).ToList(), sablon.SeciliDeger ?? "3x8");

@@ -237,7 +237,7 @@ public static partial class Rk
                 kalemler.Add(new Kayit { ["urun_id"] = k.Tam("urun_id"), ["miktar"] = adet, ["birim_fiyat"] = k.Ondalik("birim_fiyat"), ["indirim_yuzde"] = k.Ondalik("indirim_yuzde"), ["kdv_orani"] = k.Ondalik("kdv_orani"), ["birim_maliyet"] = k["birim_maliyet"], ["parti_id"] = k.Tam("parti_id") != 0 ? k.Tam("parti_id") : null, ["okunan_barkod"] = k["okunan_barkod"] });
             }
             if (kalemler.Count == 0) throw new Hata("İade edilecek miktar girin.");
-            var iadeAra = kalemler.Sum(k => k.Ondalik("miktar") * k.Ondalik("birim_fiyat") * (1 - k.Ondalik("indirim_yuzde") / 100m));
+            var iadeAra = kalemler.Sum(k => Y(k.Ondalik("miktar") * k.Ondalik("birim_fiyat") * (1 - k.Ondalik("indirim_yuzde") / 100m), 2));
             // The receipt-level discount is shared out in proportion to the net value of the
             // returned lines. For example, a 10 discount on a 200 subtotal with 50 returned gives
             // 2.50, so the refund is 47.50.

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using CY.Veri;
@@ -145,10 +146,11 @@ public static partial class Rk
         foreach (var (alan, deger) in new[] { ("tedarikci_kodu", kod), ("tedarikci_barkod", barkod) })
         {
             if (deger == null) continue;
-            var h = app.Db.Satir("SELECT e.`urun_id`, e.`carpan` FROM `tedarikci_eslestirme` e JOIN `urun` u ON u.`id` = e.`urun_id` WHERE e.`tedarikci_id` = ? AND e.`" + alan + "` = ? ORDER BY e.`id` DESC LIMIT 1", tedarikciId, deger);
+            var h = app.Db.Satir("SELECT e.`urun_id`, e.`carpan` FROM `tedarikci_eslestirme` e JOIN `urun` u ON u.`id` = e.`urun_id` WHERE u.`aktif` = 1 AND e.`tedarikci_id` = ? AND e.`" + alan + "` = ? ORDER BY e.`id` DESC LIMIT 1", tedarikciId, deger);
             if (h != null) return new Eslesme(h.Tam("urun_id"), h.Ondalik("carpan") > 0 ? h.Ondalik("carpan") : null, "hafiza", 100);
         }
-        if (barkod != null && BarkodBul(app, barkod) is { } b) return new Eslesme(b.Urun.Id, null, "barkod", 100);
+        // Active products only, the ones the invoice page offers.
+        if (barkod != null && BarkodBul(app, barkod) is { } b && b.Urun.Bool("aktif")) return new Eslesme(b.Urun.Id, null, "barkod", 100);
         var aranan = AdNormal(ad ?? string.Empty);
         if (aranan.Length == 0) return new Eslesme(null, null, string.Empty, 0);
         var enIyi = (Id: 0L, Puan: 0);
@@ -179,8 +181,11 @@ public static partial class Rk
     {
         var s = (metin ?? string.Empty).Replace('İ', 'i').Replace('I', 'i').Replace('ı', 'i').ToLowerInvariant()
             .Replace('ş', 's').Replace('ğ', 'g').Replace('ü', 'u').Replace('ö', 'o').Replace('ç', 'c').Replace('â', 'a').Replace('î', 'i').Replace('û', 'u');
-        return Bosluklar.Replace(HarfDisi.Replace(s, " "), " ").Trim();
+        return Bosluklar.Replace(HarfDisi.Replace(RakamHarf.Replace(s, " "), " "), " ").Trim();
     }
+
+    // Where digits and letters touch ("1.5l").
+    private static readonly Regex RakamHarf = new(@"(?<=\p{N})(?=\p{L})|(?<=\p{L})(?=\p{N})", RegexOptions.Compiled);
 
     // ==========================================================================================
     // e-FATURA XML (UBL-TR)
@@ -193,7 +198,7 @@ public static partial class Rk
     public static long FaturaXmlAl(Uygulama app, string icerik, string? kaynak)
     {
         var x = UblOku(icerik);
-        if (!string.IsNullOrEmpty(x.Ettn) && app.Db.DegerTam("SELECT COUNT(*) FROM `alis_fatura` WHERE `ettn` = ?", x.Ettn.ToLowerInvariant()) > 0)
+        if (!string.IsNullOrEmpty(x.Ettn) && app.Db.DegerTam("SELECT COUNT(*) FROM `alis_fatura` WHERE `ettn` = ? AND `durum` <> 'iptal'", x.Ettn.ToLowerInvariant()) > 0)
             throw new Hata("Bu fatura (ETTN " + x.Ettn + ") daha önce içe aktarılmış.");
         var t = x.Tedarikci;
         var tedarikciId = string.IsNullOrEmpty(t.Vkn) ? 0 : app.Db.DegerTam("SELECT `id` FROM `tedarikci` WHERE `vkn` = ? ORDER BY `id` LIMIT 1", t.Vkn);
@@ -242,6 +247,9 @@ public static partial class Rk
         decimal D(XElement? e, params string[] yol) =>
             decimal.TryParse(M(e, yol), NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : 0m;
         var taraf = kok.Element(Cac + "AccountingSupplierParty")?.Element(Cac + "Party");
+        // A party may list several IDs (MERSISNO, TICARETSICILNO); the tax number is the one schemed VKN, or TCKN for a person.
+        string? Vkn(XElement? t) => t?.Elements(Cac + "PartyIdentification").Select(p => p.Element(Cbc + "ID"))
+            .FirstOrDefault(i => i?.Attribute("schemeID")?.Value is "VKN" or "TCKN")?.Value.Trim();
         var profil = M(kok, "ProfileID");
         var kalemler = kok.Elements(Cac + "InvoiceLine").Select(s =>
         {
@@ -256,7 +264,7 @@ public static partial class Rk
         }).ToList();
         return new UblFatura(M(kok, "ID"), M(kok, "UUID"), M(kok, "IssueDate"), M(kok, "PaymentMeans", "PaymentDueDate"),
             profil == "EARSIVFATURA" ? "e_arsiv" : "e_fatura",
-            new UblTaraf(M(taraf, "PartyIdentification", "ID"), M(taraf, "PartyName", "Name"), M(taraf, "PartyTaxScheme", "TaxScheme", "Name"),
+            new UblTaraf(Vkn(taraf) ?? M(taraf, "PartyIdentification", "ID"), M(taraf, "PartyName", "Name"), M(taraf, "PartyTaxScheme", "TaxScheme", "Name"),
                 M(taraf, "Contact", "Telephone"), M(taraf, "Contact", "ElectronicMail")),
             kalemler, D(kok, "LegalMonetaryTotal", "PayableAmount"), D(kok, "TaxTotal", "TaxAmount"));
     }

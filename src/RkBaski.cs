@@ -28,7 +28,7 @@ public static class RkBaski
 
     public sealed record Etiket(Kayit Urun, EtiketIndirimi? Indirim = null);
 
-    /// <summary>Barkodlu raf etiketleri — 3x8 (63x37mm) veya 4x10 (48x29mm) şablonu.</summary>
+    /// <summary>Barkodlu raf etiketleri — 3x8 (70x37mm) veya 4x10 (52,5x29,7mm) şablonu.</summary>
     public static byte[] EtiketPdf(IReadOnlyList<Etiket> etiketler, string sablon = "3x8",
         string baslik = "Raf etiketleri")
     {

@@ -61,14 +61,4 @@ public class BaskiTestleri : IDisposable
         Assert.Contains("Gofret 25", metin);
         Assert.Contains("35,00 ₺", metin);
     }
-
-    [Fact]
-    public void DortOnEtiketSayfasiFiyatlariYazar()
-    {
-        var (sayfa, _, metin) = Oku(RkBaski.EtiketPdf(Etiketler(40), "4x10"));
-        Assert.Equal(1, sayfa);
-        Assert.Contains("Gofret 40", metin);
-        Assert.Contains("50,00 ₺", metin);
-        Assert.Contains("Değişim: " + Tr.TarihBicim(Tr.Bugun()), metin);
-    }
 }

@@ -21,6 +21,8 @@ public class IsKurallariTestleri : IDisposable
     {
         var urun = Urun();
         var musteri = _app.Kaydet("musteri", new Kayit { ["ad_soyad"] = "Ayşe Yılmaz", ["kredi_limiti"] = 1000 }, Secenek: KaydetSecenek.SessizSecenek);
+        var bildirimler = new List<string>();
+        _app.Bildirildi += (_, m) => bildirimler.Add(m);
         var id = Rk.KasaSatisi(_app, new Rk.KasaGirdisi
         {
             MusteriId = musteri, Nakit = "50", Kart = "100", Veresiye = "50", AlinanNakit = "100",
@@ -32,6 +34,7 @@ public class IsKurallariTestleri : IDisposable
         Assert.Equal("karma", s.Metin("odeme_turu"));
         Assert.Equal(50m, s.Ondalik("para_ustu"));
         Assert.StartsWith("S-", s.Metin("fis_no"));
+        Assert.Equal(new[] { "Satış fişi kaydedildi." }, bildirimler);
         Assert.Equal(8m, Stok(urun));
         Assert.Equal(50m, _app.Bul("musteri", musteri)!.Ondalik("bakiye"));
         var gun = _app.Bul("kasa_gun", s.Tam("kasa_gun_id"))!;
@@ -52,6 +55,13 @@ public class IsKurallariTestleri : IDisposable
         var hata = Assert.Throws<Hata>(() => Rk.KasaSatisi(_app, Iade("2"), "iade"));
         Assert.Contains("en fazla 1", hata.Message);
         Assert.Equal(9m, Stok(urun));
+
+        // Weighed goods: the sale rounds each line to kuruş, and so does the refund.
+        var peynir = Urun(ek: new Kayit { ["satis_fiyati"] = 89.90m });
+        var tartim = new Rk.SepetGirdisi(peynir, "0,347", null!, null!, null!);
+        var tartili = Rk.KasaSatisi(_app, new Rk.KasaGirdisi { Kalemler = new[] { tartim, tartim } }, "tamamla");
+        var hepsi = _app.Kalemler("satis", tartili).ToDictionary(k => k.Id, _ => "0,347");
+        Assert.Equal(62.40m, _app.Bul("satis", Rk.KasaSatisi(_app, new() { IadeKaynakId = tartili, IadeMiktarlari = hepsi, IadeYontemi = "nakit" }, "iade"))!.Ondalik("toplam"));
     }
 
     [Fact]
@@ -72,7 +82,8 @@ public class IsKurallariTestleri : IDisposable
     private static string Xml(string ettn, params (string Ad, string Kod, string? Barkod, decimal Miktar, decimal Fiyat)[] satirlar) =>
         "<Invoice xmlns=\"urn:oasis:names:specification:ubl:schema:xsd:Invoice-2\" xmlns:cac=\"urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2\" xmlns:cbc=\"urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2\">"
         + "<cbc:ProfileID>TICARIFATURA</cbc:ProfileID><cbc:ID>ABC2026000000001</cbc:ID><cbc:UUID>" + ettn + "</cbc:UUID><cbc:IssueDate>" + Tr.Bugun() + "</cbc:IssueDate>"
-        + "<cac:AccountingSupplierParty><cac:Party><cac:PartyIdentification><cbc:ID schemeID=\"VKN\">1234567890</cbc:ID></cac:PartyIdentification>"
+        + "<cac:AccountingSupplierParty><cac:Party><cac:PartyIdentification><cbc:ID schemeID=\"MERSISNO\">0123456789000015</cbc:ID></cac:PartyIdentification>"
+        + "<cac:PartyIdentification><cbc:ID schemeID=\"VKN\">1234567890</cbc:ID></cac:PartyIdentification>"
         + "<cac:PartyName><cbc:Name>Anadolu Toptan</cbc:Name></cac:PartyName></cac:Party></cac:AccountingSupplierParty>"
         + "<cac:LegalMonetaryTotal><cbc:PayableAmount>999</cbc:PayableAmount></cac:LegalMonetaryTotal>"
         + string.Concat(satirlar.Select(s => "<cac:InvoiceLine><cbc:InvoicedQuantity unitCode=\"CS\">" + s.Miktar + "</cbc:InvoicedQuantity>"
@@ -108,6 +119,15 @@ public class IsKurallariTestleri : IDisposable
         var tedarikci = _app.Bul("alis_fatura", fid)!.Tam("tedarikci_id");
         Assert.Equal((yeni, "hafiza"), (Rk.Eslestir(_app, tedarikci, "N-3", null, "başka ad").UrunId, Rk.Eslestir(_app, tedarikci, "N-3", null, null).Yontem));
         Assert.Equal(12m, Rk.Eslestir(_app, tedarikci, "K-1", null, null).Carpan);
+        Assert.Equal("1234567890", _app.Bul("tedarikci", tedarikci)!.Metin("vkn"));
+        // Names match with digits and letters apart; an inactive product is matched by neither memory nor barcode.
+        Assert.Equal((adli, "ad"), (Rk.Eslestir(_app, tedarikci, null, null, "DOMATES SALCASI 830G").UrunId, Rk.Eslestir(_app, tedarikci, null, null, "DOMATES SALCASI 830G").Yontem));
+        _app.Kaydet("urun", new Kayit { ["aktif"] = 0 }, barkodlu, Secenek: KaydetSecenek.SessizSecenek);
+        Assert.Null(Rk.Eslestir(_app, tedarikci, "K-1", Rk.EanYap("869000000123"), null).UrunId);
+
+        // A cancelled invoice can be imported again.
+        _app.Kaydet("alis_fatura", new Kayit { ["durum"] = "iptal" }, fid, Secenek: KaydetSecenek.SessizSecenek);
+        Assert.NotEqual(fid, Rk.FaturaXmlAl(_app, xml, null));
     }
 
     [Fact]
@@ -195,7 +215,10 @@ public class IsKurallariTestleri : IDisposable
         _app.Kaydet("kasa_gun", new Kayit { ["sayilan_nakit"] = 200, ["durum"] = "kapandi" }, gun, Secenek: KaydetSecenek.SessizSecenek);
         Assert.Equal(("kapandi", 0m), (_app.Bul("kasa_gun", gun)!.Metin("durum"), _app.Bul("kasa_gun", gun)!.Ondalik("fark")));
 
-        _app.Kaydet("sistem_kullanici", new Kayit { ["kullanici_adi"] = "kasa", ["sifre"] = "1234", ["rol"] = "kasiyer" }, Secenek: KaydetSecenek.SessizSecenek);
+        // A new user needs a password; an edit without one keeps the stored one.
+        Assert.Throws<DogrulamaHatasi>(() => _app.Kaydet("sistem_kullanici", new Kayit { ["kullanici_adi"] = "kasa", ["rol"] = "kasiyer" }));
+        var kasiyer = _app.Kaydet("sistem_kullanici", new Kayit { ["kullanici_adi"] = "kasa", ["sifre"] = "1234", ["rol"] = "kasiyer" }, Secenek: KaydetSecenek.SessizSecenek);
+        _app.Kaydet("sistem_kullanici", new Kayit { ["ad_soyad"] = "Kasa Görevlisi" }, kasiyer, Secenek: KaydetSecenek.SessizSecenek);
         Assert.False(_app.Kimlik.GirisYap("kasa", "yanlis"));
         Assert.True(_app.Kimlik.GirisYap("kasa", "1234"));
         Assert.Throws<Hata>(() => _app.Kaydet("kasa_gun", new Kayit { ["durum"] = "onaylandi" }, gun, Secenek: KaydetSecenek.SessizSecenek));

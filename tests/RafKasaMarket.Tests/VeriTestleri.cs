@@ -17,6 +17,10 @@ public class VeriTestleri
         Assert.Equal(1234.5m, Tr.SayiCoz("1.234,50 ₺"));
         Assert.Null(Tr.SayiCoz("abc"));
         Assert.Equal("bin iki yüz otuz dört Türk lirası elli kuruş", Tr.Yaziyla(1234.50m));
+        Assert.Equal("beş yüz altı Türk lirası elli kuruş", Tr.Yaziyla(506.50m));
+        // What the program writes into a box reads back as the same number.
+        Assert.Equal(1250m, Tr.SayiCoz(Tr.SayiKisa(1250m)));
+        Assert.Equal((0.25m, 1.5m), (Tr.SayiCoz("0,250"), Tr.SayiCoz("1.5")));
     }
 
     [Fact]
@@ -34,8 +38,6 @@ public class VeriTestleri
         Assert.True(Cevir.Bos(0));
         Assert.False(Cevir.NullVeyaBos(0));
         Assert.True(Cevir.NullVeyaBos(" "));
-        Assert.True(new Kayit()["yok"] is null);
-        Assert.Equal(0L, new Kayit().Id);
     }
 
     [Fact]

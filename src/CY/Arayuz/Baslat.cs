@@ -99,7 +99,7 @@ public static class Baslat
             {
                 if (!sayfalar.TryGetValue(ad, out var ciz)) throw new Hata("Kayıtlı sayfa yok: " + ad);
                 var b = new SayfaBaglami(ad, Gezgin.MetinSozlugu(s.Parametreler));
-                var kok = new Border { Width = EkranGenislik, Height = EkranYukseklik, Child = AnaPencere.Sahne(AnaPencere.Guvenli(() => ciz(app, b)), AnaPencere.Etiket(ad), null) };
+                var kok = new Border { Width = EkranGenislik, Height = EkranYukseklik, Child = AnaPencere.Sahne(ciz(app, b), AnaPencere.Etiket(ad), null) };
                 kok.SetResourceReference(Border.BackgroundProperty, "BackgroundBrush");
                 // A real (off-screen) window, so Loaded handlers and templates run as on screen.
                 pencere = new Window

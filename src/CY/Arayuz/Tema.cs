@@ -60,7 +60,6 @@ public static class Tema
         }
         s[RenkPaleti.Anahtar("ana")] = s["AccentBrush"];
         s[RenkPaleti.Anahtar("ana", "Zemin")] = s["AccentLightBrush"];
-        foreach (var (ad, glif) in Simgeler) s["Simge." + ad] = glif;
 
         var etiket = new Style(typeof(TextBlock));
         etiket.Setters.Add(new Setter(TextBlock.FontSizeProperty, 12.0));

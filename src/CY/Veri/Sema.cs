@@ -223,7 +223,7 @@ public static class Sema
             Metin("ad", "Belge / izin", true), Metin("belge_no", "Belge no"), Tarih("bitis_tarihi", "Bitiş tarihi"), Uzun("aciklama", "Açıklama"));
 
         yield return new("sistem_kullanici", "Kullanıcı", "Kullanıcılar", "ad_soyad", "`ad_soyad` ASC",
-            Metin("kullanici_adi", "Kullanıcı adı", true), Metin("ad_soyad", "Ad soyad"), new("sifre", "sifre", "Şifre"),
+            Metin("kullanici_adi", "Kullanıcı adı", true), Metin("ad_soyad", "Ad soyad"), new("sifre", "sifre", "Şifre") { Zorunlu = true },
             Secim("rol", "Rol", "yonetici=Yönetici;kasiyer=Kasiyer;reyon=Reyon;muhasebe=Muhasebe", "kasiyer"), Bool("aktif", "Aktif", true))
         {
             Sistem = true,

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace CY.Veri;
 
@@ -36,8 +37,9 @@ public static class Tr
     public static decimal? SayiCoz(string? metin)
     {
         var s = (metin ?? string.Empty).Replace("₺", string.Empty).Replace(" ", string.Empty).Trim();
-        // With a comma present, dots are thousands separators; a lone dot is a decimal point.
-        if (s.Contains(',')) s = s.Replace(".", string.Empty).Replace(',', '.');
+        // With a comma present, dots are thousands separators, and so are dots grouping threes as
+        // SayiKisa writes them ("1.250"); otherwise a lone dot is a decimal point.
+        if (s.Contains(',') || Regex.IsMatch(s, @"^-?[1-9]\d{0,2}(\.\d{3})+$")) s = s.Replace(".", string.Empty).Replace(',', '.');
         return decimal.TryParse(s, NumberStyles.Number, Inv, out var d) ? d : null;
     }
 
@@ -90,7 +92,7 @@ public static class Tr
             var uc = (int)(n % 1000);
             if (uc == 0) continue;
             var yuz = uc / 100;
-            var grup = (yuz == 0 ? "" : (yuz > 1 ? Birler[yuz] + " " : "") + "yüz ") + Onlar[uc % 100 / 10] + " " + Birler[uc % 10];
+            var grup = string.Join(" ", new[] { yuz == 0 ? "" : (yuz > 1 ? Birler[yuz] + " " : "") + "yüz", Onlar[uc % 100 / 10], Birler[uc % 10] }.Where(p => p.Length > 0));
             // "bin", not "bir bin".
             if (i == 1 && uc == 1) grup = string.Empty;
             parcalar.Insert(0, (grup.Trim() + " " + Basamaklar[i]).Trim());

@@ -64,7 +64,7 @@ public class Uygulama : IDisposable
     {
         var v = Varlik(tablo);
         var secenek = Secenek ?? new KaydetSecenek();
-        var kid = Db.Islem(() =>
+        var kid = Surerken(() => Db.Islem(() =>
         {
             var eski = id is long i ? Db.Satir("SELECT * FROM `" + tablo + "` WHERE `id` = ?", i) : null;
             var yeni = eski?.Kopya() ?? new Kayit();
@@ -90,9 +90,20 @@ public class Uygulama : IDisposable
             // Internal recalculations (Denetim off) are not user edits, so they leave no audit row.
             if (secenek.Denetim) KayitEkle(eski == null ? "ekle" : "guncelle", tablo, yeniId, GorunumAdi(v, yeni));
             return yeniId;
-        });
-        if (!secenek.Sessiz) Bildir("basari", v.Tekil + " kaydedildi.");
+        }));
+        // Only the save the user started notifies, not those its hooks make.
+        if (!secenek.Sessiz && _suren == 0) Bildir("basari", v.Tekil + " kaydedildi.");
         return kid;
+    }
+
+    // Saves under way; more than one means a hook is saving.
+    private int _suren;
+
+    private long Surerken(Func<long> kaydet)
+    {
+        _suren++;
+        try { return kaydet(); }
+        finally { _suren--; }
     }
 
     /// <summary>Deletes a record and its lines; SilOnce hooks may refuse with a Hata.</summary>
