@@ -73,7 +73,6 @@ public static class FiyatEtiketSayfasi
             // One transaction: a rule refusing one product leaves none of them changed.
             app.Db.Islem(() =>
             {
-                degisen = 0;
                 foreach (var u in secilen)
                 {
                     var yeni = Rk.TopluFiyat(app, u, y, d ?? 0m);

@@ -248,7 +248,7 @@ public static partial class Rk
             decimal.TryParse(M(e, yol), NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : 0m;
         var taraf = kok.Element(Cac + "AccountingSupplierParty")?.Element(Cac + "Party");
         // A party may list several IDs (MERSISNO, TICARETSICILNO); the tax number is the one schemed VKN, or TCKN for a person.
-        string? Vkn(XElement? t) => t?.Elements(Cac + "PartyIdentification").Select(p => p.Element(Cbc + "ID"))
+        var vkn = taraf?.Elements(Cac + "PartyIdentification").Select(p => p.Element(Cbc + "ID"))
             .FirstOrDefault(i => i?.Attribute("schemeID")?.Value is "VKN" or "TCKN")?.Value.Trim();
         var profil = M(kok, "ProfileID");
         var kalemler = kok.Elements(Cac + "InvoiceLine").Select(s =>
@@ -264,7 +264,7 @@ public static partial class Rk
         }).ToList();
         return new UblFatura(M(kok, "ID"), M(kok, "UUID"), M(kok, "IssueDate"), M(kok, "PaymentMeans", "PaymentDueDate"),
             profil == "EARSIVFATURA" ? "e_arsiv" : "e_fatura",
-            new UblTaraf(Vkn(taraf) ?? M(taraf, "PartyIdentification", "ID"), M(taraf, "PartyName", "Name"), M(taraf, "PartyTaxScheme", "TaxScheme", "Name"),
+            new UblTaraf(vkn ?? M(taraf, "PartyIdentification", "ID"), M(taraf, "PartyName", "Name"), M(taraf, "PartyTaxScheme", "TaxScheme", "Name"),
                 M(taraf, "Contact", "Telephone"), M(taraf, "Contact", "ElectronicMail")),
             kalemler, D(kok, "LegalMonetaryTotal", "PayableAmount"), D(kok, "TaxTotal", "TaxAmount"));
     }

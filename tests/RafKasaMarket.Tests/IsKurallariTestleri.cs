@@ -121,7 +121,7 @@ public class IsKurallariTestleri : IDisposable
         Assert.Equal(12m, Rk.Eslestir(_app, tedarikci, "K-1", null, null).Carpan);
         Assert.Equal("1234567890", _app.Bul("tedarikci", tedarikci)!.Metin("vkn"));
         // Names match with digits and letters apart; an inactive product is matched by neither memory nor barcode.
-        Assert.Equal((adli, "ad"), (Rk.Eslestir(_app, tedarikci, null, null, "DOMATES SALCASI 830G").UrunId, Rk.Eslestir(_app, tedarikci, null, null, "DOMATES SALCASI 830G").Yontem));
+        Assert.Equal(new Rk.Eslesme(adli, null, "ad", 100), Rk.Eslestir(_app, tedarikci, null, null, "DOMATES SALCASI 830G"));
         _app.Kaydet("urun", new Kayit { ["aktif"] = 0 }, barkodlu, Secenek: KaydetSecenek.SessizSecenek);
         Assert.Null(Rk.Eslestir(_app, tedarikci, "K-1", Rk.EanYap("869000000123"), null).UrunId);
 
