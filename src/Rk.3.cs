@@ -129,7 +129,7 @@ public static partial class Rk
             if (adet > kalanHak + 0.0005m) throw new Hata("«" + ad + "» için en fazla " + Tr.SayiKisa(Math.Max(0m, kalanHak), 3) + " iade edilebilir.");
         }
         var sinir = app.SektorAyarOndalik("kasiyer_iade_siniri", 500);
-        if (s.Ondalik("toplam") > sinir + 0.004m && !Yetkili(app) && !s.Bool("yonetici_onayi"))
+        if (s.Ondalik("toplam") > sinir + 0.004m && !Yetkili(app) && !(s.Bool("yonetici_onayi") && Cevir.Bool(Ctx("patron_onayi"))))
             throw new Hata("İade tutarı kasiyer sınırını (" + Tr.ParaBicim(sinir, "₺") + ") aşıyor; patron onayı gerekli.");
         // A return with no customer takes the source receipt's customer, so a credit refund can
         // still find its account.
@@ -213,6 +213,8 @@ public static partial class Rk
             if (!PatronSifresi(app, onay)) { app.KayitEkle("onay_red", "satis", null, "Kasada hatalı patron şifresi denendi"); throw new Hata("Patron (yönetici) şifresi hatalı."); }
             yoneticiOnayi = 1;
         }
+        // The checked password travels to SatisOnce with the save, so the flag alone proves nothing.
+        var onayli = new Dictionary<string, object?> { ["patron_onayi"] = yoneticiOnayi };
         var fis = new Kayit
         {
             ["tarih_saat"] = Tr.Simdi(),
@@ -252,7 +254,7 @@ public static partial class Rk
             if (fis.Bos("musteri_id")) fis["musteri_id"] = kaynak.Tam("musteri_id") != 0 ? kaynak.Tam("musteri_id") : null;
             // The full refund goes to a single method. Unknown methods fall back to cash.
             fis[g.IadeYontemi is "nakit" or "kart" or "veresiye" ? g.IadeYontemi : "nakit"] = iadeTut;
-            return app.Kaydet("satis", fis, null, kalemler);
+            return Baglamda(onayli, () => app.Kaydet("satis", fis, null, kalemler));
         }
 
         foreach (SepetGirdisi s in g.Kalemler)
@@ -309,7 +311,7 @@ public static partial class Rk
             // creates a new receipt.
             if (mevcut == null || mevcut.Metin("durum") != "beklemede") mevcutId = 0;
         }
-        var id = app.Kaydet("satis", fis, mevcutId == 0 ? null : mevcutId, kalemler);
+        var id = Baglamda(onayli, () => app.Kaydet("satis", fis, mevcutId == 0 ? null : mevcutId, kalemler));
         // At most 50 deleted-line log entries are written per checkout.
         foreach (SilinenSatir x in g.Silinen.Take(50))
             app.KayitEkle("satir_sil", "satis", id, "Satır silindi: " + Tr.AltMetin(x.Ad, 0, 80) + " × " + Tr.SayiKisa(x.Miktar, 3) + " (" + Tr.ParaBicim(x.Tutar, "₺") + ")");

@@ -403,8 +403,9 @@ namespace RafKasaMarket
                     decimal bakiyeTl = musteri.Ondalik("bakiye") - eskiVada + vadaTl;
                     decimal limit = musteri.Ondalik("kredi_limiti");
                     // Going over the limit is blocked for other users. An authorised user passes,
-                    // and the approval flag is set.
-                    if (limit > 0 && bakiyeTl > limit + 0.004m && !s.Bool("yonetici_onayi"))
+                    // and the approval flag is set. A submitted flag counts only when the till
+                    // checked a manager's password for it.
+                    if (limit > 0 && bakiyeTl > limit + 0.004m && !(s.Bool("yonetici_onayi") && Cevir.Bool(Ctx("patron_onayi"))))
                     {
                         if (!Yetkili(app)) throw new Hata(musteri.Metin("ad_soyad") + " kredi limitini aşıyor (limit " + Tr.ParaBicim(limit, "₺") + ", satıştan sonra bakiye " + Tr.ParaBicim(bakiyeTl, "₺") + "). Patron onayı gerekli.");
                         s["yonetici_onayi"] = 1L;

@@ -152,7 +152,7 @@ namespace RafKasaMarket {
             // Brüt kâr kartı yalnızca kârı görmeye yetkili rollere gösterilir.
             if (Rk.KarGorur(app) && s.Metin("durum") is "tamamlandi" or "iade")
                 istat.Add(Ui.Istatistik("Brüt kâr", Tr.ParaBicim(s["brut_kar"]), "artis", s.Ondalik("brut_kar") >= 0 ? "yesil" : "kirmizi",
-                    matrah > 0 ? "Marj %" + Tr.SayiKisa(Math.Abs(s.Ondalik("brut_kar")) / matrah * 100, 1) : null));
+                    matrah > 0 ? "Marj %" + Tr.SayiKisa((s.Metin("durum") == "iade" ? -1 : 1) * s.Ondalik("brut_kar") / matrah * 100, 1) : null));
             istat.Add(Ui.Istatistik("KDV hariç", Tr.ParaBicim(matrah), "hesap", "mavi", "KDV " + Tr.ParaBicim(s["kdv_toplam"])));
             if (!s.Bos("musteri_id") && app.Bul("musteri", s.Tam("musteri_id")) is { } c)
                 istat.Add(Ui.Istatistik("Müşteri bakiyesi", Tr.ParaBicim(c["bakiye"]), "cuzdan", c.Ondalik("bakiye") > 0 ? "turuncu" : "yesil", c.Metin("ad_soyad")));

@@ -179,9 +179,8 @@ public static class SayimGirisiSayfasi
             // written.
             if (mevcut.Metin("kapsam") == "kategori") kosul["kategori_id"] = mevcut.Tam("kategori_id");
             else kosul["raf_yeri"] = mevcut.Metin("raf_yeri");
-            // Only the first 200 active products in scope, ordered by name, are loaded before the
-            // counted ones are removed.
-            var eksik = app.Listele("urun", kosul, "ad ASC", 200).Where(u => !sayilan.Contains(u.Id)).Select(u => new object?[]
+            // The counted products are removed first, and then the first 200 by name are shown.
+            var eksik = app.Listele("urun", kosul, "ad ASC").Where(u => !sayilan.Contains(u.Id)).Take(200).Select(u => new object?[]
                 { u.Metin("ad"), u.Metin("barkod"), Tr.SayiKisa(u["stok_miktari"]) }).ToList();
             kok.Children.Add(Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Ürün", false, "*", 0, true), new TabloSutunu("Barkod"), new TabloSutunu("Sistem stoğu", true) }, eksik,
                 null, null, "Kapsamdaki tüm ürünler sayıldı."), "Kapsamda olup henüz sayılmayanlar (" + eksik.Count + ")"));

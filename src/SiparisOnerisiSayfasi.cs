@@ -50,10 +50,10 @@ public static class SiparisOnerisiSayfasi
         // (1); for example Wednesday 3 gives 3 % 7 + 1 = 4.
         int yarinNo = bugunNo % 7 + 1;
         // Sort key 0 puts today's visit suppliers first. A group whose key has no supplier record
-        // sorts after them and, with "zzz" under ordinal comparison, usually lands at the end of
-        // the ordered names.
+        // sorts after them and, with "zzz" in Turkish alphabetical order, usually lands at the end
+        // of the ordered names.
         var grupListesi = gruplar.OrderBy(g => tedarikciler.TryGetValue(g.Key, out var t) && Rk.ZiyaretGunu(t.Metin("ziyaret_gunleri"), bugunNo) ? 0 : 1)
-            .ThenBy(g => tedarikciler.TryGetValue(g.Key, out var t0) ? t0.Metin("unvan") : "zzz", StringComparer.Ordinal).ToList();
+            .ThenBy(g => tedarikciler.TryGetValue(g.Key, out var t0) ? t0.Metin("unvan") : "zzz", StringComparer.Create(CultureInfo.GetCultureInfo("tr-TR"), false)).ToList();
 
         int satirSayisi = 0;
         decimal toplam = 0m;
@@ -201,7 +201,7 @@ public static class SiparisOnerisiSayfasi
         }
         else
         {
-            // Relative column widths for the six columns of the PDF table.
+            // Columns 1 to 5, all but the product, are right-aligned.
             var sa = new[] { 1, 2, 3, 4, 5 };
             var satirlar = liste.Select(s => new[]
             {

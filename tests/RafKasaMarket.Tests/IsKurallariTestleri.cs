@@ -20,7 +20,7 @@ public class IsKurallariTestleri : IDisposable
     public void KasaSatisiOdemeyiBolerVeParaUstunuVerir()
     {
         var urun = Urun();
-        var musteri = _app.Kaydet("musteri", new Kayit { ["ad_soyad"] = "Ayşe Yılmaz", ["kredi_limiti"] = 1000 }, Secenek: KaydetSecenek.SessizSecenek);
+        var musteri = _app.Kaydet("musteri", new Kayit { ["ad_soyad"] = "Ayşe Yılmaz", ["kredi_limiti"] = 100 }, Secenek: KaydetSecenek.SessizSecenek);
         var bildirimler = new List<string>();
         _app.Bildirildi += (_, m) => bildirimler.Add(m);
         var id = Rk.KasaSatisi(_app, new Rk.KasaGirdisi
@@ -39,6 +39,16 @@ public class IsKurallariTestleri : IDisposable
         Assert.Equal(50m, _app.Bul("musteri", musteri)!.Ondalik("bakiye"));
         var gun = _app.Bul("kasa_gun", s.Tam("kasa_gun_id"))!;
         Assert.Equal((50m, 100m, 50m), (gun.Ondalik("nakit_satis"), gun.Ondalik("kart_satis"), gun.Ondalik("veresiye_satis")));
+
+        // Over the credit limit a cashier's own approval flag does not count; a manager's password at the till does.
+        _app.Kaydet("sistem_kullanici", new Kayit { ["kullanici_adi"] = "patron", ["sifre"] = "9999", ["rol"] = "yonetici" }, Secenek: KaydetSecenek.SessizSecenek);
+        _app.Kaydet("sistem_kullanici", new Kayit { ["kullanici_adi"] = "kasa", ["sifre"] = "1234", ["rol"] = "kasiyer" }, Secenek: KaydetSecenek.SessizSecenek);
+        Assert.True(_app.Kimlik.GirisYap("kasa", "1234"));
+        var satir = new Kayit { ["urun_id"] = urun, ["miktar"] = 1, ["birim_fiyat"] = 100, ["kdv_orani"] = 10 };
+        Assert.Contains("limit", Assert.Throws<Hata>(() => _app.Kaydet("satis", new Kayit { ["durum"] = "tamamlandi", ["musteri_id"] = musteri, ["veresiye"] = 100, ["yonetici_onayi"] = 1 },
+            Satirlar: new[] { satir }, Secenek: KaydetSecenek.SessizSecenek)).Message);
+        var onayli = Rk.KasaSatisi(_app, new Rk.KasaGirdisi { MusteriId = musteri, Veresiye = "100", OnaySifre = "9999", Kalemler = new[] { new Rk.SepetGirdisi(urun, "1", null!, null!, null!) } }, "tamamla");
+        Assert.Equal(1, _app.Bul("satis", onayli)!.Tam("yonetici_onayi"));
     }
 
     [Fact]
@@ -62,6 +72,13 @@ public class IsKurallariTestleri : IDisposable
         var tartili = Rk.KasaSatisi(_app, new Rk.KasaGirdisi { Kalemler = new[] { tartim, tartim } }, "tamamla");
         var hepsi = _app.Kalemler("satis", tartili).ToDictionary(k => k.Id, _ => "0,347");
         Assert.Equal(62.40m, _app.Bul("satis", Rk.KasaSatisi(_app, new() { IadeKaynakId = tartili, IadeMiktarlari = hepsi, IadeYontemi = "nakit" }, "iade"))!.Ondalik("toplam"));
+
+        // A cashier's refund over the limit of 500 needs a manager; the approval flag alone is not one.
+        var alti = Sat(urun, "6");
+        _app.Kaydet("sistem_kullanici", new Kayit { ["kullanici_adi"] = "kasa", ["sifre"] = "1234", ["rol"] = "kasiyer" }, Secenek: KaydetSecenek.SessizSecenek);
+        Assert.True(_app.Kimlik.GirisYap("kasa", "1234"));
+        Assert.Contains("sınır", Assert.Throws<Hata>(() => _app.Kaydet("satis", new Kayit { ["durum"] = "iade", ["iade_kaynak_id"] = alti, ["kart"] = 600, ["yonetici_onayi"] = 1 },
+            Satirlar: new[] { new Kayit { ["urun_id"] = urun, ["miktar"] = 6, ["birim_fiyat"] = 100, ["kdv_orani"] = 10 } }, Secenek: KaydetSecenek.SessizSecenek)).Message);
     }
 
     [Fact]
