@@ -325,6 +325,9 @@ namespace RafKasaMarket
             if (eski != null && eskiDurum == "iptal" && durum != "iptal") throw new Hata("İptal edilmiş fiş yeniden açılamaz.");
             if (eski != null && eskiDurum == "iade" && durum != "iade" && durum != "iptal")
                 throw new Hata("İade fişinin durumu yalnızca \"İptal\" yapılabilir.");
+            // A sale with a return in force is not cancelled, as it is not deleted: the return's stock would stay.
+            if (eski != null && durum == "iptal" && eskiDurum == "tamamlandi" && app.Say("satis", new Kosul { ["iade_kaynak_id"] = eski.Id, ["durum"] = "iade" }) > 0)
+                throw new Hata("Bu fişe yapılmış iade var; önce iade fişini iptal edin.");
             // The return-source link is kept only on return receipts.
             if (durum != "iade" && (eski == null || eskiDurum != "iade")) s["iade_kaynak_id"] = null;
             // A parked receipt is detached from the cash day.

@@ -64,6 +64,8 @@ public class IsKurallariTestleri : IDisposable
         Assert.Equal(9m, Stok(urun));
         var hata = Assert.Throws<Hata>(() => Rk.KasaSatisi(_app, Iade("2"), "iade"));
         Assert.Contains("en fazla 1", hata.Message);
+        // Nor is a sale with a return in force cancelled, which would leave the returned stock counted twice.
+        Assert.Throws<Hata>(() => _app.Kaydet("satis", new Kayit { ["durum"] = "iptal" }, sid, Secenek: KaydetSecenek.SessizSecenek));
         Assert.Equal(9m, Stok(urun));
 
         // Weighed goods: the sale rounds each line to kuruş, and so does the refund.

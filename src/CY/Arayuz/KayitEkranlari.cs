@@ -115,8 +115,8 @@ public static class KayitEkranlari
         var v = app.Varlik(varlik);
         var okuyucular = new List<Func<Kayit, string?>>();
         var alanlar = new List<(UIElement, AlanGenisligi)>();
-        // The auto number is filled on save; virtual fields are computed.
-        foreach (var a in v.Alanlar.Where(a => a.Saklanir && a.Ad != v.Numara?.Alan))
+        // The auto number is filled on save; virtual fields and those the rules compute are left out.
+        foreach (var a in v.Alanlar.Where(a => a.Saklanir && a.Ad != v.Numara?.Alan && !v.Hesaplanan.Contains(a.Ad)))
         {
             var (oge, oku) = Alan(app, v, a, eski == null ? Baslangic(v, a) : eski[a.Ad]);
             alanlar.Add((oge, a.Tur is "uzun" or "coklu" ? AlanGenisligi.Tam : AlanGenisligi.Yarim));

@@ -27,7 +27,7 @@ public static class Sema
             Bool("skt_takibi", "SKT takibi"), Bool("etiket_bekliyor", "Etiket bekliyor"), Tarih("son_fiyat_degisim", "Son fiyat değişimi"),
             Bool("aktif", "Satışta", true), Bool("sik_satilan", "Hızlı düğme"), Metin("raf_yeri", "Raf yeri"),
             Tam("koli_ici_adet", "Koli içi adet"), Tam("tedarik_suresi_gun", "Tedarik süresi (gün)"))
-        { Liste = Kolonlar("ad barkod kategori_id satis_fiyati stok_miktari kritik_stok aktif") };
+        { Liste = Kolonlar("ad barkod kategori_id satis_fiyati stok_miktari kritik_stok aktif"), Hesaplanan = Kolonlar("stok_miktari") };
 
         yield return new("urun_kategori", "Kategori", "Kategoriler", "ad", "`sira` ASC, `ad` ASC",
             Metin("ad", "Kategori", true), Tam("sira", "Sıra"), Ondalik("varsayilan_kdv", "Varsayılan KDV (%)"),
