@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using CY.Arayuz;
 using CY.Veri;
-using static CY.Arayuz.FBoyutlar;
-using static CY.Arayuz.FRenkler;
-using static CY.Arayuz.FYazilar;
 
 namespace RafKasaMarket;
 
