@@ -572,5 +572,5 @@ public static partial class Rk
     private static readonly string[] EanR = { "1110010", "1100110", "1101100", "1000010", "1011100", "1001110", "1010000", "1000100", "1001000", "1110100" };
     private static readonly string[] EanEslik = { "LLLLLL", "LLGLGG", "LLGGLG", "LLGGGL", "LGLLGG", "LGGLLG", "LGGGLL", "LGLGLG", "LGLGGL", "LGGLGL" };
 
-    public sealed partial record Eslesme(long? UrunId, decimal? Carpan, string Yontem, int Benzerlik);
+    public sealed record Eslesme(long? UrunId, decimal? Carpan, string Yontem, int Benzerlik);
 }

@@ -2,19 +2,9 @@ namespace RafKasaMarket;
 
 using System;
 using System.Collections.Generic;
-using CY.Arayuz;
-using CY.Belge;
-using CY.Veri;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Windows;
 
 public static partial class Rk
 {
-public sealed partial record SiparisSatiri;
 
 /// <summary>
 /// Receivables split by age in days; the four buckets are disjoint, so each amount belongs in

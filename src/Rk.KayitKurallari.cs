@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CY.Arayuz;
 using CY.Veri;
 
 namespace RafKasaMarket;
@@ -25,11 +24,11 @@ public static partial class Rk
         long sid = s.Id;
         // Only lines with an empty cost are filled, so a cost that was already written is never
         // changed when the receipt is saved again.
-        foreach (var ktm in app.Db.Satirlar(
+        foreach (var kalem in app.Db.Satirlar(
             "SELECT k.`id`, u.`ortalama_maliyet` FROM `satis_kalem` k JOIN `urun` u ON u.`id` = k.`urun_id` WHERE k.`satis_id` = ? AND k.`birim_maliyet` IS NULL",
             sid))
         {
-            app.Db.Guncelle("satis_kalem", new Kayit { ["birim_maliyet"] = ktm.Ondalik("ortalama_maliyet") }, ktm.Id);
+            app.Db.Guncelle("satis_kalem", new Kayit { ["birim_maliyet"] = kalem.Ondalik("ortalama_maliyet") }, kalem.Id);
         }
 
         // —— kasa günü otomatik ——
@@ -87,9 +86,9 @@ public static partial class Rk
             MusteriYenile(app, vh.Tam("musteri_id"));
         }
         // stok, fişin iptal edilmiş hali üzerinden geri alınır
-        var eski = s.Kopya();
-        eski["durum"] = "iptal";
-        SatisStok(app, eski);
+        var iptalHali = s.Kopya();
+        iptalHali["durum"] = "iptal";
+        SatisStok(app, iptalHali);
     }
 
     /// <summary>Fiş silindikten sonra: kasa günü ve müşteri bakiyesi yeniden hesaplanır.</summary>
@@ -136,11 +135,11 @@ public static partial class Rk
         // Vade boşken fatura tarihi + tedarikçinin anlaşma vadesi otomatik gelir.
         if (f.Bos("vade_tarihi") && !f.Bos("fatura_tarihi") && !f.Bos("tedarikci_id"))
         {
-            var vadeSon = app.Db.DegerTam(
+            var vadeGun = app.Db.DegerTam(
                 "SELECT `vade_gun` FROM `tedarikci` WHERE `id` = ?", f.Tam("tedarikci_id"));
             // The supplier's term in days is added to the invoice date. Example: 2024-03-10 with
             // 45 days gives 2024-04-24. A user-entered due date is never overwritten.
-            f["vade_tarihi"] = Tr.TarihEkle(f.Metin("fatura_tarihi"), (int)vadeSon, "day");
+            f["vade_tarihi"] = Tr.TarihEkle(f.Metin("fatura_tarihi"), (int)vadeGun, "day");
         }
         if (durum == "islendi")
         {
@@ -234,7 +233,7 @@ public static partial class Rk
             return "gri";
         }
         if (k.Metin("odeme_durumu") != "odendi" && !k.Bos("vade_tarihi")
-            && Rk.Kiyasla(k.Metin("vade_tarihi"), Tr.Bugun()) < 0)
+            && Kiyasla(k.Metin("vade_tarihi"), Tr.Bugun()) < 0)
         {
             return "kirmizi";
         }
@@ -261,7 +260,7 @@ public static partial class Rk
                 throw new Hata("Bu hareket bir belgeden otomatik oluştu; değiştirilemez. İlgili belgeyi düzenleyin.");
             }
 
-            if (!System.Linq.Enumerable.Contains(Rk.ElleHareket, h.Metin("tur")))
+            if (!ElleHareket.Contains(h.Metin("tur")))
             {
                 throw new Hata("Bu hareket türü yalnızca belgelerden (satış, alış faturası, sayım) otomatik oluşur.");
             }
@@ -412,7 +411,7 @@ public static partial class Rk
         }
         // A precomputed remaining-days column is used when present, otherwise the value is worked
         // out from the expiry date.
-        var kalan = k["kalan_gun"] != null ? k.Tam("kalan_gun") : Cevir.TamVeyaNull(Rk.PartiKalanGun(k));
+        var kalan = k["kalan_gun"] != null ? k.Tam("kalan_gun") : Cevir.TamVeyaNull(PartiKalanGun(k));
         if (kalan != null && kalan < 0)
         {
             return "kirmizi";
@@ -452,15 +451,15 @@ public static partial class Rk
             // elle girilen hareket bir satış fişine bağlanmaz
             h["satis_id"] = null;
         }
-        var tutar = Rk.Y(h.Ondalik("tutar"), 2);
+        var tutar = Y(h.Ondalik("tutar"), 2);
         // Only debts, carried-over balances and debt corrections go on the debit side; every other
         // type is a credit. The amount is rounded to two places and the opposite side is set to
         // zero.
-        bool borcLu = tur == "borc" || tur == "devir" || tur == "duzeltme_borc";
-        h["borc"] = borcLu ? tutar : 0m;
-        h["alacak"] = borcLu ? 0m : tutar;
+        bool borclu = tur == "borc" || tur == "devir" || tur == "duzeltme_borc";
+        h["borc"] = borclu ? tutar : 0m;
+        h["alacak"] = borclu ? 0m : tutar;
         // alacak hareketinde kapanmamış tutar tutulmaz
-        if (!borcLu)
+        if (!borclu)
         {
             h["kapanmamis_tutar"] = null;
         }
@@ -556,10 +555,10 @@ public static partial class Rk
                 throw new Hata("Faturadan gelen borç kaydı değiştirilemez; faturayı iptal edin.");
             }
         }
-        var tutar = Rk.Y(h.Ondalik("tutar"), 2);
-        var borcLu = tur == "fatura" || tur == "devir";
-        h["borc"] = borcLu ? tutar : 0m;
-        h["alacak"] = borcLu ? 0m : tutar;
+        var tutar = Y(h.Ondalik("tutar"), 2);
+        var borclu = tur == "fatura" || tur == "devir";
+        h["borc"] = borclu ? tutar : 0m;
+        h["alacak"] = borclu ? 0m : tutar;
         if (tur != "odeme")
         {
             h["odeme_sekli"] = null;
@@ -641,7 +640,6 @@ public static partial class Rk
     /// </summary>
     public static Kayit KasaGunOnce(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler)
     {
-        var g = k;
         Kayit toplam;
         if (eski == null)
         {
@@ -660,12 +658,12 @@ public static partial class Rk
         }
         else
         {
-            toplam = Rk.KasaToplamlari(app, eski.Id);
+            toplam = KasaToplamlari(app, eski.Id);
         }
         // Totals worked out from the ledger are written over whatever the form sent, so a client
         // can never set sales or cash figures itself. A new day has no ledger yet, so every total
         // starts at zero.
-        k = g.Birlestir(toplam);
+        k = k.Birlestir(toplam);
         // The difference is calculated before the closing checks further down, which compare it
         // with the tolerance.
         k = KasaHesapla(k);
@@ -683,7 +681,7 @@ public static partial class Rk
             }
         }
 
-        var yonetici = Rk.Yetkili(app) || Rk.SistemMi();
+        var yonetici = Yetkili(app) || SistemMi();
         // Once a day is no longer open, only these fields are guarded for non-managers; any other
         // field can still be edited.
         if (eski != null && eski.Metin("durum") != "acik" && !yonetici)
@@ -691,7 +689,7 @@ public static partial class Rk
             foreach (var alan in new[] { "tarih", "kasa_no", "acilis_nakit", "kasadan_cekilen",
                 "sayilan_nakit", "okc_z_no", "okc_z_toplam", "durum" })
             {
-                if (Rk.Degisti(eski[alan], k[alan]))
+                if (Degisti(eski[alan], k[alan]))
                 {
                     throw new Hata("Kapanmış kasa günü yalnızca yönetici tarafından değiştirilebilir ya da yeniden açılabilir.");
                 }
@@ -713,7 +711,7 @@ public static partial class Rk
             // later edit of a day that is already closed does not ask for them again.
             if (eski == null || eski.Metin("durum") == "acik")
             {
-                if (CY.Veri.Cevir.NullVeyaBos(k["sayilan_nakit"]))
+                if (Cevir.NullVeyaBos(k["sayilan_nakit"]))
                 {
                     throw new Hata("Kasayı kapatmak için sayılan nakdi girin.");
                 }
@@ -767,7 +765,7 @@ public static partial class Rk
         {
             if (!SistemMi() || g.Bos("kasa_gun_id"))
             {
-                // Unlike the other hooks, a gift date change also changes the link, so the expense
+                // Unlike the other hooks, a date change also changes the link, so the expense
                 // moves to the day that matches its new date.
                 g["kasa_gun_id"] = (eski != null && !eski.Bos("kasa_gun_id")
                         && eski.Metin("odeme_sekli") == "kasadan_nakit"
@@ -850,18 +848,18 @@ public static partial class Rk
         {
             return Tr.TarihEkle(enEski, Math.Max(1, vade), "day");
         }
-        var gunluk = DateTime.ParseExact(Rk.Gun(enEski), "yyyy-MM-dd", Inv);
+        var baslangic = DateTime.ParseExact(Gun(enEski), "yyyy-MM-dd", Inv);
         // Three months are tried: the starting month, the next one and the one after. Example:
         // oldest debt 2024-01-31 with day 31 gives 2024-01-31, which is not later, then
         // 2024-02-29, which is returned.
         for (var i = 0; i < 3; i++)
         {
-            var ay = new DateTime(gunluk.Year, gunluk.Month, 1).AddMonths(i);
+            var ay = new DateTime(baslangic.Year, baslangic.Month, 1).AddMonths(i);
             // The day is clamped to the month's length, so day 31 falls on the 30th, or on 28 or
             // 29 in February, and a missing date never throws.
             var aday = new DateTime(ay.Year, ay.Month,
                 Math.Min(gun, DateTime.DaysInMonth(ay.Year, ay.Month))).ToString("yyyy-MM-dd", Inv);
-            if (Rk.Kiyasla(aday, enEski) > 0)
+            if (Kiyasla(aday, enEski) > 0)
             {
                 return aday;
             }
@@ -911,7 +909,7 @@ public static partial class Rk
             // Each debit is closed by the credits left over from older debits, walking in date
             // then id order. Example: credits 150 and debits 100, 80 give 100 closed and 0 open,
             // then 50 closed and 30 open; a later debit of 40 stays fully open.
-            var acik = Rk.Y(b - kapanan, 2);
+            var acik = Y(b - kapanan, 2);
             // The row is written only when the stored open amount is missing or differs by more
             // than half a cent, so a recalculation over unchanged data does no writes.
             if (h["kapanmamis_tutar"] == null
@@ -926,7 +924,7 @@ public static partial class Rk
                 enEskiBorcTarihi = Gun(h.Metin("tarih_saat"));
             }
         }
-        var bakiye = Rk.Y(borc - alacak, 2);
+        var bakiye = Y(borc - alacak, 2);
         var sonAlisveris = db.DegerMetin(
             "SELECT MAX(`tarih_saat`) FROM `satis` WHERE `musteri_id` = ? AND `durum` = 'tamamlandi'", musteriId);
         // A positive balance without any open debit cannot come from this calculation; the check

@@ -1,4 +1,3 @@
-using CY.Arayuz;
 using CY.Veri;
 
 namespace RafKasaMarket;
@@ -63,8 +62,8 @@ public static partial class Rk
 
     public static void SatisKurallari(Uygulama app, Kayit s, IEnumerable<Kayit> satirlar)
     {
-        var gun = s.Bos("tarih_saat") ? Tr.Simdi() : s.Metin("tarih_saat");
-        var bugun = Gun(gun);
+        var tarihSaat = s.Bos("tarih_saat") ? Tr.Simdi() : s.Metin("tarih_saat");
+        var satisGunu = Gun(tarihSaat);
         var sktEngel = app.SektorAyarBool("skt_satis_engeli", true);
         var eksiIzni = app.SektorAyarBool("eksi_stok_izni", true);
         var miktarlar = new Dictionary<long, decimal>();
@@ -81,12 +80,12 @@ public static partial class Rk
             var u = app.Db.Satir("SELECT * FROM `urun` WHERE `id` = ?", uid);
             if (u == null) continue;
             var kur = UrunKural(app, u);
-            if (kur.Alkol && AlkolYasakMi(app, gun))
+            if (kur.Alkol && AlkolYasakMi(app, tarihSaat))
                 throw new Hata("«" + u.Metin("ad") + "» alkollü içkidir: " + app.SektorAyarMetin("alkol_yasak_bas", "22:00") + " – " + app.SektorAyarMetin("alkol_yasak_bit", "06:00") + " arasında perakende satış yapılamaz.");
             if (kur.Skt)
             {
                 var parti = IlkParti(app, uid);
-                if (parti != null && Kiyasla(parti.Metin("skt"), bugun) < 0)
+                if (parti != null && Kiyasla(parti.Metin("skt"), satisGunu) < 0)
                 {
                     var mesaj = "«" + u.Metin("ad") + "» için " + (parti.Metin("tarih_tipi") == "tett" ? "TETT" : "SKT") + "'si geçmiş parti var (" + parti.Metin("kod") + ", " + Tr.TarihBicim(parti["skt"]) + "). Ürünü raftan kaldırıp imha / fire kaydı yapın.";
                     // An expired "tett" (best-before) batch only raises a warning. Any other
@@ -121,11 +120,11 @@ public static partial class Rk
         foreach (var (uid, adet) in iade)
         {
             var ad = app.Db.DegerMetin("SELECT `ad` FROM `urun` WHERE `id` = ?", uid) ?? string.Empty;
-            if (!satilmis.TryGetValue(uid, out var s0)) throw new Hata("«" + ad + "» " + fis.Metin("fis_no") + " numaralı fişte satılmamış.");
+            if (!satilmis.TryGetValue(uid, out var satilan)) throw new Hata("«" + ad + "» " + fis.Metin("fis_no") + " numaralı fişte satılmamış.");
             // The remaining allowance is rounded to 3 decimals. The 0.0005 tolerance below absorbs
             // rounding in weighed goods. For example, sold 2.000 with 1.500 already returned
             // allows at most 0.500.
-            var kalanHak = Y(s0 - iadeli.GetValueOrDefault(uid), 3);
+            var kalanHak = Y(satilan - iadeli.GetValueOrDefault(uid), 3);
             if (adet > kalanHak + 0.0005m) throw new Hata("«" + ad + "» için en fazla " + Tr.SayiKisa(Math.Max(0m, kalanHak), 3) + " iade edilebilir.");
         }
         var sinir = app.SektorAyarOndalik("kasiyer_iade_siniri", 500);
@@ -231,7 +230,7 @@ public static partial class Rk
         {
             var kaynak = g.IadeKaynakId != 0 ? app.Bul("satis", g.IadeKaynakId) : null;
             if (kaynak == null) throw new Hata("İade edilecek fiş bulunamadı.");
-            var toplam = kaynak.Ondalik("ara_toplam");
+            var araToplam = kaynak.Ondalik("ara_toplam");
             foreach (Kayit k in app.Kalemler("satis", kaynak.Id))
             {
                 var adet = Y(Sayi(g.IadeMiktarlari.GetValueOrDefault(k.Id), 0), 3);
@@ -243,7 +242,7 @@ public static partial class Rk
             // The receipt-level discount is shared out in proportion to the net value of the
             // returned lines. For example, a 10 discount on a 200 subtotal with 50 returned gives
             // 2.50, so the refund is 47.50.
-            var iadePay = toplam > 0 ? Y(kaynak.Ondalik("fis_indirimi") * iadeAra / toplam, 2) : 0m;
+            var iadePay = araToplam > 0 ? Y(kaynak.Ondalik("fis_indirimi") * iadeAra / araToplam, 2) : 0m;
             var iadeTut = Y(iadeAra - iadePay, 2);
             fis["durum"] = "iade";
             fis["iade_kaynak_id"] = kaynak.Id;

@@ -1,9 +1,6 @@
 namespace RafKasaMarket;
 
-using CY.Arayuz;
 using CY.Veri;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
 using System.Collections.Generic;
 
 public static partial class Rk

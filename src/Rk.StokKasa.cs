@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
 using CY.Veri;
 
 namespace RafKasaMarket;
@@ -10,15 +8,15 @@ namespace RafKasaMarket;
 public static partial class Rk
 {
     /// <summary>Fiş yazdırma modelini hazırlar (KDV dökümü ve kalemler burada üretilir).</summary>
-    public static FisVerisi FisHazirla(Uygulama app, CY.Veri.Kayit s)
+    public static FisVerisi FisHazirla(Uygulama app, Kayit s)
     {
         var kalemler = app.Kalemler("satis", s.Id);
-        var aratop0 = s.Ondalik("ara_toplam");
+        var araToplam = s.Ondalik("ara_toplam");
         // Share of the receipt-level discount in the subtotal, spread evenly over every line.
         // Example: subtotal 200 with a 20 discount gives 0.1, so each line's VAT base uses 90% of
         // its amount. A zero or negative subtotal gives no spread and avoids dividing by zero.
-        var kayOran = aratop0 > 0 ? s.Ondalik("fis_indirimi") / aratop0 : 0m;
-        var ozet   = new List<(string kdv, decimal matrah)>();
+        var indirimOrani = araToplam > 0 ? s.Ondalik("fis_indirimi") / araToplam : 0m;
+        var ozet   = new List<(string kdv, decimal kdvTutari)>();
         var satirlar = new List<FisSatiri>();
         foreach (var k in kalemler)
         {
@@ -27,16 +25,16 @@ public static partial class Rk
             // An empty formatted rate would print a bare "%", so zero is shown explicitly.
             if (kdv.Length == 0) kdv = "0";
             // VAT inside a gross amount: net × rate / (100 + rate). Example: 118 at rate 18 after
-            // the discount share gives 118 × 18 / 118 = 18. Despite the list name "matrah", this
-            // is the VAT amount, and it is rounded only once per rate when printed.
-            var matrah = k.Ondalik("tutar") * (1 - kayOran) * k.Ondalik("kdv_orani")
+            // the discount share gives 118 × 18 / 118 = 18. Each rate's total is rounded only once,
+            // when printed.
+            var kdvTutari = k.Ondalik("tutar") * (1 - indirimOrani) * k.Ondalik("kdv_orani")
                        / (100m + k.Ondalik("kdv_orani"));
             // Lines are grouped by the formatted rate text rather than the number, so two rates
             // that format the same share one VAT row. Rows keep the order in which each rate first
             // appears.
             var idx = ozet.FindIndex(x => x.kdv == kdv);
-            if (idx >= 0) ozet[idx] = (kdv, ozet[idx].matrah + matrah);
-            else ozet.Add((kdv, matrah));
+            if (idx >= 0) ozet[idx] = (kdv, ozet[idx].kdvTutari + kdvTutari);
+            else ozet.Add((kdv, kdvTutari));
             satirlar.Add(new FisSatiri(ad,
                 Tr.SayiKisa(k["miktar"], 3) + " x " + Tr.ParaBicim(k["birim_fiyat"])
                 + (k.Ondalik("indirim_yuzde") > 0 ? " (-%" + Tr.SayiKisa(k["indirim_yuzde"], 2) + ")" : string.Empty)
@@ -45,13 +43,13 @@ public static partial class Rk
         }
         var musteri = !s.Bos("musteri_id") ? app.Bul("musteri", s.Tam("musteri_id")) : null;
         var iade    = s.Metin("durum") == "iade";
-        var satir2  = new List<string>();
-        var firAdres = app.Ayar("firma_adres", null); if (!string.IsNullOrEmpty(firAdres)) satir2.Add(firAdres!);
-        var firTel  = app.Ayar("firma_telefon", null); if (!string.IsNullOrEmpty(firTel)) satir2.Add("Tel: " + Tr.TelefonBicim(firTel));
+        var firmaSatirlari = new List<string>();
+        var firAdres = app.Ayar("firma_adres", null); if (!string.IsNullOrEmpty(firAdres)) firmaSatirlari.Add(firAdres!);
+        var firTel  = app.Ayar("firma_telefon", null); if (!string.IsNullOrEmpty(firTel)) firmaSatirlari.Add("Tel: " + Tr.TelefonBicim(firTel));
         var firVkn  = app.Ayar("firma_vergi_no", null);
         // The tax office name may be missing. TrimStart then drops the leading space so the line
         // reads "V.D. <no>" instead of " V.D. <no>".
-        if (!string.IsNullOrEmpty(firVkn)) satir2.Add((((app.Ayar("firma_vergi_dairesi", null) ?? string.Empty) + " V.D. ").TrimStart() + firVkn).Trim());
+        if (!string.IsNullOrEmpty(firVkn)) firmaSatirlari.Add((((app.Ayar("firma_vergi_dairesi", null) ?? string.Empty) + " V.D. ").TrimStart() + firVkn).Trim());
         var toplamlar = new List<(string etiket, string deger, bool vurgu)> {
             ("Ara toplam", Tr.ParaBicim(s["ara_toplam"]), false) };
         if (s.Ondalik("fis_indirimi") > 0) toplamlar.Add(("İndirim", Tr.ParaBicim(-s.Ondalik("fis_indirimi")), false));
@@ -70,9 +68,9 @@ public static partial class Rk
             odeme.Add(("Para üstü", Tr.ParaBicim(s["para_ustu"])));
         }
         var firAdi = app.Ayar("firma_adi", null);
-        return new FisVerisi(string.IsNullOrEmpty(firAdi) ? "Market" : firAdi!, satir2, iade,
+        return new FisVerisi(string.IsNullOrEmpty(firAdi) ? "Market" : firAdi!, firmaSatirlari, iade,
             s.Metin("fis_no"), Tr.TarihSaatBicim(s["tarih_saat"]), app.KullaniciAdi(s.TamVeyaNull("kasiyer")),
-            satirlar, toplamlar, ozet.Select(x => ("KDV %" + x.kdv, Tr.ParaBicim(Y(x.matrah, 2)))).ToList(),
+            satirlar, toplamlar, ozet.Select(x => ("KDV %" + x.kdv, Tr.ParaBicim(Y(x.kdvTutari, 2)))).ToList(),
             odeme, musteri?.Metin("ad_soyad"),
             musteri is not null && s.Ondalik("veresiye") > 0 ? Tr.ParaBicim(musteri["bakiye"], "₺") : null,
             s.MetinVeyaNull("okc_fis_no") is { Length: > 0 } okc ? okc : null);
@@ -89,7 +87,7 @@ public static partial class Rk
             "SELECT COALESCE(SUM(`miktar`),0) FROM `stok_hareket` WHERE `urun_id` = ?", urunId);
         // Stock is always the full sum of the movement ledger and is never adjusted in place, so
         // running this again gives the same result.
-        app.Db.Guncelle("urun", new CY.Veri.Kayit { ["stok_miktari"] = Y(toplam, 3) }, urunId);
+        app.Db.Guncelle("urun", new Kayit { ["stok_miktari"] = Y(toplam, 3) }, urunId);
     }
 
     /// <summary>Bir partinin kalan miktarını hareket defterinden kurar: giriş miktarına, bu partiye
@@ -110,22 +108,22 @@ public static partial class Rk
         // when a later movement brings stock back.
         if (kalan <= 0.0005m && durum is "satista" or "indirimde") durum = "bitti";
         else if (kalan > 0.0005m && durum == "bitti") durum = "satista";
-        app.Db.Guncelle("parti_skt", new CY.Veri.Kayit { ["kalan_miktar"] = kalan, ["durum"] = durum }, partiId);
+        app.Db.Guncelle("parti_skt", new Kayit { ["kalan_miktar"] = kalan, ["durum"] = durum }, partiId);
     }
 
     /// <summary>Ürünün satışa açık, en erken SKT'li partisi (FEFO); yoksa <c>null</c>.</summary>
-    public static CY.Veri.Kayit IlkParti(Uygulama app, long urunId) =>
+    public static Kayit IlkParti(Uygulama app, long urunId) =>
         app.Db.Satir("SELECT * FROM `parti_skt` WHERE `urun_id` = ? AND `kalan_miktar` > 0 AND `durum` IN ('satista','indirimde') ORDER BY `skt` ASC, `id` ASC LIMIT 1", urunId);
 
     /// <summary>FEFO dağıtımı: miktarı en erken SKT'li partilerden keser. Yeterli parti yoksa
     /// kalan miktar partisiz (null) olarak eklenir.</summary>
-    public static List<(long? party, decimal qty)> FefoDagit(Uygulama app, CY.Veri.Kayit urun, decimal miktar)
+    public static List<(long? parti, decimal miktar)> FefoDagit(Uygulama app, Kayit urun, decimal miktar)
     {
         // Products not tracked by expiry, and zero or negative quantities such as returns, go out
         // as a single unbatched entry for the full amount.
         if (miktar <= 0 || !UrunKural(app, urun).Skt)
             return new() { (null, miktar) };
-        var dagilim = new List<(long? party, decimal qty)>();
+        var dagilim = new List<(long? parti, decimal miktar)>();
         var kalan   = miktar;
         foreach (var p in app.Db.Satirlar(
             "SELECT `id`, `kalan_miktar` FROM `parti_skt` WHERE `urun_id` = ? AND `kalan_miktar` > 0 AND `durum` IN ('satista','indirimde') ORDER BY `skt` ASC, `id` ASC",
@@ -149,7 +147,7 @@ public static partial class Rk
 
     /// <summary>SKT'si yaklaşan partiye indirim önerisi: SKT yoksa ya da uyarı süresinin dışındaysa
     /// <c>null</c>. Son 3 günde ve sonrasında ayrı indirim oranları uygulanır.</summary>
-    public static SktIndirimi SktIndirim(Uygulama app, CY.Veri.Kayit parti, CY.Veri.Kayit urun)
+    public static SktIndirimi SktIndirim(Uygulama app, Kayit parti, Kayit urun)
     {
         if (Cevir.NullVeyaBos(parti["skt"])) return null;
         var gun = Tr.GunFarki(Tr.Bugun(), parti.Metin("skt"));
@@ -171,13 +169,13 @@ public static partial class Rk
     public static void PartiImha(Uygulama app, long partiId, decimal? miktar = null,
         string neden = "SKT geçti", string? tarih = null)
     {
-        var p     = app.Bul("parti_skt", partiId) ?? throw new CY.Veri.Hata("Parti bulunamadı.");
+        var p     = app.Bul("parti_skt", partiId) ?? throw new Hata("Parti bulunamadı.");
         var kalan = p.Ondalik("kalan_miktar");
         var m     = miktar ?? kalan;
         // Requests above the remaining quantity are capped, so disposal never drives a batch
         // negative.
         if (m > kalan) m = kalan;
-        if (m <= 0) throw new CY.Veri.Hata("Partide imha edilecek miktar yok.");
+        if (m <= 0) throw new Hata("Partide imha edilecek miktar yok.");
         tarih = string.IsNullOrEmpty(tarih) ? Tr.Simdi() : tarih;
         var urun = app.Bul("urun", p.Tam("urun_id"));
         // The waste movement and the batch's disposal fields are committed together, so stock is
@@ -187,10 +185,10 @@ public static partial class Rk
 
     public static void PartiIndirim(Uygulama app, long partiId, decimal fiyat)
     {
-        if (fiyat <= 0) throw new CY.Veri.Hata("İndirimli fiyatı girin.");
+        if (fiyat <= 0) throw new Hata("İndirimli fiyatı girin.");
         // This is written in system context.
         Sistem(() => app.Kaydet("parti_skt",
-            new CY.Veri.Kayit { ["durum"] = "indirimde", ["indirimli_fiyat"] = Y(fiyat, 2) }, partiId));
+            new Kayit { ["durum"] = "indirimde", ["indirimli_fiyat"] = Y(fiyat, 2) }, partiId));
     }
 
     // ============== Kasa oturumu ==============
@@ -213,15 +211,15 @@ public static partial class Rk
         foreach (var no in Kasalar.Keys)
         {
             if (kullanilan.Contains(no)) continue;
-            return Sistem(() => app.Kaydet("kasa_gun", new CY.Veri.Kayit {
+            return Sistem(() => app.Kaydet("kasa_gun", new Kayit {
                 ["tarih"] = tarih, ["kasa_no"] = no, ["kasiyer"] = uid != 0L ? (object)uid : null,
                 ["acilis_nakit"] = 0, ["durum"] = "acik", ["aciklama"] = "İlk nakit işlemle otomatik açıldı." },
-                null, null, CY.Veri.KaydetSecenek.SessizSecenek));
+                null, null, KaydetSecenek.SessizSecenek));
         }
         return null;
     }
 
-    public static CY.Veri.Kayit KasaToplamlari(Uygulama app, long id)
+    public static Kayit KasaToplamlari(Uygulama app, long id)
     {
         var db = app.Db;
         // Cash refunds are kept in their own column, while card and credit refunds are subtracted
@@ -235,8 +233,8 @@ public static partial class Rk
             COALESCE(SUM(CASE WHEN COALESCE(`okc_fis_no`,'') <> '' AND `durum` = 'tamamlandi' THEN COALESCE(`toplam`,0)
                               WHEN COALESCE(`okc_fis_no`,'') <> '' AND `durum` = 'iade' THEN 0 - COALESCE(`toplam`,0) ELSE 0 END),0) AS okc,
             COALESCE(SUM(CASE WHEN `durum` = 'tamamlandi' THEN 1 ELSE 0 END),0) AS fis
-            FROM `satis` WHERE `kasa_gun_id` = ?", id) ?? new CY.Veri.Kayit();
-        var k = new CY.Veri.Kayit();
+            FROM `satis` WHERE `kasa_gun_id` = ?", id) ?? new Kayit();
+        var k = new Kayit();
         k["nakit_satis"] = Y(s.Ondalik("ns"), 2);
         k["nakit_iade"] = Y(s.Ondalik("ni"), 2);
         k["kart_satis"] = Y(s.Ondalik("ks"), 2);
@@ -250,7 +248,7 @@ public static partial class Rk
     }
 
     /// <summary>Toplamlardan toplam satış, beklenen nakit ve fark değerlerini türetir.</summary>
-    public static CY.Veri.Kayit KasaHesapla(CY.Veri.Kayit k)
+    public static Kayit KasaHesapla(Kayit k)
     {
         decimal D(string a) => k.Ondalik(a);
         // Cash refunds are subtracted here because the cash column does not already net them.
@@ -272,8 +270,8 @@ public static partial class Rk
     {
         if (id is null or 0 || app.Db.DegerTam("SELECT COUNT(*) FROM `kasa_gun` WHERE `id` = ?", id.Value) == 0) return;
         // An empty save relies on the save pipeline to recompute the day totals.
-        Sistem(() => app.Kaydet("kasa_gun", new CY.Veri.Kayit(), id.Value, null,
-            new CY.Veri.KaydetSecenek { Denetim = false, Sessiz = true }));
+        Sistem(() => app.Kaydet("kasa_gun", new Kayit(), id.Value, null,
+            new KaydetSecenek { Denetim = false, Sessiz = true }));
     }
 
     /// <summary>Kapalı kasa gününe işlenen kayıt için denetim: yetkisiz kullanıcı engellenir,
@@ -286,7 +284,7 @@ public static partial class Rk
             var k = app.Db.Satir("SELECT `tarih`, `kasa_no`, `durum` FROM `kasa_gun` WHERE `id` = ?", id);
             if (k is null || k.Metin("durum") == "acik") continue;
             var ad = Tr.TarihBicim(k["tarih"]) + " " + KasaAdi(k.Metin("kasa_no"));
-            if (!Yetkili(app)) throw new CY.Veri.Hata(ad + " günü kapatılmış; bu güne ait kayıtları yalnızca yönetici düzeltebilir.");
+            if (!Yetkili(app)) throw new Hata(ad + " günü kapatılmış; bu güne ait kayıtları yalnızca yönetici düzeltebilir.");
             // Writes in system context skip the warning, though non-admins are still blocked
             // above.
             if (!SistemMi()) app.Bildir("uyari", ad + " kapanmış bir kasa günü; değişiklik gün sonu tutarlarını yeniden hesapladı.");
@@ -302,7 +300,7 @@ public static partial class Rk
         return KasaBul(app, gun, gun == Tr.Bugun());
     }
 
-    public static List<DenetimSatiri> KasaDenetim(Uygulama app, CY.Veri.Kayit kasa)
+    public static List<DenetimSatiri> KasaDenetim(Uygulama app, Kayit kasa)
     {
         var db = app.Db;
         var id = kasa.Id;
@@ -324,23 +322,23 @@ public static partial class Rk
         }
         if (satislar.Count > 0)
         {
-            var ozel = satislar.ToDictionary(s => s.Id);
+            var fisler = satislar.ToDictionary(s => s.Id);
             List<object> ids = satislar.Select(static s => (object)s.Id).ToList();
-            var str = string.Join(",", Enumerable.Repeat("?", ids.Count));
+            var yerTutucular = string.Join(",", Enumerable.Repeat("?", ids.Count));
             foreach (var k in db.Satirlar(
                 "SELECT k.`satis_id`, SUM(k.`miktar` * k.`birim_fiyat` * COALESCE(k.`indirim_yuzde`,0) / 100) AS ind " +
-                "FROM `satis_kalem` k WHERE k.`satis_id` IN (" + str + ") AND COALESCE(k.`indirim_yuzde`,0) > 0 " +
+                "FROM `satis_kalem` k WHERE k.`satis_id` IN (" + yerTutucular + ") AND COALESCE(k.`indirim_yuzde`,0) > 0 " +
                 "GROUP BY k.`satis_id`", ids))
             {
-                var s = ozel.GetValueOrDefault(k.Tam("satis_id"));
+                var s = fisler.GetValueOrDefault(k.Tam("satis_id"));
                 liste.Add(new(s?.Metin("tarih_saat") ?? string.Empty, "Satır indirimi",
                     s?.Id, s?.Metin("fis_no") ?? string.Empty, null, null, k.Ondalik("ind")));
             }
             foreach (var d in db.Satirlar(
                 "SELECT * FROM `sistem_kayit` WHERE `varlik` = 'satis' AND " +
-                "`kayit_id` IN (" + str + ") AND `islem` IN ('satir_sil','guncelle') ORDER BY `id`", ids))
+                "`kayit_id` IN (" + yerTutucular + ") AND `islem` IN ('satir_sil','guncelle') ORDER BY `id`", ids))
             {
-                var s = ozel.GetValueOrDefault(d.Tam("kayit_id"));
+                var s = fisler.GetValueOrDefault(d.Tam("kayit_id"));
                 liste.Add(new(d.Metin("tarih"),
                     d.Metin("islem") == "satir_sil" ? "Satır silme" : "Fiş değiştirildi",
                     s?.Id, s?.Metin("fis_no") ?? string.Empty, d.MetinVeyaNull("ozet"), d.MetinVeyaNull("kullanici_ad")));
@@ -380,9 +378,9 @@ public static partial class Rk
         var onceki = new Dictionary<string, object?>(StringComparer.Ordinal);
         // Previous values are saved before overwriting, so nested contexts unwind correctly. Keys
         // that were absent are restored as null rather than removed.
-        foreach (var (c, d) in degerler) { onceki[c] = Ctx(c); CtxYaz(c, d); }
+        foreach (var (anahtar, deger) in degerler) { onceki[anahtar] = Ctx(anahtar); CtxYaz(anahtar, deger); }
         try { return fn(); }
-        finally { foreach (var (m, k) in onceki) CtxYaz(m, k); }
+        finally { foreach (var (anahtar, deger) in onceki) CtxYaz(anahtar, deger); }
     }
     public static void Baglamda(IReadOnlyDictionary<string, object?> degerler, Action fn)
         => Baglamda<int>(degerler, () => { fn(); return 0; });

@@ -21,6 +21,6 @@ public static partial class Rk
     public sealed record UblFatura(string FaturaNo, string Ettn, string Tarih, string Vade, string Tur,
         UblTaraf Tedarikci, IReadOnlyList<UblKalem> Kalemler, decimal Odenecek, decimal KdvToplam);
 
-    public sealed partial record SiparisSatiri(Kayit Urun, decimal Stok, decimal Kritik, bool Kritikte, decimal Satis28,
+    public sealed record SiparisSatiri(Kayit Urun, decimal Stok, decimal Kritik, bool Kritikte, decimal Satis28,
         decimal Gunluk, int Sure, decimal Oneri, long? Koli, long KoliIci, decimal Tutar);
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using CY.Belge;
 using CY.Veri;
 
 namespace RafKasaMarket
@@ -58,10 +57,10 @@ namespace RafKasaMarket
                 // to whole cases; for example, 8 needed with 6 per case becomes 12.
                 decimal oneriMik = terazi ? Y(miktar, 1)
                     : Math.Ceiling(miktar / koli) * koli;
-                long tedarikciKey = u.Tam("varsayilan_tedarikci_id");
+                long varsayilanTedarikciId = u.Tam("varsayilan_tedarikci_id");
                 List<SiparisSatiri> satirlar;
                 // Lines are grouped under the product's default supplier id.
-                if (!sonuc.TryGetValue(tedarikciKey, out satirlar)) sonuc[tedarikciKey] = satirlar = new List<SiparisSatiri>();
+                if (!sonuc.TryGetValue(varsayilanTedarikciId, out satirlar)) sonuc[varsayilanTedarikciId] = satirlar = new List<SiparisSatiri>();
                 // The last purchase cost is used when it is non-zero; otherwise the average cost
                 // is used.
                 decimal maliyet = u.Ondalik("son_alis_maliyeti") != 0 ? u.Ondalik("son_alis_maliyeti") : u.Ondalik("ortalama_maliyet");
@@ -298,7 +297,7 @@ namespace RafKasaMarket
 
         /// <summary>En eski borçtan bu yana geçen gün sayısı; borç yoksa null.</summary>
         public static object MusteriGecikme(Kayit k) =>
-            k.Bos("en_eski_borc_tarihi") ? null : (object)(long)Math.Max(0, Tr.GunFarki(k.Metin("en_eski_borc_tarihi"), Tr.Bugun()));
+            k.Bos("en_eski_borc_tarihi") ? null : (long)Math.Max(0, Tr.GunFarki(k.Metin("en_eski_borc_tarihi"), Tr.Bugun()));
 
         public static string MusteriSatirRengi(Kayit k)
         {
@@ -335,51 +334,51 @@ namespace RafKasaMarket
             // When no item list is passed, an existing receipt's saved items are used; a new
             // receipt gets an empty list.
             List<Kayit> kal = kalemler ?? (eski == null ? new List<Kayit>() : app.Kalemler("satis", eski.Id));
-            decimal ara = s.Ondalik("ara_toplam"), fis = s.Ondalik("fis_indirimi");
+            decimal ara = s.Ondalik("ara_toplam"), fisIndirimi = s.Ondalik("fis_indirimi");
             // The receipt discount must lie between 0 and the subtotal, with 0.004 of rounding
             // slack.
-            if (fis < 0 || fis > ara + 0.004m)
+            if (fisIndirimi < 0 || fisIndirimi > ara + 0.004m)
                 throw new Hata("Fiş indirimi ara toplamdan büyük olamaz.");
-            decimal netToplam = Y(ara - fis, 2);
+            decimal netToplam = Y(ara - fisIndirimi, 2);
             // The receipt discount is spread over the lines in proportion. For example, a subtotal
             // of 200 with a discount of 20 gives 0.1, so a 50 line counts as 45.
-            decimal payOran = ara > 0 ? fis / ara : 0m;
+            decimal indirimOrani = ara > 0 ? fisIndirimi / ara : 0m;
             decimal kdv = 0m, brut = 0m;
             foreach (Kayit k in kal)
             {
-                decimal tut = k.Ondalik("tutar") * (1m - payOran), oran = k.Ondalik("kdv_orani");
+                decimal tutar = k.Ondalik("tutar") * (1m - indirimOrani), oran = k.Ondalik("kdv_orani");
                 // VAT is extracted from a VAT-inclusive amount: 45 at 20% contains 7.5.
-                kdv += tut * oran / (100m + oran);
-                decimal mlyt = Cevir.NullVeyaBos(k["birim_maliyet"])
+                kdv += tutar * oran / (100m + oran);
+                decimal maliyet = Cevir.NullVeyaBos(k["birim_maliyet"])
                     ? app.Db.DegerOndalik("SELECT `ortalama_maliyet` FROM `urun` WHERE `id` = ?", k.Tam("urun_id")) : k.Ondalik("birim_maliyet");
                 // Gross profit is each line's net-of-VAT amount minus its quantity times cost.
                 // Cost falls back to the product's average cost when the line has none.
-                brut += tut / (1m + oran / 100m) - k.Ondalik("miktar") * mlyt;
+                brut += tutar / (1m + oran / 100m) - k.Ondalik("miktar") * maliyet;
             }
             // Profit and turnover count positive for sales and negative for returns. Cancelled and
             // parked receipts count zero; VAT is stored unsigned.
-            int sgn = durum == "tamamlandi" ? 1 : durum == "iade" ? -1 : 0; // iptal/beklemede etkisiz
+            int isaret = durum == "tamamlandi" ? 1 : durum == "iade" ? -1 : 0; // iptal/beklemede etkisiz
             s["kdv_toplam"] = Y(kdv, 2);
-            s["brut_kar"] = Y(brut * sgn, 2);
-            s["net_ciro"] = Y(netToplam * sgn, 2);
+            s["brut_kar"] = Y(brut * isaret, 2);
+            s["net_ciro"] = Y(netToplam * isaret, 2);
             if (durum == "tamamlandi" || durum == "iade")
             {
                 if (kal.Count == 0) throw new Hata("Fişte en az bir ürün olmalı.");
-                decimal nakit = s.Ondalik("nakit"), kart = s.Ondalik("kart"), vada = s.Ondalik("veresiye");
-                if (nakit < 0 || kart < 0 || vada < 0) throw new Hata("Ödeme tutarları eksi olamaz.");
+                decimal nakit = s.Ondalik("nakit"), kart = s.Ondalik("kart"), veresiye = s.Ondalik("veresiye");
+                if (nakit < 0 || kart < 0 || veresiye < 0) throw new Hata("Ödeme tutarları eksi olamaz.");
                 // When no payment is entered, the whole total is taken as cash.
-                if (nakit + kart + vada < 0.005m)
+                if (nakit + kart + veresiye < 0.005m)
                 {
                     nakit = netToplam;
                     s["nakit"] = nakit;
                 }
                 // The payment split must match the net total within 0.009.
-                if (Math.Abs(nakit + kart + vada - netToplam) > 0.009m)
-                    throw new Hata("Ödeme toplamı (" + Tr.ParaBicim(nakit + kart + vada, "₺") + ") fiş toplamına (" + Tr.ParaBicim(netToplam, "₺") + ") eşit olmalı.");
+                if (Math.Abs(nakit + kart + veresiye - netToplam) > 0.009m)
+                    throw new Hata("Ödeme toplamı (" + Tr.ParaBicim(nakit + kart + veresiye, "₺") + ") fiş toplamına (" + Tr.ParaBicim(netToplam, "₺") + ") eşit olmalı.");
                 if (!Cevir.NullVeyaBos(s["alinan_nakit"]) && s.Ondalik("alinan_nakit") + 0.004m < nakit)
                     throw new Hata("Müşteriden alınan nakit, nakit ödeme tutarından az olamaz.");
-                int turSayisi = new[] { nakit, kart, vada }.Count(x => x > 0.004m);
-                s["odeme_turu"] = turSayisi > 1 ? "karma" : kart > 0.004m ? "kart" : vada > 0.004m ? "veresiye" : "nakit";
+                int turSayisi = new[] { nakit, kart, veresiye }.Count(x => x > 0.004m);
+                s["odeme_turu"] = turSayisi > 1 ? "karma" : kart > 0.004m ? "kart" : veresiye > 0.004m ? "veresiye" : "nakit";
                 if (durum == "tamamlandi" && !sist && app.SektorAyarBool("okc_fis_zorunlu", false)
                     && s.Metin("okc_fis_no").Trim().Length == 0)
                     throw new Hata("ÖKC fiş numarasını girin.");
@@ -392,8 +391,8 @@ namespace RafKasaMarket
             if (durum == "tamamlandi" && tamYol)
             {
                 SatisKurallari(app, s, kal);
-                decimal vadaTl = s.Ondalik("veresiye");
-                if (vadaTl > 0.004m)
+                decimal veresiye = s.Ondalik("veresiye");
+                if (veresiye > 0.004m)
                 {
                     if (s.Bos("musteri_id")) throw new Hata("Veresiye satış için müşteri seçin.");
                     Kayit musteri = app.Db.Satir("SELECT * FROM `musteri` WHERE `id` = ?", s.Tam("musteri_id")) ?? throw new Hata("Müşteri bulunamadı.");
@@ -402,8 +401,8 @@ namespace RafKasaMarket
                     // The customer's previous credit on this same receipt is subtracted, so
                     // re-saving does not count it twice. For example, a balance of 500 that
                     // includes an old 100, with a new 150, gives 550.
-                    decimal eskiVada = eski != null && eskiDurum == "tamamlandi" && eski.Tam("musteri_id") == musteri.Id ? eski.Ondalik("veresiye") : 0m;
-                    decimal bakiyeTl = musteri.Ondalik("bakiye") - eskiVada + vadaTl;
+                    decimal eskiVeresiye = eski != null && eskiDurum == "tamamlandi" && eski.Tam("musteri_id") == musteri.Id ? eski.Ondalik("veresiye") : 0m;
+                    decimal bakiyeTl = musteri.Ondalik("bakiye") - eskiVeresiye + veresiye;
                     decimal limit = musteri.Ondalik("kredi_limiti");
                     // Going over the limit is blocked for other users. An authorised user passes,
                     // and the approval flag is set. A submitted flag counts only when the till
