@@ -98,7 +98,7 @@ public static class FaturaIsleSayfasi {
             return new object[] {
                 RkArayuz.Kalin(t.Metin("belge_no")), app.GorunumAdi("tedarikci", t.Tam("tedarikci_id")),
                 t.Metin("fatura_no"), Tr.TarihBicim(t["fatura_tarihi"]), Tr.ParaBicim(t["genel_toplam"]),
-                eslesmeyen > 0 ? (object)Rozet($"{eslesmeyen} satır eşleşmedi", "kirmizi") : Rozet("Hazır", "yesil")
+                eslesmeyen > 0 ? Rozet($"{eslesmeyen} satır eşleşmedi", "kirmizi") : Rozet("Hazır", "yesil")
             };
         }).ToList();
         var islenenler = app.Listele("alis_fatura", new Kosul { ["durum"] = "islendi" }, "fatura_tarihi DESC", 8);
@@ -107,7 +107,7 @@ public static class FaturaIsleSayfasi {
             Tr.TarihBicim(t["fatura_tarihi"]), Tr.ParaBicim(t["genel_toplam"]),
             RkArayuz.SecimRozeti(app, "alis_fatura", "odeme_durumu", t["odeme_durumu"])
         }).ToList();
-        object bir = Dikey(16, hata, yuklemeKart,
+        return Dikey(16, hata, yuklemeKart,
             Kart(Tablo(new TabloSutunu[] {
                            new("Belge", false, "Auto", 0, false), new("Tedarikçi", false, "*", 0, true), new("Fatura no", false, "Auto", 0, false),
                            new("Tarih", false, "Auto", 0, false), new("Toplam", true, "Auto", 0, false), new("Eşleşme", false, "Auto", 0, false) },
@@ -118,7 +118,6 @@ public static class FaturaIsleSayfasi {
                            new("Toplam", true, "Auto", 0, false), new("Ödeme", false, "Auto", 0, false) },
                        islenenSatir, null, i => Gezgin.Ac("alis_fatura", islenenler[i].Id), "Henüz işlenmiş fatura yok.", true, null, false),
                 "Son işlenen faturalar"));
-        return bir;
     }
 
     static object EslestirmeEkrani(Uygulama app, SayfaBaglami b, Kayit f) {
@@ -169,16 +168,16 @@ public static class FaturaIsleSayfasi {
             // type and no product shows "Eşleşmedi".
             Border? eslesmeRozet = eslesmeEtiket is { Length: > 0 } && EslesmeRozetleri.TryGetValue(eslesmeEtiket, out var e)
                 ? Rozet(e.Etiket, e.Ton) : bagli == null ? Rozet("Eşleşmedi", "kirmizi") : null;
-            var faktura = new StackPanel();
-            faktura.Children.Add(Yazi(k.Metin("xml_urun_adi"), false, 12.8, true, true));
+            var faturaHucre = new StackPanel();
+            faturaHucre.Children.Add(Yazi(k.Metin("xml_urun_adi"), false, 12.8, true, true));
             var kod = string.Join(" · ", new[] {
                 k.Bos("tedarikci_kodu") ? null : $"Kod {k.Metin("tedarikci_kodu")}",
                 k.Bos("barkod") ? null : k.Metin("barkod")
             }.Where(x => x != null));
-            if (kod.Length > 0) faktura.Children.Add(Yazi(kod, true, 11.5, false, true));
+            if (kod.Length > 0) faturaHucre.Children.Add(Yazi(kod, true, 11.5, false, true));
             if (eslesmeRozet != null) {
                 eslesmeRozet.Margin = new Thickness(0, 4, 0, 0);
-                faktura.Children.Add(eslesmeRozet);
+                faturaHucre.Children.Add(eslesmeRozet);
             }
 
             var carpanKutu = new TextBox { Text = Tr.SayiKisa(k["carpan"], 3), Width = 70, TextAlignment = TextAlignment.Right, ToolTip = "Çarpan (1 fatura birimi = ? stok birimi)" };
@@ -256,7 +255,7 @@ public static class FaturaIsleSayfasi {
                 Kalem = k, Urun = secim, Yeni = yeniG, YeniAd = yeniAd, Kategori = kategori, Carpan = carpanKutu, Fiyat = fiyat,
                 Skt = skt, TarihTipi = tarihTipi, PartiNo = partiNo
             });
-            satirlar.Add(new object[] { (i + 1).ToString(Inv), faktura, urunHucre, carpanHucre, maliyet, fiyatHucre, fiyat, sktHucre });
+            satirlar.Add(new object[] { (i + 1).ToString(Inv), faturaHucre, urunHucre, carpanHucre, maliyet, fiyatHucre, fiyat, sktHucre });
         }
 
         var eslesmeyen = kalemler.Count(k => k.Bos("urun_id"));
@@ -315,9 +314,7 @@ public static class FaturaIsleSayfasi {
             var yeniUrun = 0;
             var guncel = new List<Kayit>();
             // Runs inside one database transaction, so the product inserts, line updates and
-            // invoice status change are kept or discarded together. The counter and list are reset
-            // at the start because the delegate may run more than once, and a retry must not
-            // double-count new products or add lines twice.
+            // invoice status change are kept or discarded together.
             if (!RkArayuz.Dene(app, () => app.Db.Islem(() => {
                 yeniUrun = 0;
                 guncel.Clear();
@@ -341,7 +338,7 @@ public static class FaturaIsleSayfasi {
                         if (katId == 0)
                             katId = app.Db.DegerTam("SELECT `id` FROM `urun_kategori` ORDER BY `sira`, `id` LIMIT 1");
                         var barkod = Regex.Replace(k.Metin("barkod"), @"\D", "");
-                        var ys = new Kayit {
+                        var urunKaydi = new Kayit {
                             ["ad"] = g.YeniAd.Text.Trim() is { Length: > 0 } adText ? adText : k.Metin("xml_urun_adi"),
                             ["barkod"] = barkod.Length > 0 && Rk.EanGecerli(barkod) && Rk.BarkodBul(app, barkod) == null ? barkod : null,
                             ["kategori_id"] = katId,
@@ -352,7 +349,7 @@ public static class FaturaIsleSayfasi {
                             ["aktif"] = 1
                         };
                         var fiyat = Tr.SayiCoz(g.Fiyat.Text);
-                        var kural = ys.Kopya();
+                        var kural = urunKaydi.Kopya();
                         // The target margin is cleared only on the copy used for the price rule.
                         // The suggested price then follows the category or general rule rather
                         // than a margin carried over, and the new product record itself is left
@@ -361,8 +358,8 @@ public static class FaturaIsleSayfasi {
                         // A typed price greater than zero wins. Otherwise, including when the
                         // field is empty, zero or unparsable, the suggested price for the net cost
                         // is used, so a new product never gets an empty sale price.
-                        ys["satis_fiyati"] = fiyat is > 0 ? fiyat : Rk.OnerilenFiyat(app, kural, k.Ondalik("net_birim_maliyet"));
-                        k["urun_id"] = app.Kaydet("urun", ys, null, null, KaydetSecenek.SessizSecenek);
+                        urunKaydi["satis_fiyati"] = fiyat is > 0 ? fiyat : Rk.OnerilenFiyat(app, kural, k.Ondalik("net_birim_maliyet"));
+                        k["urun_id"] = app.Kaydet("urun", urunKaydi, null, null, KaydetSecenek.SessizSecenek);
                         k["eslesme"] = "elle";
                         // For a new product the sale price has already been written on the product
                         // itself. Clearing the line's price avoids a second price change for the
@@ -401,11 +398,11 @@ public static class FaturaIsleSayfasi {
                 // These counts are read after the transaction has committed. They are matched by
                 // document number, and price changes for newly opened products are excluded from
                 // the first count.
-                var fiyatKarti = app.Db.DegerTam("SELECT COUNT(*) FROM `fiyat_degisim` WHERE `kaynak_belge` = ? AND `sebep` <> 'yeni_urun'", f.Metin("belge_no"));
+                var fiyatDegisikligi = app.Db.DegerTam("SELECT COUNT(*) FROM `fiyat_degisim` WHERE `kaynak_belge` = ? AND `sebep` <> 'yeni_urun'", f.Metin("belge_no"));
                 var onayda = app.Db.DegerTam("SELECT COUNT(*) FROM `fiyat_degisim` WHERE `kaynak_belge` = ? AND `onay_durumu` = 'onay_bekliyor'", f.Metin("belge_no"));
                 app.Bildir("basari", $"{f.Metin("belge_no")} işlendi: {girdiler.Count} satır stoka ve maliyete işlendi"
                     + (yeniUrun > 0 ? $", {yeniUrun} yeni ürün açıldı" : "")
-                    + (fiyatKarti > 0 ? $", {fiyatKarti} fiyat değişikliği" + (onayda > 0 ? $" ({onayda} tanesi patron onayında)" : " etiket kuyruğuna eklendi") : "") + ".");
+                    + (fiyatDegisikligi > 0 ? $", {fiyatDegisikligi} fiyat değişikliği" + (onayda > 0 ? $" ({onayda} tanesi patron onayında)" : " etiket kuyruğuna eklendi") : "") + ".");
                 Gezgin.Ac("alis_fatura", id);
             }
             else {

@@ -66,16 +66,16 @@ public static class FiyatEtiketSayfasi
         {
             var secilen = urunler.Where((_, i) => secimler[i].IsChecked == true).ToList();
             if (secilen.Count == 0) throw new Hata("Fiyatı değişecek ürünleri seçin.");
-            var y = yontem.SeciliDeger ?? "yuzde";
-            var d = Tr.SayiCoz(deger.Deger);
-            if (y != "oneri" && d is null) throw new Hata("Yüzde ya da fiyat değerini girin.");
+            var secilenYontem = yontem.SeciliDeger ?? "yuzde";
+            var girilenDeger = Tr.SayiCoz(deger.Deger);
+            if (secilenYontem != "oneri" && girilenDeger is null) throw new Hata("Yüzde ya da fiyat değerini girin.");
             var degisen = 0;
             // One transaction: a rule refusing one product leaves none of them changed.
             app.Db.Islem(() =>
             {
                 foreach (var u in secilen)
                 {
-                    var yeni = Rk.TopluFiyat(app, u, y, d ?? 0m);
+                    var yeni = Rk.TopluFiyat(app, u, secilenYontem, girilenDeger ?? 0m);
                     if (Math.Abs(yeni - u.Ondalik("satis_fiyati")) < 0.005m) continue;
                     // The reason goes through the context, so the price history row and the label
                     // queue follow from the product's own save rules.

@@ -141,7 +141,7 @@ public static class GunSonuSayfasi
             void ToplamHesapla(bool banknottan)
             {
                 if (guncelleniyor) return;
-                bool bosmu = false;
+                bool dokumBasladi = false;
                 decimal gercek = 0;
                 foreach (var (_, deger, adet, tutar) in adetler)
                 {
@@ -152,11 +152,11 @@ public static class GunSonuSayfasi
                     // Any non-empty count box, even one holding "0" or unparsable text, counts as
                     // a started breakdown. Once a count box is touched, its sum replaces the
                     // counted cash. While all count boxes are empty, a typed total is left alone.
-                    if (adet.Text.Length > 0) bosmu = true;
+                    if (adet.Text.Length > 0) dokumBasladi = true;
                     gercek += a * deger;
                     tutar.Text = Tr.ParaBicim(a * deger, "₺");
                 }
-                if (bosmu && banknottan)
+                if (dokumBasladi && banknottan)
                 {
                     // The guard flag stops the write to the counted-cash box from firing its own
                     // TextChanged and recalculating again. Only a change in a note or coin count
@@ -219,18 +219,18 @@ public static class GunSonuSayfasi
         {
             // A closed day is judged on its stored difference, using the same strict "greater than
             // tolerance" rule as the live view.
-            bool fark = Math.Abs(kasa.Ondalik("fark")) > tol;
+            bool toleransAsildi = Math.Abs(kasa.Ondalik("fark")) > tol;
             var ozet = Ui.TanimListesi(new Dictionary<string, object?>
             {
                 ["Sayılan nakit"] = Tr.ParaBicim(kasa["sayilan_nakit"], "₺"),
-                ["Kasa farkı"] = RkArayuz.Kalin(Tr.ParaBicim(kasa["fark"], "₺"), fark ? "DangerBrush" : null),
+                ["Kasa farkı"] = RkArayuz.Kalin(Tr.ParaBicim(kasa["fark"], "₺"), toleransAsildi ? "DangerBrush" : null),
                 ["ÖKC Z no / toplamı"] = (kasa.Metin("okc_z_no") + " · " + Tr.ParaBicim(kasa["okc_z_toplam"], "₺")).Trim(' ', '·'),
                 ["ÖKC farkı"] = Tr.ParaBicim(kasa["okc_fark"], "₺"),
                 ["Banknot dökümü"] = kasa.Metin("nakit_dokumu"),
                 ["Açıklama"] = kasa.Metin("aciklama"),
                 ["Durum"] = RkArayuz.SecimRozeti(app, "kasa_gun", "durum", kasa["durum"])
             }, 2);
-            var giris = Ui.Dikey(14, ozet);
+            var kapanis = Ui.Dikey(14, ozet);
             if (admin)
             {
                 var butonlar = new WrapPanel();
@@ -255,9 +255,9 @@ public static class GunSonuSayfasi
                     app.Bildir("uyari", "Kasa günü yeniden açıldı; düzeltmeden sonra tekrar kapatın.");
                     RkArayuz.Git(b, new { id });
                 }));
-                giris.Children.Add(butonlar);
+                kapanis.Children.Add(butonlar);
             }
-            dokumAlani = giris;
+            dokumAlani = kapanis;
         }
 
         var icerik = Ui.Dikey(16, cubuk, hata);

@@ -23,8 +23,8 @@ public static class HizliSatisSayfasi
         {
             // An id from ?v=satis wins over ?fis=<id>.
             long fisId = id != 0 ? id : RkArayuz.Id(b, "fis");
-            var fis0 = fisId != 0 ? app.Bul("satis", fisId) : null;
-            if (fis0 != null) return FisEkrani(app, b, fis0);
+            var fis = fisId != 0 ? app.Bul("satis", fisId) : null;
+            if (fis != null) return FisEkrani(app, b, fis);
             // When the receipt is not found, the flow falls through to the return and sale screens
             // instead of stopping.
             app.Bildir("hata", "Fiş bulunamadı.");
@@ -79,7 +79,7 @@ public static class HizliSatisSayfasi
                 // this cart.
                 bekId = cagirId;
                 // A customer id of 0 means no customer.
-                musteri = bek.Tam("musteri_id") == 0 ? (long?)null : bek.Tam("musteri_id");
+                musteri = bek.Tam("musteri_id") == 0 ? null : bek.Tam("musteri_id");
                 // An empty string means no receipt discount. A positive value is formatted with 2
                 // decimals for the input field.
                 fisIndirimi = bek.Ondalik("fis_indirimi") > 0 ? RkArayuz.SayiMetni(bek["fis_indirimi"], 2) : "";
@@ -149,14 +149,14 @@ public static class HizliSatisSayfasi
         sutun.Children.Add(Cizgi(siyah));
 
         // Bold total rows are drawn larger, 15 instead of 12.
-        foreach (var (sol, sac, kalin) in f.Toplamlar)
-            sutun.Children.Add(SatirIki(sol, sac, kalin ? 15 : 12, kalin, null));
-        foreach (var (sol, sac) in f.Kdv) sutun.Children.Add(SatirIki(sol, sac, 11, false, soluk));
+        foreach (var (sol, sag, kalin) in f.Toplamlar)
+            sutun.Children.Add(SatirIki(sol, sag, kalin ? 15 : 12, kalin, null));
+        foreach (var (sol, sag) in f.Kdv) sutun.Children.Add(SatirIki(sol, sag, 11, false, soluk));
         // The separator and payment block appear only when there are payments.
         if (f.Odemeler.Count > 0)
         {
             sutun.Children.Add(Cizgi(siyah));
-            foreach (var (sol, sac) in f.Odemeler) sutun.Children.Add(SatirIki(sol, sac, 12, false, null));
+            foreach (var (sol, sag) in f.Odemeler) sutun.Children.Add(SatirIki(sol, sag, 12, false, null));
         }
         if (f.Musteri != null)
         {
@@ -225,12 +225,12 @@ public static class HizliSatisSayfasi
         var iadeli = new Dictionary<long, decimal>();
         // Only receipts in state 'iade' that point at this source are counted, so returns in any
         // other state do not reduce what is still returnable.
-        foreach (var srw in app.Db.Satirlar(
+        foreach (var satir in app.Db.Satirlar(
             "SELECT k.`urun_id`, SUM(k.`miktar`) AS m FROM `satis_kalem` k " +
             "JOIN `satis` s ON s.`id` = k.`satis_id` " +
             "WHERE s.`iade_kaynak_id` = ? AND s.`durum` = 'iade' GROUP BY k.`urun_id`",
             kaynak.Id))
-            iadeli[srw.Tam("urun_id")] = srw.Ondalik("m");
+            iadeli[satir.Tam("urun_id")] = satir.Ondalik("m");
 
         var hata = RkArayuz.HataAlani();
         var toplamYazi = Ui.Yazi("0,00 ₺", kalin: true, boyut: 20);

@@ -29,7 +29,7 @@ public sealed class KasaEkrani : UserControl
     private readonly Dictionary<long, Kayit> _musteriler = new();
     private readonly bool _yetkili, _okcZorunlu, _sktEngel;
     private readonly decimal _faturaSiniri;
-    private readonly (List<string> Agirlik, List<string> Adet) _onekler;
+    private readonly (List<string> Agirlik, List<string> Fiyat) _onekler;
     private readonly string _alkolBas, _alkolBit;
     private readonly WrapPanel _sonuc = new();
     private readonly Border _mesaj = new() { CornerRadius = new CornerRadius(8), Padding = new Thickness(12, 8, 12, 8), Visibility = Visibility.Collapsed };
@@ -146,7 +146,7 @@ public sealed class KasaEkrani : UserControl
                 u.Bool("alkol_mu"), u.Bool("tutun_mu"),
                 p != null && Rk.Kiyasla(p.Metin("skt"), bugun) < 0 ? p.Metin("tarih_tipi") : null,
                 p == null ? null : Tr.TarihBicim(p["skt"]),
-                p is { } pp && pp.Metin("durum") == "indirimde" && pp.Ondalik("indirimli_fiyat") > 0 ? pp.Ondalik("indirimli_fiyat") : null,
+                p != null && p.Metin("durum") == "indirimde" && p.Ondalik("indirimli_fiyat") > 0 ? p.Ondalik("indirimli_fiyat") : null,
                 u.Ondalik("stok_miktari"), u.Bool("sik_satilan")));
         }
 
@@ -230,12 +230,12 @@ public sealed class KasaEkrani : UserControl
         toplamDagilim.Children.Add(_ozet);
         toplamKart.Child = toplamDagilim;
 
-        var sag = new StackPanel();
-        sag.Children.Add(_musteri);
-        sag.Children.Add(_musteriBilgi);
+        var musteriAlani = new StackPanel();
+        musteriAlani.Children.Add(_musteri);
+        musteriAlani.Children.Add(_musteriBilgi);
         var paraUstuKutu = RkArayuz.EtiketliDeger("Para üstü", _paraUstu);
         var odeme = Form(
-            (sag, AlanGenisligi.Tam),
+            (musteriAlani, AlanGenisligi.Tam),
             (_fisIndirimi, AlanGenisligi.Yarim),
             (_okc, AlanGenisligi.Yarim),
             (_nakit, AlanGenisligi.Ucte),
@@ -244,7 +244,7 @@ public sealed class KasaEkrani : UserControl
             (_alinan, AlanGenisligi.Yarim),
             (paraUstuKutu, AlanGenisligi.Yarim),
             (_onaySifre, AlanGenisligi.Tam));
-        var odemeDugmeleri = new UniformGrid2();
+        var odemeDugmeleri = new IkiSutunluIzgara();
         odemeDugmeleri.Ekle(Buyuk("F9 · Nakit", "basari", () => Odeme("nakit")));
         odemeDugmeleri.Ekle(Buyuk("F10 · Kart", "ana", () => Odeme("kart")));
         odemeDugmeleri.Ekle(Buyuk("F11 · Veresiye", "ikincil", () => Odeme("veresiye")));
@@ -264,13 +264,13 @@ public sealed class KasaEkrani : UserControl
         islemGrid.Children.Add(bekle);
         Grid.SetColumn(temizle, 2);
         islemGrid.Children.Add(temizle);
-        var sag2 = Dikey(12, toplamKart, odeme, _uyarilar, odemeDugmeleri, tamamla, islemGrid,
+        var sag = Dikey(12, toplamKart, odeme, _uyarilar, odemeDugmeleri, tamamla, islemGrid,
             new Expander { Header = "Kısayollar", Content = Dikey(4,
                 Yazi("Enter: boş barkodda satışı tamamlar", true, 12, false, true),
                 Yazi("3*8690…: 3 adet ekler · *2: son satırı 2 yapar", true, 12, false, true),
                 Yazi("F2 müşteri · F4 beklet · F8 iade · F9 nakit · F10 kart · F11 veresiye · F12 karma · Del son satırı sil", true, 12, false, true),
-                Yazi("Terazi barkodu (" + string.Join(", ", _onekler.Agirlik.Concat(_onekler.Adet)) + " önekli) otomatik çözülür.", true, 12, false, true)) });
-        dis.Children.Add(Kolonlar((Kart(sol), 1.65), (Kart(sag2), 1)));
+                Yazi("Terazi barkodu (" + string.Join(", ", _onekler.Agirlik.Concat(_onekler.Fiyat)) + " önekli) otomatik çözülür.", true, 12, false, true)) });
+        dis.Children.Add(Kolonlar((Kart(sol), 1.65), (Kart(sag), 1)));
         var iade = Buton("İade al (F8)", "ikincil", "geri", IadeAc);
         var iadeDagilim = new Grid();
         iadeDagilim.ColumnDefinitions.Add(new ColumnDefinition());
@@ -294,9 +294,9 @@ public sealed class KasaEkrani : UserControl
         return d;
     }
 
-    private sealed class UniformGrid2 : System.Windows.Controls.Primitives.UniformGrid
+    private sealed class IkiSutunluIzgara : System.Windows.Controls.Primitives.UniformGrid
     {
-        public UniformGrid2() => Columns = 2;
+        public IkiSutunluIzgara() => Columns = 2;
 
         public void Ekle(Button b)
         {
@@ -316,20 +316,20 @@ public sealed class KasaEkrani : UserControl
         var satir = new WrapPanel();
         if (acikSatir != null)
         {
-            var kid = acikSatir.Id;
+            var kasaGunId = acikSatir.Id;
             RkArayuz.Ekle(satir, SimgeKarosu("hesap", "ana"));
             RkArayuz.Ekle(satir, RkArayuz.Paragraf((Rk.KasaAdi(acikSatir.Metin("kasa_no")), true), (" açık · " + _app.KullaniciAdi(acikSatir.TamVeyaNull("kasiyer")), false)));
             RkArayuz.Ekle(satir, Yazi("Açılış " + Tr.ParaBicim(acikSatir["acilis_nakit"]), true, 13, false, false));
             RkArayuz.Ekle(satir, Yazi("Fiş " + Tr.SayiBicim(acikSatir["fis_sayisi"], 0), true, 13, false, false));
             RkArayuz.Ekle(satir, RkArayuz.Paragraf(("Net satış ", false), (Tr.ParaBicim(acikSatir["toplam_satis"]), true)));
             RkArayuz.Ekle(satir, RkArayuz.Paragraf(("Kasada olması gereken ", false), (Tr.ParaBicim(acikSatir["beklenen_nakit"]), true)));
-            RkArayuz.Ekle(satir, Buton("Gün sonu", "hayalet", "hesap", () => Gezgin.Sayfa("gun-sonu", new { id = kid })));
+            RkArayuz.Ekle(satir, Buton("Gün sonu", "hayalet", "hesap", () => Gezgin.Sayfa("gun-sonu", new { id = kasaGunId })));
             return Kart(satir);
         }
 
         // Registers that already have a day row for today cannot be opened again.
-        var acikMi = _app.Db.Kolon("SELECT `kasa_no` FROM `kasa_gun` WHERE `tarih` = ?", bugun).Select(Cevir.Metin).ToHashSet(StringComparer.Ordinal);
-        var bos = Rk.Kasalar.Where(k => !acikMi.Contains(k.Key)).ToList();
+        var bugunAcilmis = _app.Db.Kolon("SELECT `kasa_no` FROM `kasa_gun` WHERE `tarih` = ?", bugun).Select(Cevir.Metin).ToHashSet(StringComparer.Ordinal);
+        var bos = Rk.Kasalar.Where(k => !bugunAcilmis.Contains(k.Key)).ToList();
         if (bos.Count == 0)
             return Uyari("Bugünkü tüm kasa günleri kapatılmış. Yeniden açmak için yöneticiye başvurun.", "uyari");
         var kasaNo = Secim(null, bos.Select(k => new SecimOgesi(k.Key, k.Value)), bos[0].Key);
@@ -365,8 +365,7 @@ public sealed class KasaEkrani : UserControl
         RkArayuz.Ekle(satir, Yazi("Son fiş", true, 13, false, false));
         RkArayuz.Ekle(satir, Baglanti(son.Metin("fis_no"), () => Gezgin.Ac("satis", id)));
         RkArayuz.Ekle(satir, RkArayuz.SecimRozeti(_app, "satis", "durum", son["durum"]));
-        var toplam = Yazi(Tr.ParaBicim(son["toplam"]), false, 24, true, false);
-        RkArayuz.Ekle(satir, toplam);
+        RkArayuz.Ekle(satir, Yazi(Tr.ParaBicim(son["toplam"]), false, 24, true, false));
         if (son.Ondalik("para_ustu") > 0)
             RkArayuz.Ekle(satir, RkArayuz.Paragraf(("Para üstü ", false), (Tr.ParaBicim(son["para_ustu"]), true)));
         if (son.Metin("durum") is "tamamlandi" or "iade")
@@ -478,16 +477,16 @@ public sealed class KasaEkrani : UserControl
         var brut = _sepet.Sum(s => s.Tutar);
         // The receipt discount is clamped to the range 0..gross, so the payable amount can never
         // go negative. The payable amount is rounded only after the discount.
-        var fisd = Math.Max(0, Math.Min(Tr.SayiCoz(_fisIndirimi.Deger) ?? 0, brut));
-        _toplamTutar = Rk.Y(brut - fisd, 2);
+        var fisIndirimi = Math.Max(0, Math.Min(Tr.SayiCoz(_fisIndirimi.Deger) ?? 0, brut));
+        _toplamTutar = Rk.Y(brut - fisIndirimi, 2);
         // VAT is taken out of VAT-inclusive line totals, with the receipt discount spread in
         // proportion. For example, 118 ₺ at 18% with a 10% receipt discount gives 118·0.9·18/118 =
         // 16.20 ₺.
-        var oran = brut > 0 ? fisd / brut : 0;
+        var oran = brut > 0 ? fisIndirimi / brut : 0;
         var kdv = _sepet.Sum(s => s.Tutar * (1 - oran) * s.Urun.Kdv / (100 + s.Urun.Kdv));
         _toplam.Text = Tr.ParaBicim(_toplamTutar);
         _ozet.Text = _sepet.Count + " kalem · ara toplam " + Tr.ParaBicim(brut) +
-                     (fisd > 0 ? " · indirim " + Tr.ParaBicim(fisd) : "") + " · KDV " + Tr.ParaBicim(kdv);
+                     (fisIndirimi > 0 ? " · indirim " + Tr.ParaBicim(fisIndirimi) : "") + " · KDV " + Tr.ParaBicim(kdv);
         OdemeGuncelle();
         Uyarilar();
     }
@@ -496,7 +495,7 @@ public sealed class KasaEkrani : UserControl
     {
         var t = new TextBox { Text = deger, Width = genislik, TextAlignment = TextAlignment.Right, VerticalContentAlignment = VerticalAlignment.Center };
         var ilk = deger;
-        void son()
+        void Uygula()
         {
             // Ciz runs only when the text really changed. The redraw is queued at Background
             // priority so the row is rebuilt after the current event ends.
@@ -506,12 +505,12 @@ public sealed class KasaEkrani : UserControl
             Dispatcher.BeginInvoke(Ciz, DispatcherPriority.Background);
         }
 
-        t.LostFocus += (_, _) => son();
+        t.LostFocus += (_, _) => Uygula();
         t.PreviewKeyDown += (_, e) =>
         {
             if (e.Key != Key.Enter) return;
             e.Handled = true;
-            son();
+            Uygula();
             _barkod.Kutu.Focus();
         };
         return t;
@@ -543,7 +542,7 @@ public sealed class KasaEkrani : UserControl
         LimitKontrol();
     }
 
-    private static decimal S(MetinAlani a) => Tr.SayiCoz(a.Deger) ?? 0;
+    private static decimal Tutar(MetinAlani a) => Tr.SayiCoz(a.Deger) ?? 0;
 
     private static string SayiYaz(decimal n, int basamak) => Rk.Y(n, basamak).ToString("0." + new string('#', basamak), Inv).Replace('.', ',');
 
@@ -553,8 +552,8 @@ public sealed class KasaEkrani : UserControl
         // as cash. This matches what Gonder fills in on completion.
         var nakit = _odemeModu == null && _nakit.Deger.Length == 0 && _kart.Deger.Length == 0 && _veresiye.Deger.Length == 0
             ? _toplamTutar
-            : S(_nakit);
-        var alinan = S(_alinan);
+            : Tutar(_nakit);
+        var alinan = Tutar(_alinan);
         // Change is never negative. Paying too little shows 0 here, and Gonder is where it gets
         // rejected.
         _paraUstu.Text = Tr.ParaBicim(alinan > nakit ? alinan - nakit : 0);
@@ -581,7 +580,7 @@ public sealed class KasaEkrani : UserControl
             _musteriBilgi.SetResourceReference(TextBlock.ForegroundProperty, durum != "aktif" ? "DangerBrush" : "MutedBrush");
         }
 
-        var veresiyeTutar = S(_veresiye);
+        var veresiyeTutar = Tutar(_veresiye);
         // The 0.004 tolerance stops rounding leftovers from firing the check. A limit of 0 means
         // no limit, so it never needs approval. Authorised users always skip this check.
         var asim = m != null && veresiyeTutar > 0 && m.Ondalik("kredi_limiti") > 0 &&
@@ -648,7 +647,7 @@ public sealed class KasaEkrani : UserControl
         // go on to the name search.
         if (kod.Length != 13 || !kod.All(char.IsAsciiDigit)) return null;
         var onek = kod[..2];
-        var tip = _onekler.Agirlik.Contains(onek) ? 'a' : _onekler.Adet.Contains(onek) ? 'f' : ' ';
+        var tip = _onekler.Agirlik.Contains(onek) ? 'a' : _onekler.Fiyat.Contains(onek) ? 'f' : ' ';
         if (tip == ' ') return null;
         // Positions 2–6 hold the PLU and 7–11 hold the value. The last digit, the check digit, is
         // ignored. The slices are all digits by the guard above, so long.Parse cannot throw here.
@@ -665,7 +664,7 @@ public sealed class KasaEkrani : UserControl
             : (u, u.Fiyat > 0 ? Rk.Y(deger / 100m / u.Fiyat, 3) : 0, null);
     }
 
-    private void Ekle(KatalogUrunu? u, decimal m, string barkod, bool birlestir)
+    private void Ekle(KatalogUrunu? u, decimal miktar, string barkod, bool birlestir)
     {
         if (u == null) return;
         // Blocks are checked before the quantity test, so a banned item is refused even with a bad
@@ -695,7 +694,7 @@ public sealed class KasaEkrani : UserControl
             Mesaj("«" + u.Ad + "» SKT indirimli fiyattan eklendi: " + Tr.ParaBicim(indirimli), "bilgi");
         }
 
-        if (m <= 0)
+        if (miktar <= 0)
         {
             Mesaj("Miktar sıfır olamaz.", "hata");
             return;
@@ -709,14 +708,14 @@ public sealed class KasaEkrani : UserControl
             mevcut = _sepet.LastOrDefault(s => s.Urun.Id == u.Id && s.Fiyat == fiyat && s.Indirim == 0);
         if (mevcut != null)
         {
-            mevcut.Miktar = Rk.Y(mevcut.Miktar + m, 3);
+            mevcut.Miktar = Rk.Y(mevcut.Miktar + miktar, 3);
             // The merged line is moved to the end, so "*2" and Delete act on it.
             _sepet.Remove(mevcut);
             _sepet.Add(mevcut); // yine okutulan ürün listenin sonuna gelir
         }
         else
         {
-            _sepet.Add(new SepetSatiri(u, Rk.Y(m, 3), fiyat, 0, barkod));
+            _sepet.Add(new SepetSatiri(u, Rk.Y(miktar, 3), fiyat, 0, barkod));
         }
 
         Ciz();
@@ -730,13 +729,13 @@ public sealed class KasaEkrani : UserControl
         var miktar = 1m;
         // "*n" sets the last line's quantity instead of adding. A value of 0 or one that will not
         // parse falls back to 1.
-        var ekle = Regex.Match(metin, @"^\*\s*(\d+(?:[.,]\d+)?)$");
-        if (ekle.Success)
+        var sonSatirMiktari = Regex.Match(metin, @"^\*\s*(\d+(?:[.,]\d+)?)$");
+        if (sonSatirMiktari.Success)
         {
             if (_sepet.Count > 0)
             {
                 var son = _sepet[^1];
-                son.Miktar = Rk.Y(Tr.SayiCoz(ekle.Groups[1].Value) ?? 0, 3);
+                son.Miktar = Rk.Y(Tr.SayiCoz(sonSatirMiktari.Groups[1].Value) ?? 0, 3);
                 if (son.Miktar <= 0) son.Miktar = 1;
                 Ciz();
             }
@@ -761,15 +760,15 @@ public sealed class KasaEkrani : UserControl
             return;
         }
 
-        if (TeraziCoz(metin) is { } taraziCozum)
+        if (TeraziCoz(metin) is { } teraziCozum)
         {
-            if (taraziCozum.Urun == null)
+            if (teraziCozum.Urun == null)
             {
-                Mesaj("Terazi barkodu okundu ama PLU " + taraziCozum.Plu + " tanımlı bir ürün yok.", "hata");
+                Mesaj("Terazi barkodu okundu ama PLU " + teraziCozum.Plu + " tanımlı bir ürün yok.", "hata");
                 return;
             }
 
-            Ekle(taraziCozum.Urun, taraziCozum.Miktar, metin, false);
+            Ekle(teraziCozum.Urun, teraziCozum.Miktar, metin, false);
             return;
         }
 
@@ -805,10 +804,10 @@ public sealed class KasaEkrani : UserControl
             ic.Children.Add(new TextBlock { Text = Tr.ParaBicim(urun.IndirimliFiyat ?? urun.Fiyat), FontWeight = FontWeights.Bold });
             d.Content = ic;
             // The quantity is copied so each button keeps the quantity that was scanned.
-            var tutar = miktar;
+            var butonMiktari = miktar;
             d.Click += (_, _) =>
             {
-                Ekle(urun, tutar, "", true);
+                Ekle(urun, butonMiktari, "", true);
                 _sonuc.Children.Clear();
                 _barkod.Kutu.Focus();
             };
@@ -918,7 +917,7 @@ public sealed class KasaEkrani : UserControl
                 _guncelleniyor = false;
             }
 
-            var odeme = S(_nakit) + S(_kart) + S(_veresiye);
+            var odeme = Tutar(_nakit) + Tutar(_kart) + Tutar(_veresiye);
             // The payments must match the receipt total to within 0.009 to allow for decimal
             // rounding in the input. Paying too much is rejected the same way as paying too
             // little.
@@ -928,7 +927,7 @@ public sealed class KasaEkrani : UserControl
                 return;
             }
 
-            if (S(_veresiye) > 0 && SeciliMusteri() == null)
+            if (Tutar(_veresiye) > 0 && SeciliMusteri() == null)
             {
                 Mesaj("Veresiye için müşteri seçin.", "hata");
                 _musteri.Odaklan();
@@ -951,7 +950,7 @@ public sealed class KasaEkrani : UserControl
 
             // The cash-received check runs only when something was entered. An empty box means
             // exact cash.
-            if (_alinan.Deger.Length > 0 && S(_alinan) + 0.004m < S(_nakit))
+            if (_alinan.Deger.Length > 0 && Tutar(_alinan) + 0.004m < Tutar(_nakit))
             {
                 Mesaj("Alınan nakit, nakit ödeme tutarından az.", "hata");
                 _alinan.Odaklan();
@@ -1007,16 +1006,16 @@ public sealed class KasaEkrani : UserControl
         if (e.Key == Key.Enter)
         {
             e.Handled = true;
-            var r = _barkod.Deger;
+            var metin = _barkod.Deger;
             _barkod.Deger = "";
             // Enter on an empty box completes the sale, but only when the basket is not empty.
-            if (r.Trim().Length == 0)
+            if (metin.Trim().Length == 0)
             {
                 if (_sepet.Count > 0) Gonder("tamamla");
                 return;
             }
 
-            Okut(r);
+            Okut(metin);
         }
         else if (e.Key == Key.Down && _sonuc.Children.Count > 0)
         {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using CY.Arayuz;
-using CY.Belge;
 using CY.Veri;
 
 namespace RafKasaMarket;
@@ -188,12 +187,12 @@ public sealed class RafKasaMarketSektoru : ArayuzSektoru
             g.Metin("durum") == "imha" || g.Ondalik("imha_miktari") > 0);
 
         // --- 14) BELGE + SAYFA / RAPOR ---
-        ArayuzUzantilari.BelgeYaz(d, "veresiye-ekstresi", RkBelgeler.VeresiyeEkstresi);
-        ArayuzUzantilari.BelgeYaz(d, "tahsilat-makbuzu", RkBelgeler.TahsilatMakbuzu);
-        ArayuzUzantilari.BelgeYaz(d, "gun-sonu-raporu", RkBelgeler.GunSonuRaporu);
-        ArayuzUzantilari.BelgeYaz(d, "sayim-tutanagi", RkBelgeler.SayimTutanagi);
-        ArayuzUzantilari.BelgeYaz(d, "imha-tutanagi", RkBelgeler.ImhaTutanagi);
-        ArayuzUzantilari.BelgeYaz(d, "tedarikci-ekstresi", RkBelgeler.TedarikciEkstresi);
+        d.BelgeYaz("veresiye-ekstresi", RkBelgeler.VeresiyeEkstresi);
+        d.BelgeYaz("tahsilat-makbuzu", RkBelgeler.TahsilatMakbuzu);
+        d.BelgeYaz("gun-sonu-raporu", RkBelgeler.GunSonuRaporu);
+        d.BelgeYaz("sayim-tutanagi", RkBelgeler.SayimTutanagi);
+        d.BelgeYaz("imha-tutanagi", RkBelgeler.ImhaTutanagi);
+        d.BelgeYaz("tedarikci-ekstresi", RkBelgeler.TedarikciEkstresi);
 
         // 8 sayfa: hizli-satis, gun-sonu, veresiye-defteri, fatura-isle, fiyat-etiket,
         //          skt-takip, siparis-onerisi, sayim-girisi.

@@ -238,7 +238,7 @@ namespace RafKasaMarket {
             decimal vadesiGecen = db.DegerOndalik("SELECT COALESCE(SUM(`genel_toplam` - COALESCE(`odenen`,0)),0) FROM `alis_fatura` WHERE `tedarikci_id` = ? AND `durum` = 'islendi' AND `odeme_durumu` <> 'odendi' AND `vade_tarihi` < ?", t.Id, bugun);
             // This is the amount due within the next 7 days, from today through today+7 inclusive.
             // It does not overlap the overdue sum, which uses strictly earlier dates.
-            decimal yedi = db.DegerOndalik("SELECT COALESCE(SUM(`genel_toplam` - COALESCE(`odenen`,0)),0) FROM `alis_fatura` WHERE `tedarikci_id` = ? AND `durum` = 'islendi' AND `odeme_durumu` <> 'odendi' AND `vade_tarihi` >= ? AND `vade_tarihi` <= ?", t.Id, bugun, Tr.TarihEkle(bugun, 7, "day"));
+            decimal yediGunVadeli = db.DegerOndalik("SELECT COALESCE(SUM(`genel_toplam` - COALESCE(`odenen`,0)),0) FROM `alis_fatura` WHERE `tedarikci_id` = ? AND `durum` = 'islendi' AND `odeme_durumu` <> 'odendi' AND `vade_tarihi` >= ? AND `vade_tarihi` <= ?", t.Id, bugun, Tr.TarihEkle(bugun, 7, "day"));
             // The suggestion is asked for this one supplier and returns a dictionary keyed by
             // supplier id. A missing key means zero products.
             int onerilen = Rk.SiparisOnerisi(app, t.Id).TryGetValue(t.Id, out var oneri) ? oneri.Count : 0;
@@ -247,7 +247,7 @@ namespace RafKasaMarket {
             return Ui.Bolum("Cari ve sipariş özeti", Ui.Dikey(10,
                 Ui.Izgara([Ui.Istatistik("Borcumuz", Tr.ParaBicim(bakiye), "cuzdan", bakiye > 0 ? "turuncu" : "yesil"),
                            Ui.Istatistik("Vadesi geçen", Tr.ParaBicim(vadesiGecen), "uyari", vadesiGecen > 0 ? "kirmizi" : "gri"),
-                           Ui.Istatistik("7 gün içinde vade", Tr.ParaBicim(yedi), "takvim", "sari"),
+                           Ui.Istatistik("7 gün içinde vade", Tr.ParaBicim(yediGunVadeli), "takvim", "sari"),
                            Ui.Istatistik("Sipariş önerisi", onerilen + " ürün", "sepet", "mavi", null, () => Gezgin.Sayfa("siparis-onerisi", new { tedarikci = id }))]),
                 Ui.Buton("Cari ekstre", "ikincil", "yazdir", () => Gezgin.Yazdir("tedarikci", id, "tedarikci-ekstresi"))));
         }
@@ -286,7 +286,7 @@ namespace RafKasaMarket {
                 string ayrinti = Tr.Kisalt(r.Ozet ?? string.Empty, 90) + kullanici;
                 // The receipt becomes a link only when the event has a sales id. Otherwise the
                 // receipt number is shown as plain text.
-                object fis = r.SatisId is long sid ? (object)Ui.Baglanti(r.FisNo, () => Gezgin.Ac("satis", sid)) : r.FisNo;
+                object fis = r.SatisId is long sid ? Ui.Baglanti(r.FisNo, () => Gezgin.Ac("satis", sid)) : r.FisNo;
                 // This takes HH:mm from a "yyyy-MM-dd HH:mm:ss" timestamp, characters 11–15.
                 // Shorter values leave the time empty.
                 string saat = r.Zaman.Length >= 16 ? r.Zaman.Substring(11, 5) : string.Empty;
@@ -305,7 +305,7 @@ namespace RafKasaMarket {
             return Ui.Tablo([new("Saat"), new("İşlem"), new("Fiş / ayrıntı", false, "*", 0, true), new("Tutar", true)], satirlar, bos: bos);
         }
 
-        private static RkArayuz.GunOzeti GunOzetiHesapla(Uygulama app, string gun) {
+        private static GunOzeti GunOzetiHesapla(Uygulama app, string gun) {
             // Returns are summed with their signs handled explicitly. For VAT and for cash, card
             // and credit, a return row subtracts its amount, while net revenue and profit are
             // summed as stored. Only completed receipts count toward the receipt count. A null row
@@ -403,19 +403,19 @@ namespace RafKasaMarket {
         /// <summary>Panodaki küçük istatistik kartı: başlık, değer ve isteğe bağlı
         /// alt açıklama.</summary>
         public static System.Windows.Controls.Border MiniIstatistik(string baslik, string deger, string renk, string alt = null) {
-            var soup = new System.Windows.Controls.StackPanel();
-            var sb = new System.Windows.Controls.TextBlock { Text = baslik, FontSize = 11.5, TextWrapping = System.Windows.TextWrapping.Wrap };
-            sb.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "MutedBrush");
-            soup.Children.Add(sb);
-            var so = new System.Windows.Controls.TextBlock { Text = deger, FontSize = 17, FontWeight = System.Windows.FontWeights.SemiBold, Margin = new System.Windows.Thickness(0, 3, 0, 0), TextWrapping = System.Windows.TextWrapping.Wrap };
-            so.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "TextBrush");
-            soup.Children.Add(so);
+            var panel = new System.Windows.Controls.StackPanel();
+            var baslikYazi = new System.Windows.Controls.TextBlock { Text = baslik, FontSize = 11.5, TextWrapping = System.Windows.TextWrapping.Wrap };
+            baslikYazi.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "MutedBrush");
+            panel.Children.Add(baslikYazi);
+            var degerYazi = new System.Windows.Controls.TextBlock { Text = deger, FontSize = 17, FontWeight = System.Windows.FontWeights.SemiBold, Margin = new System.Windows.Thickness(0, 3, 0, 0), TextWrapping = System.Windows.TextWrapping.Wrap };
+            degerYazi.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "TextBrush");
+            panel.Children.Add(degerYazi);
             if (!string.IsNullOrEmpty(alt)) {
-                var s2 = new System.Windows.Controls.TextBlock { Text = alt, FontSize = 11, TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 2, 0, 0) };
-                s2.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "MutedBrush");
-                soup.Children.Add(s2);
+                var altYazi = new System.Windows.Controls.TextBlock { Text = alt, FontSize = 11, TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 2, 0, 0) };
+                altYazi.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "MutedBrush");
+                panel.Children.Add(altYazi);
             }
-            var b = new System.Windows.Controls.Border { Child = soup, Padding = new System.Windows.Thickness(11, 9, 11, 10), CornerRadius = new System.Windows.CornerRadius(8) };
+            var b = new System.Windows.Controls.Border { Child = panel, Padding = new System.Windows.Thickness(11, 9, 11, 10), CornerRadius = new System.Windows.CornerRadius(8) };
             b.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, RenkPaleti.Anahtar(renk, "Zemin"));
             return b;
         }
@@ -478,17 +478,17 @@ namespace RafKasaMarket {
             var parca = new System.Windows.Controls.Border { CornerRadius = new System.Windows.CornerRadius(6), Child = cubuk, ClipToBounds = true };
             // Corners are clipped on the inner grid as well, so the coloured segments follow the
             // rounded border.
-            CY.Arayuz.Ui.KoseleriKirp(cubuk, new System.Windows.CornerRadius(6));
-            var legend = new System.Windows.Controls.WrapPanel();
+            Ui.KoseleriKirp(cubuk, new System.Windows.CornerRadius(6));
+            var aciklama = new System.Windows.Controls.WrapPanel();
             foreach (var (etiket, tutar, renk) in new[] { ("Nakit", nakit, "yesil"), ("Kart", kart, "mavi"), ("Veresiye", veresiye, "turuncu") }) {
                 var k = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(0, 0, 16, 0) };
-                var dot = new System.Windows.Controls.Border { Width = 10, Height = 10, CornerRadius = new System.Windows.CornerRadius(3), Margin = new System.Windows.Thickness(0, 0, 6, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
-                dot.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, RenkPaleti.Anahtar(renk));
-                k.Children.Add(dot);
+                var nokta = new System.Windows.Controls.Border { Width = 10, Height = 10, CornerRadius = new System.Windows.CornerRadius(3), Margin = new System.Windows.Thickness(0, 0, 6, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
+                nokta.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, RenkPaleti.Anahtar(renk));
+                k.Children.Add(nokta);
                 k.Children.Add(Ui.Yazi(etiket + " " + Tr.ParaBicim(tutar), false, 12.5, false, false));
-                legend.Children.Add(k);
+                aciklama.Children.Add(k);
             }
-            return new System.Windows.Controls.StackPanel { ToolTip = "Ödeme tipi dağılımı", Children = { parca, legend } };
+            return new System.Windows.Controls.StackPanel { ToolTip = "Ödeme tipi dağılımı", Children = { parca, aciklama } };
         }
 
         // ------------------------------------------------------------------
@@ -551,10 +551,10 @@ namespace RafKasaMarket {
                 i = j - 1;
             }
             geom.Children.Add(new System.Windows.Media.RectangleGeometry(new System.Windows.Rect(0, 0, (desen.Length + sessiz * 2) * birim, 0.01))); // Sessiz bölgeler dahil çizim sınırlarını belirler.
-            var drawing = new System.Windows.Media.GeometryDrawing(renk, null, geom);
-            var image = new System.Windows.Controls.Image { Source = new System.Windows.Media.DrawingImage(drawing), Width = (desen.Length + sessiz * 2) * birim, Height = yukseklik, Stretch = System.Windows.Media.Stretch.Fill, SnapsToDevicePixels = true };
-            System.Windows.Media.RenderOptions.SetEdgeMode(image, System.Windows.Media.EdgeMode.Aliased); // Bulanık kenarlar barkod okuyucuyu şaşırtıyor.
-            return new System.Windows.Controls.StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new System.Windows.Thickness(0, 6, 0, 0), Children = { image, sayi } };
+            var cizim = new System.Windows.Media.GeometryDrawing(renk, null, geom);
+            var gorsel = new System.Windows.Controls.Image { Source = new System.Windows.Media.DrawingImage(cizim), Width = (desen.Length + sessiz * 2) * birim, Height = yukseklik, Stretch = System.Windows.Media.Stretch.Fill, SnapsToDevicePixels = true };
+            System.Windows.Media.RenderOptions.SetEdgeMode(gorsel, System.Windows.Media.EdgeMode.Aliased); // Bulanık kenarlar barkod okuyucuyu şaşırtıyor.
+            return new System.Windows.Controls.StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new System.Windows.Thickness(0, 6, 0, 0), Children = { gorsel, sayi } };
         }
 
         // ------------------------------------------------------------------
@@ -593,15 +593,15 @@ namespace RafKasaMarket {
         }
 
         /// <summary>Kodlu alanın görünen adını, alanda tanımlı renkte rozet yapar.</summary>
-        public static System.Windows.UIElement SecimRozeti(Uygulama app, string v, string alan, object deger) {
-            var tanim = app.Varlik(v).Alan(alan);
+        public static System.Windows.UIElement SecimRozeti(Uygulama app, string varlik, string alan, object deger) {
+            var tanim = app.Varlik(varlik).Alan(alan);
             string ham = Cevir.Metin(deger);
             if (ham.Length == 0)
                 return Ui.Yazi("—", true, 13, false, true);
             // Values with no colour defined for the field fall back to grey. An empty raw value
             // shows a muted dash instead of a badge.
             string renk = tanim?.Renkler != null && tanim.Renkler.TryGetValue(ham, out var r) ? r : "gri";
-            return Ui.Rozet(app.Goster(v, alan, deger), renk, true);
+            return Ui.Rozet(app.Goster(varlik, alan, deger), renk, true);
         }
 
         public static System.Windows.Controls.TextBlock Kalin(string metin, string renk = null) {

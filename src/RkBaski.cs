@@ -32,8 +32,7 @@ public static class RkBaski
     public static byte[] EtiketPdf(IReadOnlyList<Etiket> etiketler, string sablon = "3x8",
         string baslik = "Raf etiketleri")
     {
-        var doc = EtiketBelgesi(etiketler, sablon, baslik);
-        return doc.GeneratePdf();
+        return EtiketBelgesi(etiketler, sablon, baslik).GeneratePdf();
     }
 
     /// <summary>Aynı belge, PDF'e dönüştürülmeden.</summary>
@@ -90,7 +89,7 @@ public static class RkBaski
         decimal fiyat = indirim?.Fiyat ?? u.Ondalik("satis_fiyati");
         // The unit price is left empty on discounted labels, so the bottom line shows the discount
         // text instead.
-        string bf = indirim != null ? string.Empty : Rk.BirimFiyatMetni(u);
+        string birimFiyat = indirim != null ? string.Empty : Rk.BirimFiyatMetni(u);
         bool kg = u.Bool("terazi_urunu") || u.Metin("satis_birimi") == "kg";
 
         x.Decoration(d =>
@@ -121,7 +120,7 @@ public static class RkBaski
                     // The discount text takes priority; otherwise the unit price is used, and with
                     // neither the line stays empty rather than null.
                     string? alt = indirim?.Metin;
-                    alt ??= bf.Length > 0 ? "Birim fiyat " + bf : string.Empty;
+                    alt ??= birimFiyat.Length > 0 ? "Birim fiyat " + birimFiyat : string.Empty;
                     r.RelativeItem().Text(alt).FontSize(kucuk ? 5.5f : 6.5f).FontColor(Gri);
                     r.AutoItem().PaddingLeft(2, Unit.Millimetre)
                         .Text("Değişim: "

@@ -1,4 +1,3 @@
-using System.Globalization;
 using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
@@ -11,8 +10,6 @@ namespace RafKasaMarket;
 /// </summary>
 public static class RkBelgeler
 {
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-
     private static readonly IReadOnlyDictionary<string, string> VeresiyeTurleri =
         new Dictionary<string, string>(StringComparer.Ordinal)
         {
@@ -44,7 +41,7 @@ public static class RkBelgeler
         };
 
     /// <summary>Boş değeri sıfır sayarak TL biçiminde yazar.</summary>
-    internal static string ir(object? x)
+    internal static string Lira(object? x)
     {
         // An empty or null value is printed as zero lira instead of failing or showing a blank.
         return Tr.ParaBicim(Cevir.NullVeyaBos(x) ? 0m : x!, "₺");
@@ -80,7 +77,7 @@ public static class RkBelgeler
             satirlar.Add(new[]
             {
                 Tr.TarihBicim(Rk.Gun(h.Metin("tarih_saat"))), h.Metin("belge_no"),
-                (VeresiyeTurleri.TryGetValue(h.Metin("tur"), out var tin) ? tin : h.Metin("tur"))
+                (VeresiyeTurleri.TryGetValue(h.Metin("tur"), out var turAdi) ? turAdi : h.Metin("tur"))
                     + (h.Bos("aciklama") ? "" : " — " + Tr.Kisalt(h.Metin("aciklama"), 50)),
                  borc > 0 ? Tr.ParaBicim(borc, "₺") : "", alc > 0 ? Tr.ParaBicim(alc, "₺") : "", Tr.ParaBicim(yuruyen, "₺"),
             });
@@ -162,27 +159,27 @@ public static class RkBelgeler
             })),
             sag => sag.Kutu("Satış ve ÖKC", x => x.TanimTablosu(new[]
             {
-                ("Kartlı satış", ir(k["kart_satis"])),
-                ("Veresiye satış", ir(k["veresiye_satis"])),
-                ("Net satış (iade düşülmüş)", "**" + ir(k["toplam_satis"]) + "**"),
+                ("Kartlı satış", Lira(k["kart_satis"])),
+                ("Veresiye satış", Lira(k["veresiye_satis"])),
+                ("Net satış (iade düşülmüş)", "**" + Lira(k["toplam_satis"]) + "**"),
                 ("ÖKC Z rapor no", k.Bos("okc_z_no") ? "—" : k.Metin("okc_z_no")),
-                ("Z raporu toplamı", ir(k["okc_z_toplam"])),
-                ("ÖKC farkı (Z − net satış)", "**" + ir(k["okc_fark"]) + "**"),
+                ("Z raporu toplamı", Lira(k["okc_z_toplam"])),
+                ("ÖKC farkı (Z − net satış)", "**" + Lira(k["okc_fark"]) + "**"),
             })));
         b.Kutu("Nakit akışı", x =>
         {
             x.TanimTablosu(new[]
             {
-                ("Açılış nakdi", ir(k["acilis_nakit"])),
-                ("+ Nakit satış", ir(k["nakit_satis"])),
-                ("+ Veresiye nakit tahsilat", ir(k["nakit_tahsilat"])),
-                ("− Nakit iade", ir(k["nakit_iade"])),
-                ("− Kasadan gider", ir(k["nakit_gider"])),
-                ("− Tedarikçiye kasadan ödeme", ir(k["tedarikci_odeme"])),
-                ("− Kasadan çekilen (banka / patron)", ir(k["kasadan_cekilen"])),
-                ("= Kasada olması gereken", "**" + ir(k["beklenen_nakit"]) + "**"),
-                ("Sayılan nakit", "**" + ir(k["sayilan_nakit"]) + "**"),
-                ("Kasa farkı", "**" + ir(k["fark"]) + "**"),
+                ("Açılış nakdi", Lira(k["acilis_nakit"])),
+                ("+ Nakit satış", Lira(k["nakit_satis"])),
+                ("+ Veresiye nakit tahsilat", Lira(k["nakit_tahsilat"])),
+                ("− Nakit iade", Lira(k["nakit_iade"])),
+                ("− Kasadan gider", Lira(k["nakit_gider"])),
+                ("− Tedarikçiye kasadan ödeme", Lira(k["tedarikci_odeme"])),
+                ("− Kasadan çekilen (banka / patron)", Lira(k["kasadan_cekilen"])),
+                ("= Kasada olması gereken", "**" + Lira(k["beklenen_nakit"]) + "**"),
+                ("Sayılan nakit", "**" + Lira(k["sayilan_nakit"]) + "**"),
+                ("Kasa farkı", "**" + Lira(k["fark"]) + "**"),
             }, 1);
             if (!k.Bos("nakit_dokumu")) x.Paragraf("Banknot dökümü: " + k.Metin("nakit_dokumu"), Hiza.Sol, true);
         });
@@ -210,15 +207,15 @@ public static class RkBelgeler
         foreach (Kayit k in app.Kalemler("sayim", s.Id))
         {
             Kayit? u = app.Bul("urun", k.Tam("urun_id"));
-            decimal ftut = k.Ondalik("fark_tutar");
+            decimal farkTutari = k.Ondalik("fark_tutar");
             // A zero difference is added to the surplus side; shortages stay negative, so surplus
             // plus shortage gives the net. Example: +12.50 and −40 give a net of −27.50.
-            if (ftut >= 0) fazla += ftut; else eksik += ftut;
+            if (farkTutari >= 0) fazla += farkTutari; else eksik += farkTutari;
             satirlar.Add(new[]
             {
                 u?.Metin("ad") ?? "?", u?.Metin("barkod") ?? "", Tr.SayiKisa(k["sistem_miktar"], 3), Tr.SayiKisa(k["sayilan_miktar"], 3),
                 (k.Ondalik("fark") > 0 ? "+" : "") + Tr.SayiKisa(k["fark"], 3),
-                Tr.ParaBicim(k["birim_maliyet"], "₺"), Tr.ParaBicim(ftut, "₺"),
+                Tr.ParaBicim(k["birim_maliyet"], "₺"), Tr.ParaBicim(farkTutari, "₺"),
             });
         }
         string kapsam = s.Metin("kapsam") switch { "tam" => "Tam sayım", "kategori" => "Kategori sayımı", "raf" => "Raf sayımı", _ => s.Metin("kapsam") };
@@ -257,13 +254,13 @@ public static class RkBelgeler
             satirlar.Add(new[] { Tr.TarihSaatBicim(h["tarih_saat"]), neden, Tr.SayiKisa(adet, 3), Tr.ParaBicim(h["birim_maliyet"], "₺"), Tr.ParaBicim(tut, "₺") });
         }
         // Any date type other than "tett" is labelled as a use-by date.
-        string tarih = p.Metin("tarih_tipi") == "tett" ? "TETT (tavsiye edilen tüketim tarihi)" : "SKT (son tüketim tarihi)";
+        string tarihEtiketi = p.Metin("tarih_tipi") == "tett" ? "TETT (tavsiye edilen tüketim tarihi)" : "SKT (son tüketim tarihi)";
         var ciftler = new List<(string, string?)>
         {
             ("Ürün", (u?.Metin("ad") ?? "—") + (u != null && !u.Bos("marka") ? " · " + u.Metin("marka") : "")),
             ("Barkod / PLU", u != null && !u.Bos("barkod") ? u.Metin("barkod") : "PLU " + (u == null || u.Bos("plu_kodu") ? "—" : u.Metin("plu_kodu"))),
             ("Parti", p.Metin("kod") + (p.Bos("parti_no") ? "" : " · üretici lot " + p.Metin("parti_no"))),
-            (tarih, Tr.TarihBicim(p["skt"])),
+            (tarihEtiketi, Tr.TarihBicim(p["skt"])),
         };
         // The purchase invoice row is added only when the batch is linked to one, keeping the imha
         // date as the last row.
@@ -294,10 +291,10 @@ public static class RkBelgeler
             yuruyen += h.Ondalik("borc") - h.Ondalik("alacak");
             // Unknown movement or payment types fall back to their raw stored code instead of
             // being dropped.
-            string tin = TedarikciTurleri.TryGetValue(h.Metin("tur"), out var t1) ? t1 : h.Metin("tur"), odm = h.Bos("odeme_sekli") ? "" : " (" + (OdemeSekilleri.TryGetValue(h.Metin("odeme_sekli"), out var o1) ? o1 : h.Metin("odeme_sekli")) + ")";
+            string turAdi = TedarikciTurleri.TryGetValue(h.Metin("tur"), out var etiket) ? etiket : h.Metin("tur"), odemeSekli = h.Bos("odeme_sekli") ? "" : " (" + (OdemeSekilleri.TryGetValue(h.Metin("odeme_sekli"), out var sekil) ? sekil : h.Metin("odeme_sekli")) + ")";
             satirlar.Add(new[]
             {
-                Tr.TarihBicim(h["tarih"]), tin + odm + (h.Bos("aciklama") ? "" : " — " + Tr.Kisalt(h.Metin("aciklama"), 55)),
+                Tr.TarihBicim(h["tarih"]), turAdi + odemeSekli + (h.Bos("aciklama") ? "" : " — " + Tr.Kisalt(h.Metin("aciklama"), 55)),
                  h.Ondalik("borc") > 0 ? Tr.ParaBicim(h["borc"], "₺") : "", h.Ondalik("alacak") > 0 ? Tr.ParaBicim(h["alacak"], "₺") : "", Tr.ParaBicim(yuruyen, "₺"),
             });
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
@@ -67,9 +66,9 @@ public static class RkRaporlar
                 ciz();
                 Hata.Content = null;
             }
-            catch (Hata kayit)
+            catch (Hata e)
             {
-                Hata.Content = Ui.Uyari(kayit.Message, "hata");
+                Hata.Content = Ui.Uyari(e.Message, "hata");
             }
         }
     }
@@ -135,7 +134,7 @@ public static class RkRaporlar
             TabloGorunumu tablo = Ui.Tablo(
                 basliklar.Select((x, i) => i == 0 ? new TabloSutunu(x, false, "*", 110) : new TabloSutunu(x, true)).ToList(),
                 satirlar,
-                satirlar.Count > 0 ? (object[]?)toplamAlani.ToArray() : null,
+                satirlar.Count > 0 ? toplamAlani.ToArray() : null,
                 null, "Seçilen dönemde satış yok.");
             Yigin sonuc = Ui.Dikey(16);
             if (liste.Count > 0)
@@ -241,14 +240,14 @@ public static class RkRaporlar
 
             // Ürünleri çok satan üstte, hiç satmayanlar altta bloklar halinde ayrılır; son satış gösterilir.
             (List<CokSatan> enCok, List<Hareketsiz> olu) = CokSatanVeri(app, bas, bit, gun);
-            List<object[]> satirlar1 = enCok.Select((r, i) => new object[] { (i + 1).ToString(Inv), r.Ad, Tr.SayiKisa(r.Miktar, 3), Tr.SayiBicim(r.Fis, 0), RkArayuz.Kalin(Tr.ParaBicim(r.Ciro, "₺")) }).ToList();
-            List<object[]> satirlar2 = olu.Select(r => new object[] { r.Ad, Tr.SayiKisa(r.Stok, 3), Tr.ParaBicim(r.Tutar, "₺"), r.SonSatis == null ? "Hiç satılmadı" : Tr.TarihBicim(r.SonSatis) }).ToList();
+            List<object[]> cokSatanSatirlari = enCok.Select((r, i) => new object[] { (i + 1).ToString(Inv), r.Ad, Tr.SayiKisa(r.Miktar, 3), Tr.SayiBicim(r.Fis, 0), RkArayuz.Kalin(Tr.ParaBicim(r.Ciro, "₺")) }).ToList();
+            List<object[]> hareketsizSatirlari = olu.Select(r => new object[] { r.Ad, Tr.SayiKisa(r.Stok, 3), Tr.ParaBicim(r.Tutar, "₺"), r.SonSatis == null ? "Hiç satılmadı" : Tr.TarihBicim(r.SonSatis) }).ToList();
             decimal bagliTutar = olu.Sum(r => r.Tutar);
             kabuk.Govde.Content = Ui.Dikey(16,
-                Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("#"), new TabloSutunu("Ürün", false, "*", 0, true), new TabloSutunu("Miktar", true), new TabloSutunu("Fiş", true), new TabloSutunu("Ciro (KDV dahil)", true) }, satirlar1,
+                Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("#"), new TabloSutunu("Ürün", false, "*", 0, true), new TabloSutunu("Miktar", true), new TabloSutunu("Fiş", true), new TabloSutunu("Ciro (KDV dahil)", true) }, cokSatanSatirlari,
                     null, i => Gezgin.Ac("urun", enCok[i].UrunId), "Dönemde satış yok."), "En çok satan 30 ürün"),
-                Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Ürün", false, "*", 0, true), new TabloSutunu("Stok", true), new TabloSutunu("Bağlı tutar (maliyet)", true), new TabloSutunu("Son satış") }, satirlar2,
-                    satirlar2.Count > 0 ? new object[] { "Toplam", null, Tr.ParaBicim(bagliTutar, "₺"), null } : null,
+                Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Ürün", false, "*", 0, true), new TabloSutunu("Stok", true), new TabloSutunu("Bağlı tutar (maliyet)", true), new TabloSutunu("Son satış") }, hareketsizSatirlari,
+                    hareketsizSatirlari.Count > 0 ? new object[] { "Toplam", null, Tr.ParaBicim(bagliTutar, "₺"), null } : null,
                     i => Gezgin.Ac("urun", olu[i].UrunId), "Hareketsiz ürün yok."), "Hareketsiz (ölü) stok — son " + gun + " gün"));
         }, () =>
         {
@@ -281,12 +280,12 @@ public static class RkRaporlar
             }).ToList();
             object[] toplam = new object[] { "Toplam", Tr.ParaBicim(veri.Sum(x => x.y.G0_30), "₺"), Tr.ParaBicim(veri.Sum(x => x.y.G31_60), "₺"), Tr.ParaBicim(veri.Sum(x => x.y.G61_90), "₺"), Tr.ParaBicim(veri.Sum(x => x.y.G90Ustu), "₺"), Tr.ParaBicim(veri.Sum(x => x.m.Ondalik("bakiye")), "₺"), null, null };
             TabloGorunumu tablo = Ui.Tablo(
-                new[] { new TabloSutunu("Müşteri", false, "*", 0, true), new TabloSutunu("0–30 gün", true), new TabloSutunu("31–60 gün", true), new TabloSutunu("61–90 gün", true), new TabloSutunu("90+ gün", true), new TabloSutunu("Toplam", true), new TabloSutunu("Limit kullanımı", true), new TabloSutunu("Son tahsilat") }, satirlar, satirlar.Count > 0 ? (object[]?)toplam : null,
+                new[] { new TabloSutunu("Müşteri", false, "*", 0, true), new TabloSutunu("0–30 gün", true), new TabloSutunu("31–60 gün", true), new TabloSutunu("61–90 gün", true), new TabloSutunu("90+ gün", true), new TabloSutunu("Toplam", true), new TabloSutunu("Limit kullanımı", true), new TabloSutunu("Son tahsilat") }, satirlar, satirlar.Count > 0 ? toplam : null,
                 i => Gezgin.Ac("musteri", veri[i].m.Id), "Borçlu müşteri yok.");
             kabuk.Govde.Content = Ui.Dikey(10, Ui.Kart(tablo), Not("Tahsilatlar en eski borçtan başlayarak kapatılır (FIFO); dilimler kapanmamış borçların yaşına göredir."));
         }, () =>
         {
-            CY.Arayuz.DisaAktar.Tablo(app, "veresiye-yaslandirma-" + Tr.Bugun(), "Yaşlandırma",
+            DisaAktar.Tablo(app, "veresiye-yaslandirma-" + Tr.Bugun(), "Yaşlandırma",
                 new[] { "Müşteri", "Telefon", "0-30 gün", "31-60 gün", "61-90 gün", "90+ gün", "Toplam", "Limit", "Son tahsilat" },
                 Veri().Select(x => (IReadOnlyList<object>)new object[] { x.m.Metin("ad_soyad"), Tr.TelefonBicim(x.m.Metin("telefon")), x.y.G0_30, x.y.G31_60, x.y.G61_90, x.y.G90Ustu, x.m.Ondalik("bakiye"), x.m.Ondalik("kredi_limiti"), x.m.Bos("son_tahsilat") ? string.Empty : Tr.TarihBicim(x.m["son_tahsilat"]) }));
         }, Ui.Buton("Veresiye defteri", "hayalet", "kitap", () => Gezgin.Sayfa("veresiye-defteri", null)));
@@ -327,7 +326,7 @@ public static class RkRaporlar
         {
             (var bas, var bit) = kabuk.Donem();
             (List<KdvSatiri> satis, List<KdvSatiri> alis) = KdvVeri(app, bas, bit);
-            CY.Arayuz.DisaAktar.Tablo(app, "kdv-dagilimi-" + Tr.Bugun(), "KDV", new[] { "Tür", "KDV oranı", "Matrah", "KDV", "Toplam" },
+            DisaAktar.Tablo(app, "kdv-dagilimi-" + Tr.Bugun(), "KDV", new[] { "Tür", "KDV oranı", "Matrah", "KDV", "Toplam" },
                 satis.Select(s => (IReadOnlyList<object>)new object[] { "Satış", "%" + Tr.SayiKisa(s.Oran, 4), Rk.Y(s.Matrah, 2), Rk.Y(s.Kdv, 2), Rk.Y(s.Toplam, 2) })
                     .Concat(alis.Select(s => (IReadOnlyList<object>)new object[] { "Alış", "%" + Tr.SayiKisa(s.Oran, 4), Rk.Y(s.Matrah, 2), Rk.Y(s.Kdv, 2), Rk.Y(s.Toplam, 2) })));
         });
@@ -340,7 +339,7 @@ public static class RkRaporlar
 
     // ---------- Tedarikçi vade raporu ----------
 
-    sealed record TedarikciSatiri(Kayit T, decimal Bakiye, decimal Gecen, decimal Yedi, decimal Alim, decimal? Artis);
+    sealed record TedarikciSatiri(Kayit Tedarikci, decimal Bakiye, decimal Gecen, decimal Yedi, decimal Alim, decimal? MaliyetDegisimi);
 
     static List<TedarikciSatiri> TedarikciVeri(Uygulama app, string bas, string bit)
     {
@@ -355,7 +354,7 @@ public static class RkRaporlar
             decimal alim = db.DegerOndalik("SELECT COALESCE(SUM(`genel_toplam`),0) FROM `alis_fatura` WHERE `tedarikci_id` = ? AND `durum` = 'islendi' AND `fatura_tarihi` >= ? AND `fatura_tarihi` <= ?", id, bas, bit);
             object? degisim = db.Deger("SELECT AVG(k.`maliyet_degisim`) FROM `alis_kalem` k JOIN `alis_fatura` f ON f.`id` = k.`alis_fatura_id` WHERE f.`tedarikci_id` = ? AND f.`durum` = 'islendi' AND f.`fatura_tarihi` >= ? AND f.`fatura_tarihi` <= ? AND k.`eski_maliyet` > 0", id, bas, bit);
             decimal bakiye = t.Ondalik("bakiye");
-            if (Math.Abs(bakiye) < new decimal(0.01) && alim <= 0)
+            if (Math.Abs(bakiye) < 0.01m && alim <= 0)
             {
                 continue;
             }
@@ -376,19 +375,19 @@ public static class RkRaporlar
             List<TedarikciSatiri> veri = TedarikciVeri(app, bas, bit);
             List<object[]> satirlar = veri.Select(r => new object[]
             {
-                r.T.Metin("unvan"), RkArayuz.Kalin(Tr.ParaBicim(r.Bakiye, "₺")), r.Gecen > 0 ? RkArayuz.Kalin(Tr.ParaBicim(r.Gecen, "₺"), "DangerBrush") : Tr.ParaBicim(0m, "₺"),
+                r.Tedarikci.Metin("unvan"), RkArayuz.Kalin(Tr.ParaBicim(r.Bakiye, "₺")), r.Gecen > 0 ? RkArayuz.Kalin(Tr.ParaBicim(r.Gecen, "₺"), "DangerBrush") : Tr.ParaBicim(0m, "₺"),
                 Tr.ParaBicim(r.Yedi, "₺"), Tr.ParaBicim(r.Alim, "₺"),
-                r.Artis is { } a ? Ui.Rozet((a > 0 ? "+" : string.Empty) + Tr.SayiKisa(a, 1) + "%", a >= 1 ? "kirmizi" : "gri") : Ui.Yazi("—", true),
+                r.MaliyetDegisimi is { } a ? Ui.Rozet((a > 0 ? "+" : string.Empty) + Tr.SayiKisa(a, 1) + "%", a >= 1 ? "kirmizi" : "gri") : Ui.Yazi("—", true),
             }).ToList();
             kabuk.Govde.Content = Ui.Kart(Ui.Tablo(
                 new[] { new TabloSutunu("Tedarikçi", false, "*", 0, true), new TabloSutunu("Bakiye", true), new TabloSutunu("Vadesi geçen", true), new TabloSutunu("7 gün içinde vade", true), new TabloSutunu("Dönem alımı", true), new TabloSutunu("Ort. maliyet değişimi", true) },
-                satirlar, null, i => Gezgin.Ac("tedarikci", veri[i].T.Id), "Tedarikçi hareketi yok."));
+                satirlar, null, i => Gezgin.Ac("tedarikci", veri[i].Tedarikci.Id), "Tedarikçi hareketi yok."));
         }, () =>
         {
             (var bas, var bit) = kabuk.Donem();
-            CY.Arayuz.DisaAktar.Tablo(app, "tedarikci-vade-" + Tr.Bugun(), "Tedarikçi vade",
+            DisaAktar.Tablo(app, "tedarikci-vade-" + Tr.Bugun(), "Tedarikçi vade",
                 new[] { "Tedarikçi", "Bakiye", "Vadesi geçen", "7 gün içinde", "Dönem alım", "Ort. maliyet değişimi %" },
-                TedarikciVeri(app, bas, bit).Select(r => (IReadOnlyList<object>)new object[] { r.T.Metin("unvan"), r.Bakiye, r.Gecen, r.Yedi, r.Alim, r.Artis == null ? (object)null : Rk.Y(r.Artis.Value, 2) }));
+                TedarikciVeri(app, bas, bit).Select(r => (IReadOnlyList<object>)new object[] { r.Tedarikci.Metin("unvan"), r.Bakiye, r.Gecen, r.Yedi, r.Alim, r.MaliyetDegisimi == null ? (object)null : Rk.Y(r.MaliyetDegisimi.Value, 2) }));
         });
     }
 }

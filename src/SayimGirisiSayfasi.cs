@@ -85,7 +85,7 @@ public static class SayimGirisiSayfasi
                     // sent with it so none are dropped.
                     var kalemler = Kalemler(); // mevcut kalemler korunur
                     kalemler.Add(new Kayit { ["urun_id"] = bulundu.Urun.Id, ["sayilan_miktar"] = Y(miktarSon) });
-                    app.Kaydet("sayim", new Kayit(), sid, kalemler, CY.Veri.KaydetSecenek.SessizSecenek);
+                    app.Kaydet("sayim", new Kayit(), sid, kalemler, KaydetSecenek.SessizSecenek);
                     urun = bulundu.Urun;
                 }) || urun is null)
                 {
@@ -126,7 +126,7 @@ public static class SayimGirisiSayfasi
                 var kutu = new TextBox { Text = RkArayuz.SayiMetni(k["sayilan_miktar"]), Width = 90, TextAlignment = TextAlignment.Right, VerticalContentAlignment = VerticalAlignment.Center, ToolTip = "Boş bırakırsanız ürün sayımdan çıkar" };
                 void Duzelt()
                 {
-                    decimal? yeniM = Tr.SayiCoz(kutu.Text);
+                    decimal? yeniMiktar = Tr.SayiCoz(kutu.Text);
                     if (!Calistir(() =>
                     {
                         TaslakOlmali();
@@ -137,17 +137,17 @@ public static class SayimGirisiSayfasi
                             {
                                 // A blank or negative value drops the product from the count. A
                                 // zero is kept as a counted quantity of 0.
-                                if (yeniM is null or < 0) continue; // boş = sayımdan çıkar
-                                h["sayilan_miktar"] = Y(yeniM.Value);
+                                if (yeniMiktar is null or < 0) continue; // boş = sayımdan çıkar
+                                h["sayilan_miktar"] = Y(yeniMiktar.Value);
                             }
                             kalemler.Add(h);
                         }
                         // Only the matching product's line changes; all other lines are saved as
                         // they were.
-                        app.Kaydet("sayim", new Kayit(), sid, kalemler, CY.Veri.KaydetSecenek.SessizSecenek);
+                        app.Kaydet("sayim", new Kayit(), sid, kalemler, KaydetSecenek.SessizSecenek);
                     })) return;
                     KayitIslemleri.Duyur("sayim", 0);
-                    app.Bildir("basari", yeniM is null or < 0 ? "Ürün sayımdan çıkarıldı." : "Sayılan miktar düzeltildi.");
+                    app.Bildir("basari", yeniMiktar is null or < 0 ? "Ürün sayımdan çıkarıldı." : "Sayılan miktar düzeltildi.");
                     RkArayuz.Git(b, new { sayim = sid });
                 }
                 kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Duzelt(); } };
@@ -199,7 +199,7 @@ public static class SayimGirisiSayfasi
                     if (app.Kalemler("sayim", sid).Count == 0) throw new Hata("Sayımda ürün yok.");
                     // Only the status is sent, and the item list is null. The message after this
                     // step says that confirming writes the differences as stock movements.
-                    app.Kaydet("sayim", new Kayit { ["durum"] = "onaylandi" }, sid, null, CY.Veri.KaydetSecenek.SessizSecenek);
+                    app.Kaydet("sayim", new Kayit { ["durum"] = "onaylandi" }, sid, null, KaydetSecenek.SessizSecenek);
                 })) return;
                 // Products are announced too, because confirming changes their stock.
                 KayitIslemleri.Duyur("sayim", 0); KayitIslemleri.Duyur("urun", 0);
@@ -251,7 +251,7 @@ public static class SayimGirisiSayfasi
                             ["tarih"] = Tr.Bugun(), ["kapsam"] = kap,
                             ["kategori_id"] = Cevir.SayisalMi(kategori.SeciliDeger) && Cevir.Tam(kategori.SeciliDeger) != 0 ? Cevir.Tam(kategori.SeciliDeger) : null,
                             ["raf_yeri"] = BosaNull(raf.Deger), ["sayan"] = KullaniciId(app), ["durum"] = "taslak"
-                        }, null, new List<Kayit>(), CY.Veri.KaydetSecenek.SessizSecenek);
+                        }, null, new List<Kayit>(), KaydetSecenek.SessizSecenek);
                     })) return;
                     KayitIslemleri.Duyur("sayim", 0); app.Bildir("basari", "Sayım başlatıldı. Barkodları okutun.");
                     // The id returned by the save opens the new count straight away for scanning.

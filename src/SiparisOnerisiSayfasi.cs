@@ -53,28 +53,28 @@ public static class SiparisOnerisiSayfasi
         // sorts after them and, with "zzz" in Turkish alphabetical order, usually lands at the end
         // of the ordered names.
         var grupListesi = gruplar.OrderBy(g => tedarikciler.TryGetValue(g.Key, out var t) && Rk.ZiyaretGunu(t.Metin("ziyaret_gunleri"), bugunNo) ? 0 : 1)
-            .ThenBy(g => tedarikciler.TryGetValue(g.Key, out var t0) ? t0.Metin("unvan") : "zzz", StringComparer.Create(CultureInfo.GetCultureInfo("tr-TR"), false)).ToList();
+            .ThenBy(g => tedarikciler.TryGetValue(g.Key, out var t) ? t.Metin("unvan") : "zzz", StringComparer.Create(CultureInfo.GetCultureInfo("tr-TR"), false)).ToList();
 
         int satirSayisi = 0;
         decimal toplam = 0m;
         var icerik = new List<System.Windows.UIElement>();
-        foreach (var (tid2, liste) in grupListesi)
+        foreach (var (tedarikciId, liste) in grupListesi)
         {
             // The supplier may be absent for the group of products with no default supplier, so
             // every later use of t must allow null.
-            Kayit? t = tedarikciler.GetValueOrDefault(tid2);
+            Kayit? t = tedarikciler.GetValueOrDefault(tedarikciId);
             satirSayisi += liste.Count;
             toplam += liste.Sum(s => s.Tutar);
 
             UIElement? ziyaret = null;
             if (t is not null)
             {
-                string zText = t.Metin("ziyaret_gunleri");
+                string ziyaretGunleri = t.Metin("ziyaret_gunleri");
                 // Today's badge takes priority over tomorrow's, and the plain visit-day text
                 // appears only when neither applies and the field is not empty.
-                ziyaret = Rk.ZiyaretGunu(zText, bugunNo) ? Ui.Rozet("Bugün ziyaret / sipariş günü", "turuncu", true)
-                    : Rk.ZiyaretGunu(zText, yarinNo) ? Ui.Rozet("Yarın ziyaret günü", "mavi", true)
-                    : zText.Length > 0 ? Ui.Yazi("Ziyaret: " + app.Goster("tedarikci", "ziyaret_gunleri", zText), true, 12) : null;
+                ziyaret = Rk.ZiyaretGunu(ziyaretGunleri, bugunNo) ? Ui.Rozet("Bugün ziyaret / sipariş günü", "turuncu", true)
+                    : Rk.ZiyaretGunu(ziyaretGunleri, yarinNo) ? Ui.Rozet("Yarın ziyaret günü", "mavi", true)
+                    : ziyaretGunleri.Length > 0 ? Ui.Yazi("Ziyaret: " + app.Goster("tedarikci", "ziyaret_gunleri", ziyaretGunleri), true, 12) : null;
             }
             var butonlar = new List<UIElement>
             {
@@ -87,7 +87,7 @@ public static class SiparisOnerisiSayfasi
                 // The message body is escaped because it holds line breaks, spaces and symbols
                 // that would otherwise break the query string.
                 string adres = "https://wa.me/" + Tr.TelefonUluslararasi(t.Metin("telefon")) + "?text=" + Uri.EscapeDataString(Rk.SiparisMetni(app, t, liste));
-                butonlar.Add(Ui.Buton("WhatsApp ile gönder", "basari", "whatsapp", () => CY.Arayuz.Ileti.Baglanti(adres)));
+                butonlar.Add(Ui.Buton("WhatsApp ile gönder", "basari", "whatsapp", () => Ileti.Baglanti(adres)));
             }
             string ad = (t?.Metin("unvan") ?? "Varsayılan tedarikçisi tanımsız ürünler") + " (" + liste.Count + ")";
             var tablo = Tablo(app, liste);
@@ -109,7 +109,7 @@ public static class SiparisOnerisiSayfasi
         // The safety-day setting defaults to 3; the same setting is read again for the PDF note so
         // both texts show the same figure.
         long emniyet = app.SektorAyarTam("emniyet_gun", 3);
-        string basla = "Hesap: önerilen = günlük satış (son 28 gün) × (tedarik süresi + " + emniyet.ToString(Inv) + " gün emniyet) − stok; kritik stoğun altındaki ürün en az kritik seviyenin iki katına tamamlanır ve koli içi adede yukarı yuvarlanır. Ürünün tedarik süresi, koli içi adedi ve varsayılan tedarikçisi ürün kartından değiştirilir.";
+        string aciklama = "Hesap: önerilen = günlük satış (son 28 gün) × (tedarik süresi + " + emniyet.ToString(Inv) + " gün emniyet) − stok; kritik stoğun altındaki ürün en az kritik seviyenin iki katına tamamlanır ve koli içi adede yukarı yuvarlanır. Ürünün tedarik süresi, koli içi adedi ve varsayılan tedarikçisi ürün kartından değiştirilir.";
         var icerikPanel = Ui.Dikey(16,
             Ui.Izgara(new[]
             {
@@ -128,7 +128,7 @@ public static class SiparisOnerisiSayfasi
         {
             icerikPanel.Children.Add(u);
         }
-        icerikPanel.Children.Add(Ui.Yazi(basla, true, 12, false, true));
+        icerikPanel.Children.Add(Ui.Yazi(aciklama, true, 12, false, true));
 
         var icerikS = new SayfaIcerigi(icerikPanel);
         icerikS.Aksiyonlar.Add(Ui.Buton("Gelen fatura işleme", "hayalet", "gelen", () => Gezgin.Sayfa("fatura-isle")));
@@ -158,9 +158,9 @@ public static class SiparisOnerisiSayfasi
             // The critical level is shown only when it is set, so a level of 0 shows stock alone.
             if (s.Kritik > 0m)
             {
-                var ktl = Ui.Yazi(" / " + Tr.SayiKisa(s.Kritik, 3), true, 11.5);
-                ktl.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-                stokHucre.Children.Add(ktl);
+                var kritikYazi = Ui.Yazi(" / " + Tr.SayiKisa(s.Kritik, 3), true, 11.5);
+                kritikYazi.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+                stokHucre.Children.Add(kritikYazi);
             }
             return new object[]
             {
@@ -202,7 +202,7 @@ public static class SiparisOnerisiSayfasi
         else
         {
             // Columns 1 to 5, all but the product, are right-aligned.
-            var sa = new[] { 1, 2, 3, 4, 5 };
+            var sagaYasli = new[] { 1, 2, 3, 4, 5 };
             var satirlar = liste.Select(s => new[]
             {
                 s.Urun.Metin("ad") + (s.Urun.Bos("barkod") ? "" : "\n" + s.Urun.Metin("barkod")),
@@ -212,7 +212,7 @@ public static class SiparisOnerisiSayfasi
                 "**" + Tr.SayiKisa(s.Oneri, 1) + " " + Rk.SiparisBirimi(s.Urun) + "**" + (s.Koli is > 0 && s.KoliIci > 1 ? "\n" + s.Koli.Value.ToString(CultureInfo.InvariantCulture) + " koli × " + s.KoliIci.ToString(CultureInfo.InvariantCulture) : ""),
                 Tr.ParaBicim(s.Tutar, "₺"),
             }).ToList();
-            BelgeServisi.TabloYaz(b, ["Ürün", "Stok / kritik", "28 gün satış", "Tedarik", "Önerilen", "Tahmini tutar"], satirlar, sa,
+            BelgeServisi.TabloYaz(b, ["Ürün", "Stok / kritik", "28 gün satış", "Tedarik", "Önerilen", "Tahmini tutar"], satirlar, sagaYasli,
                 ["", "", "", "", "Toplam", Tr.ParaBicim(liste.Sum(s => s.Tutar), "₺")]);
         }
         b.Not("Öneri; son 28 günlük satış hızı, tedarik süresi ve " + app.SektorAyarTam("emniyet_gun", 3).ToString(CultureInfo.InvariantCulture) + " günlük emniyet stoğuna göre hesaplanmıştır.");

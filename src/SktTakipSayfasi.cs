@@ -91,7 +91,7 @@ namespace RafKasaMarket
             {
                 var o = app.Bul("parti_skt", odakId);
                 if (o != null) sayfa.Children.Add(OdakParti(app, b, o, Urun(o.Tam("urun_id")), sekme, yaz,
-                    (islem, donus) => Islem(islem, donus)));
+                    Islem));
             }
 
             Kosul ek;
@@ -247,7 +247,7 @@ namespace RafKasaMarket
                                 Rk.Sistem(() => app.Kaydet("parti_skt", new Kayit { ["durum"] = "satista", ["indirimli_fiyat"] = null }, pid, null));
                                 return "Parti yeniden normal fiyatla satışta.";
                             }, new { id = pid, sekme })) : null);
-                    icerik.Children.Add(Ui.Kart(Ui.Dikey(12, oneri, Ui.Form(((UIElement)fiyat, AlanGenisligi.Yarim)), butonlar), "İndirime al"));
+                    icerik.Children.Add(Ui.Kart(Ui.Dikey(12, oneri, Ui.Form((fiyat, AlanGenisligi.Yarim)), butonlar), "İndirime al"));
                 }
                 // Defaults to the full remaining quantity. The parsed value, which may be null, is
                 // passed straight to PartiImha.
@@ -261,15 +261,15 @@ namespace RafKasaMarket
                     if (!Ileti.Sor("Bu miktar stoktan düşülüp imha / fire olarak kaydedilecek. Onaylıyor musunuz?", "İmha / fire kaydı", "Kaydet", "Vazgeç")) return;
                     calistir(() =>
                     {
-                        string neden2 = neden.Deger.Trim();
+                        string nedenMetni = neden.Deger.Trim();
                         // An empty reason becomes "SKT geçti", and any reason is cut to 200
                         // characters.
-                        Rk.PartiImha(app, pid, Tr.SayiCoz(miktar.Deger), Tr.AltMetin(neden2.Length > 0 ? neden2 : "SKT geçti", 0, 200), null);
+                        Rk.PartiImha(app, pid, Tr.SayiCoz(miktar.Deger), Tr.AltMetin(nedenMetni.Length > 0 ? nedenMetni : "SKT geçti", 0, 200), null);
                         return "İmha / fire kaydedildi ve stoktan düşüldü. Tutanağı yazdırıp imzalatın.";
                     }, new { id = pid, sekme });
                 });
                 icerik.Children.Add(Ui.Kart(Ui.Dikey(12,
-                    Ui.Form(((UIElement)miktar, AlanGenisligi.UcteBir), ((UIElement)neden, AlanGenisligi.UcteIki)),
+                    Ui.Form((miktar, AlanGenisligi.UcteBir), (neden, AlanGenisligi.UcteIki)),
                     RkArayuz.Cubuk(imha)), "İmha / fire kaydı"));
             }
             // The record printout is offered whenever any quantity has been disposed, even for

@@ -56,7 +56,7 @@ public static class VeresiyeDefteriSayfasi
         // At most 500 rows are loaded; the full-list tab sorts by name, the others by largest debt
         // first.
         var musteriler = app.Listele("musteri", kosul, sekme == "tumu" ? "ad_soyad ASC" : "bakiye DESC", 500);
-        var tablo = musteriler.Select(r =>
+        var satirlar = musteriler.Select(r =>
         {
             // The age is in days from the oldest open debt to today; customers with no such date
             // get no age badge.
@@ -93,13 +93,13 @@ public static class VeresiyeDefteriSayfasi
             // The reminder button appears only when a message is available for this customer.
             if (wa is not null)
             {
-                var warw = Ui.SimgeButon("whatsapp", "WhatsApp ile hatırlat", () => Ileti.Baglanti(wa));
-                warw.Margin = new Thickness(6, 0, 0, 0);
-                islem.Children.Add(warw);
+                var hatirlatButon = Ui.SimgeButon("whatsapp", "WhatsApp ile hatırlat", () => Ileti.Baglanti(wa));
+                hatirlatButon.Margin = new Thickness(6, 0, 0, 0);
+                islem.Children.Add(hatirlatButon);
             }
-            var ekw = Ui.SimgeButon("yazdir", "Ekstre", () => Gezgin.Yazdir("musteri", rid, "veresiye-ekstresi"));
-            ekw.Margin = new Thickness(6, 0, 0, 0);
-            islem.Children.Add(ekw);
+            var ekstreButon = Ui.SimgeButon("yazdir", "Ekstre", () => Gezgin.Yazdir("musteri", rid, "veresiye-ekstresi"));
+            ekstreButon.Margin = new Thickness(6, 0, 0, 0);
+            islem.Children.Add(ekstreButon);
             return new object?[]
             {
                 ad, Tr.TelefonBicim(r.Metin("telefon")), RkArayuz.Kalin(Tr.ParaBicim(r["bakiye"])),
@@ -113,11 +113,11 @@ public static class VeresiyeDefteriSayfasi
             ("limit", "Limit aşan / donmuş"), ("odeme", "Ödeme günü gelen"), ("tumu", "Tüm müşteriler")], sekme, yeni => RkArayuz.Git(b, new { sekme = yeni }));
         // A row click uses the row index into musteriler, so the table rows must stay in the same
         // order as that list.
-        var liste = Ui.Tablo([new("Müşteri", false, "*", 160, true), new("Telefon"), new("Borç", true),
+        var tablo = Ui.Tablo([new("Müşteri", false, "*", 160, true), new("Telefon"), new("Borç", true),
             new("Limit kullanımı"), new("En eski borç"), new("Ödeme tarihi"), new("Son tahsilat"), new(string.Empty)],
-            tablo, satirTiklama: i => RkArayuz.Git(b, new { id = musteriler[i].Id, sekme }), bos: "Bu listede müşteri yok.");
+            satirlar, satirTiklama: i => RkArayuz.Git(b, new { id = musteriler[i].Id, sekme }), bos: "Bu listede müşteri yok.");
 
-        pano.Children.Add(Ui.Dikey(10, filtre, Ui.Kart(liste)));
+        pano.Children.Add(Ui.Dikey(10, filtre, Ui.Kart(tablo)));
         pano.Children.Add(Ui.Yazi("Tahsilat en eski borçtan başlayarak düşülür (FIFO). WhatsApp hatırlatması yalnızca borç hatırlatma izni olan müşterilerde, " +
             "bilgilendirme amaçlı hazır mesajla açılır; kampanya iletileri için ayrıca İYS onayı gerekir.", true, 12, false, true));
 
@@ -138,7 +138,7 @@ public static class VeresiyeDefteriSayfasi
         // Only the 12 latest entries are shown; id breaks ties for entries with the same
         // timestamp.
         var hareketler = app.Listele("veresiye_hareket", new() { ["musteri_id"] = mid }, "tarih_saat DESC, id DESC", 12);
-        var tablo = hareketler.Select(vh => new object?[]
+        var satirlar = hareketler.Select(vh => new object?[]
         {
             Tr.TarihSaatBicim(vh["tarih_saat"]), vh.Metin("belge_no"), RkArayuz.SecimRozeti(app, "veresiye_hareket", "tur", vh["tur"]),
             Tr.Kisalt(vh.Metin("aciklama")),
@@ -169,14 +169,14 @@ public static class VeresiyeDefteriSayfasi
             {
                 // A blank or unparseable amount becomes 0 and is rejected with the same message as
                 // a negative one, so the form never records a zero or negative collection.
-                var tur = Tr.SayiCoz(tutar.Deger).GetValueOrDefault();
-                if (tur <= 0) throw new Hata("Tahsilat tutarını girin.");
+                var tahsilatTutari = Tr.SayiCoz(tutar.Deger).GetValueOrDefault();
+                if (tahsilatTutari <= 0) throw new Hata("Tahsilat tutarını girin.");
                 // Any payment method outside the three offered options falls back to cash, so only
                 // these three values are ever stored.
                 var odemeSekli = sekil.SeciliDeger is "nakit" or "kart" or "havale" ? sekil.SeciliDeger! : "nakit";
                 hid = app.Kaydet("veresiye_hareket", new Kayit
                 {
-                    ["musteri_id"] = mid, ["tarih_saat"] = Tr.Simdi(), ["tur"] = "tahsilat", ["tutar"] = tur,
+                    ["musteri_id"] = mid, ["tarih_saat"] = Tr.Simdi(), ["tur"] = "tahsilat", ["tutar"] = tahsilatTutari,
                     ["odeme_sekli"] = odemeSekli, ["aciklama"] = Rk.BosaNull(aciklama.Deger) ?? "Veresiye tahsilatı",
                 }, Secenek: KaydetSecenek.SessizSecenek);
             }, hata)) return;
@@ -219,6 +219,6 @@ public static class VeresiyeDefteriSayfasi
         var form = Ui.Form((tutar, AlanGenisligi.UcteBir), (sekil, AlanGenisligi.UcteBir), (aciklama, AlanGenisligi.UcteBir));
         return Ui.Dikey(16, Ui.Kart(Ui.Dikey(14, odak, form, eylem), $"Tahsilat — {m.Metin("ad_soyad")}", Ui.Buton("Listeye dön", "hayalet", "geri", () => RkArayuz.Git(b, new { sekme }))),
             Ui.Kart(Ui.Tablo([new("Tarih"), new("Belge"), new("Hareket"), new("Açıklama", false, "*", 0, true), new("Borç", true), new("Alacak", true), new("Açık kalan", true)],
-                tablo, satirTiklama: i => Gezgin.Ac("veresiye_hareket", hareketler[i].Id), bos: "Hareket yok."), "Son hareketler"));
+                satirlar, satirTiklama: i => Gezgin.Ac("veresiye_hareket", hareketler[i].Id), bos: "Hareket yok."), "Son hareketler"));
     }
 }
