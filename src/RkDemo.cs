@@ -137,9 +137,9 @@ public static class RkDemo
     /// </summary>
     internal static string XmlKacis(string s) => s.Replace("&", "&amp;", StringComparison.Ordinal).Replace("<", "&lt;", StringComparison.Ordinal).Replace(">", "&gt;", StringComparison.Ordinal);
 
-    // Örnek bir xml dosyası, oluşturmamıza yardım eden şey.
+    // Gelen kutusuna düşen örnek bir e-fatura XML'i.
 
-    private static string OrnekXml(Kayit mar, string salcaBarkodu)
+    private static string OrnekXml(Kayit tedarikci, string salcaBarkodu)
     {
         // 3392.00 is the sum of the three lines below: 4×336 + 2×714 + 1×620 = 1344 + 1428 + 620.
         // The 1% tax makes 33.92 and the payable amount 3425.92. Change this together with the
@@ -158,8 +158,8 @@ public static class RkDemo
                + "<cbc:InvoiceTypeCode>SATIS</cbc:InvoiceTypeCode>"
                + "<cbc:DocumentCurrencyCode>TRY</cbc:DocumentCurrencyCode>"
                + "<cac:AccountingSupplierParty><cac:Party><cac:PartyIdentification>"
-               + "<cbc:ID schemeID=\"VKN\">" + mar.Metin("vkn") + "</cbc:ID>"
-               + "</cac:PartyIdentification><cac:PartyName><cbc:Name>" + XmlKacis(mar.Metin("unvan")) + "</cbc:Name></cac:PartyName>"
+               + "<cbc:ID schemeID=\"VKN\">" + tedarikci.Metin("vkn") + "</cbc:ID>"
+               + "</cac:PartyIdentification><cac:PartyName><cbc:Name>" + XmlKacis(tedarikci.Metin("unvan")) + "</cbc:Name></cac:PartyName>"
                + "<cac:PartyTaxScheme><cac:TaxScheme><cbc:Name>Osmangazi</cbc:Name></cac:TaxScheme></cac:PartyTaxScheme>"
                + "</cac:Party></cac:AccountingSupplierParty>"
                + "<cac:PaymentMeans><cbc:PaymentMeansCode>42</cbc:PaymentMeansCode>"
@@ -195,12 +195,12 @@ public static class RkDemo
                + "</cac:InvoiceLine>";
     }
 
-    private sealed record FaturaSatiri(string K, decimal Miktar, decimal Carpan, decimal Fiyat,
+    private sealed record FaturaSatiri(string Urun, decimal Miktar, decimal Carpan, decimal Fiyat,
         decimal Isk = 0, int? SktGun = null, string? Kod = null, decimal? Uygula = null, string? Parti = null);
 
     public static void Yukle(Uygulama app)
     {
-        var T = app.Db.Sir;
+        var tedKaydi = app.Db.Sir;
         // Field names written before this setup runs are reported, so writes that come too early
         // show up.
         Rk.HayaletYaz(app, "RkDemo dolmadan ÖNCE yazılmış alan \"{0}\"", "marka", "net", "urunolcu", "critical_stock");
@@ -208,24 +208,24 @@ public static class RkDemo
         foreach (var (k, ad) in Kategoriler)
             app.Kaydet("urun_kategori", new Kayit { ["ad"] = ad, ["alkol_mu"] = k == "alkol" ? 1 : 0, ["tutun_mu"] = k == "tutun" ? 1 : 0 }, Rk.Id($"kategori:{k}"), null, S);
         foreach (var (k, unvan) in Tedarikciler)
-            T[k] = app.Bul("tedarikci", app.Kaydet("tedarikci", new Kayit { ["unvan"] = unvan, ["vkn"] = RkVeri.Cf($"tedarikci:{k}:vkn").ToString("D10", Inv), ["aktif"] = 1 }, Rk.Id($"tedarikci:{k}"), null, S));
+            tedKaydi[k] = app.Bul("tedarikci", app.Kaydet("tedarikci", new Kayit { ["unvan"] = unvan, ["vkn"] = RkVeri.SabitSayi($"tedarikci:{k}:vkn").ToString("D10", Inv), ["aktif"] = 1 }, Rk.Id($"tedarikci:{k}"), null, S));
 
         // ToDictionary throws on a repeated key, so each product key in Urunler must be unique.
         var tanim = Urunler.ToDictionary(x => x.Item1, x => x.Item2);
-        var U = new Dictionary<string, long>();
+        var urunId = new Dictionary<string, long>();
         var barkodlar = new Dictionary<string, string>();
         foreach (var (k, u) in Urunler)
         {
             // PLU items get their PLU zero-padded to 13 digits as the barcode (101 becomes
             // "0000000000101"); the rest get a "20"-prefixed code from the product key passed
-            // through Rk.B13, so the same key gives the same barcode on every run.
-            barkodlar[k] = u.Plu is > 0 ? u.Plu.Value.ToString("D13") : Rk.B13("20" + RkVeri.Cf($"urun:{k}:barkod"));
-            U[k] = app.Kaydet("urun", new Kayit
+            // through Rk.Ean13, so the same key gives the same barcode on every run.
+            barkodlar[k] = u.Plu is > 0 ? u.Plu.Value.ToString("D13") : Rk.Ean13("20" + RkVeri.SabitSayi($"urun:{k}:barkod"));
+            urunId[k] = app.Kaydet("urun", new Kayit
             {
                 ["barkod"] = barkodlar[k],
-                ["urun_kodu"] = u.Plu?.ToString(Inv) ?? $"MG-{u.Ted[0]}{u.Kat[0]}{RkVeri.Cf($"urun:{k}:urun_kodu"):D3}",
+                ["urun_kodu"] = u.Plu?.ToString(Inv) ?? $"MG-{u.Ted[0]}{u.Kat[0]}{RkVeri.SabitSayi($"urun:{k}:urun_kodu"):D3}",
                 ["ad"] = u.Ad, ["xml_urun_adi"] = Tr.TrBuyuk(u.Ad), ["marka"] = u.Marka, ["kategori_id"] = Rk.Id($"kategori:{u.Kat}"),
-                ["varsayilan_tedarikci_id"] = T[u.Ted]!.Id, ["aktif"] = 1,
+                ["varsayilan_tedarikci_id"] = tedKaydi[u.Ted]!.Id, ["aktif"] = 1,
                 ["satis_fiyati"] = u.Fiyat, ["son_alis_maliyeti"] = u.Maliyet,
                 ["acilis_stogu"] = u.Acilis, ["kritik_stok"] = u.Kritik,
                 ["raf_yeri"] = u.Raf,
@@ -242,7 +242,7 @@ public static class RkDemo
             }, Rk.Id($"urun:{k}"), null, S);
         }
 
-        { void Z(string k, decimal yeni, string sebep, int g) => Rk.Baglamda(new Dictionary<string, object?> { ["fiyat_sebep"] = sebep, ["fiyat_tarih"] = An(g, "08:30") }, () => app.Kaydet("urun", new Kayit { ["satis_fiyati"] = yeni }, U[k], null, S));
+        { void Z(string k, decimal yeni, string sebep, int g) => Rk.Baglamda(new Dictionary<string, object?> { ["fiyat_sebep"] = sebep, ["fiyat_tarih"] = An(g, "08:30") }, () => app.Kaydet("urun", new Kayit { ["satis_fiyati"] = yeni }, urunId[k], null, S));
             Z("makarna", 23.40m, "enflasyon_duzeltme", -7);
             Z("un", 159.90m, "manuel_zam", -3);     // şarküteri dışı zam
             Z("cikolata", 42.90m, "tedarikci_degisimi", -3);
@@ -257,8 +257,8 @@ public static class RkDemo
 
         // These suppliers must already exist in the data; the null-forgiving access throws if one
         // is missing. "firin" and "bayi" are not in this map, so Fatura can't be used for them.
-        var ted = new Dictionary<string, long> { ["uludag"] = T["uludag"]!.Id, ["marmara"] = T["marmara"]!.Id, ["erciyes"] = T["erciyes"]!.Id, ["nilufer"] = T["nilufer"]!.Id, ["hijyen"] = T["hijyen"]!.Id, ["hal"] = T["hal"]!.Id };
-        var F = new Dictionary<string, long>();
+        var ted = new Dictionary<string, long> { ["uludag"] = tedKaydi["uludag"]!.Id, ["marmara"] = tedKaydi["marmara"]!.Id, ["erciyes"] = tedKaydi["erciyes"]!.Id, ["nilufer"] = tedKaydi["nilufer"]!.Id, ["hijyen"] = tedKaydi["hijyen"]!.Id, ["hal"] = tedKaydi["hal"]!.Id };
+        var faturaId = new Dictionary<string, long>();
         var fNo = 0;
 
         long Fatura(string tk, int g, FaturaSatiri[] satirlar, string? tur = null, string? aciklama = null)
@@ -268,16 +268,16 @@ public static class RkDemo
             var satirKayitlari = new List<Kayit>();
             foreach (var s in satirlar)
             {
-                var u = tanim[s.K];
+                var u = tanim[s.Urun];
                 satirKayitlari.Add(new()
                 {
-                    ["urun_id"] = U[s.K], ["miktar"] = s.Miktar, ["carpan"] = s.Carpan, ["birim_fiyat"] = s.Fiyat,
+                    ["urun_id"] = urunId[s.Urun], ["miktar"] = s.Miktar, ["carpan"] = s.Carpan, ["birim_fiyat"] = s.Fiyat,
                     ["iskonto1"] = s.Isk, ["iskonto2"] = 0,
-                    ["kdv_orani"] = app.Db.DegerOndalik("SELECT `kdv_orani` FROM `urun` WHERE `id` = ?", U[s.K]),
+                    ["kdv_orani"] = app.Db.DegerOndalik("SELECT `kdv_orani` FROM `urun` WHERE `id` = ?", urunId[s.Urun]),
                     ["birim"] = s.Carpan > 1m ? "koli" : (u.Plu is > 0 ? "kg" : "adet"),
                     ["xml_urun_adi"] = Tr.TrBuyuk(u.Ad),
                     ["tedarikci_kodu"] = s.Kod,
-                    ["barkod"] = tk is "uludag" or "nilufer" ? barkodlar[s.K] : null,
+                    ["barkod"] = tk is "uludag" or "nilufer" ? barkodlar[s.Urun] : null,
                     ["skt"] = s.SktGun is { } gun ? Gun(gun) : null,
                     ["tarih_tipi"] = "skt",
                     ["parti_no"] = s.Parti,
@@ -307,21 +307,21 @@ public static class RkDemo
             return fin;
         }
 
-        decimal Fg(string k) => app.Db.DegerOndalik("SELECT `genel_toplam` FROM `alis_fatura` WHERE `id` = ?", F[k]);
+        decimal GenelToplam(string k) => app.Db.DegerOndalik("SELECT `genel_toplam` FROM `alis_fatura` WHERE `id` = ?", faturaId[k]);
 
-        decimal Sk(string k) => app.Db.DegerOndalik("SELECT `stok_miktari` FROM `urun` WHERE `id` = ?", U[k]);
+        decimal Stok(string k) => app.Db.DegerOndalik("SELECT `stok_miktari` FROM `urun` WHERE `id` = ?", urunId[k]);
 
         // Processed invoices: batches near and past their dates, supplier codes for the matching
         // memory, a sale price taken from the invoice, goods bought by the box.
-        F["uludag"] = Fatura("uludag", -6, [new("sut1", 2, 12, 384.00m, SktGun: 2, Parti: "UL-2412"), new("yogurt", 6, 1, 72.00m, SktGun: -1), new("ayran", 1, 12, 309.60m, SktGun: 9)]);
-        F["marmara"] = Fatura("marmara", -9, [new("makarna", 3, 20, 292.00m, Kod: "MG-1003"), new("salca", 1, 12, 690.00m, Uygula: 82.50m), new("pirinc", 10, 1, 67.50m, Isk: 5, Kod: "MG-4002")]);
-        F["nilufer"] = Fatura("nilufer", -4, [new("kola", 4, 6, 302.40m, Kod: "NL-25"), new("su", 10, 2, 39.60m)]);
+        faturaId["uludag"] = Fatura("uludag", -6, [new("sut1", 2, 12, 384.00m, SktGun: 2, Parti: "UL-2412"), new("yogurt", 6, 1, 72.00m, SktGun: -1), new("ayran", 1, 12, 309.60m, SktGun: 9)]);
+        faturaId["marmara"] = Fatura("marmara", -9, [new("makarna", 3, 20, 292.00m, Kod: "MG-1003"), new("salca", 1, 12, 690.00m, Uygula: 82.50m), new("pirinc", 10, 1, 67.50m, Isk: 5, Kod: "MG-4002")]);
+        faturaId["nilufer"] = Fatura("nilufer", -4, [new("kola", 4, 6, 302.40m, Kod: "NL-25"), new("su", 10, 2, 39.60m)]);
 
         void Ode(string k, decimal tutar, int g, string sekil) => app.Kaydet("tedarikci_hareket", new Kayit
         {
-            ["tedarikci_id"] = ted[k], ["tarih"] = Gun(g), ["tur"] = "odeme", ["tutar"] = tutar, ["odeme_sekli"] = sekil, ["alis_fatura_id"] = F[k],
+            ["tedarikci_id"] = ted[k], ["tarih"] = Gun(g), ["tur"] = "odeme", ["tutar"] = tutar, ["odeme_sekli"] = sekil, ["alis_fatura_id"] = faturaId[k],
         }, null, null, S);
-        Ode("nilufer", Fg("nilufer"), -2, "havale");
+        Ode("nilufer", GenelToplam("nilufer"), -2, "havale");
 
         // Yesterday's till: opened with change, part of a supplier invoice paid from it, counted and closed.
         var kasa = app.Kaydet("kasa_gun", new Kayit { ["tarih"] = Gun(-1), ["kasa_no"] = "kasa_1", ["acilis_nakit"] = 2500m }, null, null, S);
@@ -330,9 +330,9 @@ public static class RkDemo
 
         // A dairy count in progress, its quantities read off the stock, two of them off.
         app.Kaydet("sayim", new Kayit { ["tarih"] = Gun(0), ["kapsam"] = "kategori", ["kategori_id"] = Rk.Id("kategori:sut"), ["durum"] = "taslak" }, null,
-            new[] { ("sut1", 0m), ("yogurt", -2m), ("ayran", 1m), ("tereyag", 0m) }.Select(x => new Kayit { ["urun_id"] = U[x.Item1], ["sayilan_miktar"] = Sk(x.Item1) + x.Item2 }).ToList(), S);
+            new[] { ("sut1", 0m), ("yogurt", -2m), ("ayran", 1m), ("tereyag", 0m) }.Select(x => new Kayit { ["urun_id"] = urunId[x.Item1], ["sayilan_miktar"] = Stok(x.Item1) + x.Item2 }).ToList(), S);
 
         // An e-invoice waiting in the inbox: makarna by memory, salça by barcode, nohut unmatched.
-        Rk.FaturaXmlAl(app, OrnekXml(T["marmara"]!, barkodlar["salca"]), null);
+        Rk.FaturaXmlAl(app, OrnekXml(tedKaydi["marmara"]!, barkodlar["salca"]), null);
     }
 }

@@ -31,7 +31,7 @@ public static class RkTestler
     static Kayit Birlesik(Kayit? ek, Kayit varsayilan)
     {
         var k = new Kayit();
-        // The caller's fields come first, so they override defaults. Line 30 only fills in keys
+        // The caller's fields come first, so they override defaults. The second loop only fills in keys
         // the caller left out, and a null ek gives the defaults unchanged.
         if (ek is not null) foreach (var (a, v) in ek) k[a] = v;
         foreach (var (a, v) in varsayilan) if (!k.ContainsKey(a)) k[a] = v;
@@ -111,7 +111,7 @@ public static class RkTestler
             app.Dogrula(agirlik is not null && Math.Abs(agirlik.Miktar - 0.75m) < 0.0001m,
                 "750 g → 0,750 kg olmalı, bulunan: " + (agirlik is null ? "yok" : S(agirlik.Miktar)));
 
-            // Fiyat gömülü: önek 29, PLU 9001, tutar 00030 ₺ / fiyat 400 ₺ → 0,075 kg.
+            // Fiyat gömülü: önek 29, PLU 9001, tutar 03000 → 30,00 ₺ / fiyat 400 ₺ → 0,075 kg.
             Rk.BarkodSonucu? fiyat = Rk.BarkodBul(app, Rk.EanYap("290900103000"));
             app.Dogrula(fiyat is not null && Math.Abs(fiyat.Miktar - 0.075m) < 0.0001m,
                 "Fiyat gömülü 30,00 ₺ / 400 ₺ → 0,075 kg olmalı, bulunan: "
@@ -147,30 +147,30 @@ public static class RkTestler
                 ["ad"] = "Test salam 200 g", ["satis_fiyati"] = 84.50m,
                 ["net_miktar"] = 200, ["olcu_birimi"] = "g", ["kdv_orani"] = 1,
             });
-            Kayit line = app.Bul("urun", urun)!;
+            Kayit u = app.Bul("urun", urun)!;
             // Cost 20 with a 25% margin gives 25, and 1% VAT gives 25,25. The next ,90 ending is
             // 25,90.
-            decimal oneri = Rk.OnerilenFiyat(app, line, 20m);
+            decimal oneri = Rk.OnerilenFiyat(app, u, 20m);
             // 20 ₺ × %25 = 25, %1 KDV ile 25,25, bitiş 0,90 kuralıyla 25,90.
             app.Dogrula(Math.Abs(oneri - 25.90m) < 0.001m,
                 "20 ₺ maliyet × %25 kâr × %1 KDV = 25,25 → 25,90 olmalı, bulunan: " + S(oneri));
 
             // 200 g ürünün birim fiyatı 1 kg üzerinden = 422,50 ₺.
-            app.Dogrula(Math.Abs(line.Ondalik("birim_fiyat") - 422.50m) < 0.001m,
-                "200 g 84,50 ₺ → 1 kg birim fiyat 422,50 olmalı, bulunan: " + line.Metin("birim_fiyat"));
-            app.Dogrula(line.Metin("birim_fiyat_bazi") == "1_kg", "Gram ürünün birim fiyat bazı 1 kg olmalı");
-            app.Dogrula(line.Tam("etiket_bekliyor") == 1, "Yeni ürün etiket kuyruğuna düşmeli");
+            app.Dogrula(Math.Abs(u.Ondalik("birim_fiyat") - 422.50m) < 0.001m,
+                "200 g 84,50 ₺ → 1 kg birim fiyat 422,50 olmalı, bulunan: " + u.Metin("birim_fiyat"));
+            app.Dogrula(u.Metin("birim_fiyat_bazi") == "1_kg", "Gram ürünün birim fiyat bazı 1 kg olmalı");
+            app.Dogrula(u.Tam("etiket_bekliyor") == 1, "Yeni ürün etiket kuyruğuna düşmeli");
 
             // Marking the label as printed first clears etiket_bekliyor. The check after the price
             // change can then show that the change alone put the product back in the label queue.
             Rk.EtiketBasildi(app, new[] { urun }, null);
             app.Kaydet("urun", new Kayit { ["satis_fiyati"] = 89.90m },
                 urun, Secenek: KaydetSecenek.SessizSecenek);
-            line = app.Bul("urun", urun)!;
+            u = app.Bul("urun", urun)!;
             // The row written when the product was created is skipped, so this reads the record of
             // the 84,50 → 89,90 change and its old price.
             Kayit? gecmis = app.Db.Satir("SELECT * FROM `fiyat_degisim` WHERE `urun_id` = ? AND `sebep` <> 'yeni_urun' ORDER BY `id` DESC LIMIT 1", urun);
-            app.Dogrula(line.Tam("etiket_bekliyor") == 1 && gecmis is not null
+            app.Dogrula(u.Tam("etiket_bekliyor") == 1 && gecmis is not null
                         && Math.Abs(gecmis.Ondalik("eski_fiyat") - 84.50m) < 0.001m
                         && Cevir.Bos(gecmis["etiket_basildi"]),
                 "Fiyat değişince geçmişe yazılmalı ve etiket yeniden basılmayı beklemeli");
@@ -188,7 +188,7 @@ public static class RkTestler
             long tedarikci = Tedarikci(app);
             app.Dogrula(Math.Abs(Stok(app, urun) - 10m) < 0.001m, "Açılış stoğu 10 olmalı");
 
-            Kayit AvSatir() => new()
+            Kayit AlisSatiri() => new()
             {
                 ["urun_id"] = urun, ["miktar"] = 2, ["carpan"] = 12, ["birim_fiyat"] = 132,
                 ["iskonto1"] = 0, ["iskonto2"] = 0, ["kdv_orani"] = 1,
@@ -199,13 +199,13 @@ public static class RkTestler
             string? skt = HataBekle(() => app.Kaydet("alis_fatura", new Kayit
             {
                 ["tedarikci_id"] = tedarikci, ["fatura_tarihi"] = Tr.Bugun(), ["durum"] = "islendi",
-            }, Satirlar: new[] { AvSatir() }, Secenek: KaydetSecenek.SessizSecenek));
+            }, Satirlar: new[] { AlisSatiri() }, Secenek: KaydetSecenek.SessizSecenek));
             // The first save has no expiry date and must fail with a message that mentions SKT.
             // Only then is the valid invoice saved.
             app.Dogrula(skt is not null && skt.Contains("SKT", StringComparison.Ordinal),
                 "SKT takipli üründe SKT girilmeden fatura işlenmemeli");
 
-            Kayit satir = AvSatir();
+            Kayit satir = AlisSatiri();
             satir["skt"] = Gun(30);
             satir["parti_no"] = "K-77";
             long aid = app.Kaydet("alis_fatura", new Kayit
@@ -411,24 +411,24 @@ public static class RkTestler
         {
             // The cash day is two days ahead, a date no other test in this file writes sales to,
             // so the day's totals include only this test's records.
-            string bugun = Gun(2);
+            string tarih = Gun(2);
             long urun = Urun(app, Kategori(app), new Kayit { ["ad"] = "Test makarna", ["satis_fiyati"] = 100, ["acilis_stogu"] = 20 });
 
             // The day has to be open before the sale and the expense are saved, so that both are
             // added to it.
             long kasaGun = app.Kaydet("kasa_gun", new Kayit
             {
-                ["tarih"] = bugun, ["kasa_no"] = "kasa_4", ["acilis_nakit"] = 500, ["durum"] = "acik",
+                ["tarih"] = tarih, ["kasa_no"] = "kasa_4", ["acilis_nakit"] = 500, ["durum"] = "acik",
             }, Secenek: KaydetSecenek.SessizSecenek);
             app.Kaydet("satis", new Kayit
             {
-                ["tarih_saat"] = bugun + " 10:00:00", ["durum"] = "tamamlandi", ["nakit"] = 150,
+                ["tarih_saat"] = tarih + " 10:00:00", ["durum"] = "tamamlandi", ["nakit"] = 150,
                 ["kart"] = 50, ["veresiye"] = 0, ["okc_fis_no"] = "0001",
             }, Satirlar: new[] { SatisSatiri(urun, 2m, 100m, 1m) }, Secenek: KaydetSecenek.SessizSecenek);
             // Only an expense paid in cash from the till reduces the expected cash.
             app.Kaydet("gider", new Kayit
             {
-                ["tarih"] = bugun, ["tur"] = "poset_sarf", ["tutar"] = 30,
+                ["tarih"] = tarih, ["tur"] = "poset_sarf", ["tutar"] = 30,
                 ["odeme_sekli"] = "kasadan_nakit",
             }, Secenek: KaydetSecenek.SessizSecenek);
 

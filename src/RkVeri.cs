@@ -7,7 +7,7 @@ namespace RafKasaMarket;
 public static class RkVeri
 {
     /// <summary>A six-digit number for a key (FNV-1a hash of its text).</summary>
-    public static long Cf(string anahtar)
+    public static long SabitSayi(string anahtar)
     {
         uint h = 2166136261;
         foreach (var b in Encoding.UTF8.GetBytes(anahtar)) h = (h ^ b) * 16777619;
@@ -18,10 +18,10 @@ public static class RkVeri
 public static partial class Rk
 {
     /// <summary>The record id of a demo key ("kategori:sut", "urun:sut1"), so a rerun writes the same rows.</summary>
-    public static long Id(string anahtar) => RkVeri.Cf(anahtar);
+    public static long Id(string anahtar) => RkVeri.SabitSayi(anahtar);
 
     /// <summary>A 13-digit EAN with a valid check digit from the digits of a body, cut or zero-padded to 12.</summary>
-    public static string B13(string govde)
+    public static string Ean13(string govde)
     {
         var r = new string(govde.Where(char.IsAsciiDigit).ToArray());
         return EanYap(r.Length >= 12 ? r[..12] : r.PadRight(12, '0'));

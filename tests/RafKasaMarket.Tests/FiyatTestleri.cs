@@ -27,19 +27,19 @@ public class FiyatTestleri
         Assert.True(app.Kimlik.GirisYap("patron", "1"));
         var fd = Bekleyen(onaylanan);
         Rk.FiyatOnayla(app, fd, true);
-        var u1 = app.Bul("urun", onaylanan)!;
-        Assert.Equal((45m, true, true), (u1.Ondalik("satis_fiyati"), u1["bekleyen_fiyat"] == null, u1.Bool("etiket_bekliyor")));
+        var onaylananUrun = app.Bul("urun", onaylanan)!;
+        Assert.Equal((45m, true, true), (onaylananUrun.Ondalik("satis_fiyati"), onaylananUrun["bekleyen_fiyat"] == null, onaylananUrun.Bool("etiket_bekliyor")));
         Assert.Equal("onaylandi", app.Bul("fiyat_degisim", fd)!.Metin("onay_durumu"));
 
         fd = Bekleyen(reddedilen);
         Rk.FiyatOnayla(app, fd, false);
-        var u2 = app.Bul("urun", reddedilen)!;
-        Assert.Equal((40m, true, false), (u2.Ondalik("satis_fiyati"), u2["bekleyen_fiyat"] == null, u2.Bool("etiket_bekliyor")));
+        var reddedilenUrun = app.Bul("urun", reddedilen)!;
+        Assert.Equal((40m, true, false), (reddedilenUrun.Ondalik("satis_fiyati"), reddedilenUrun["bekleyen_fiyat"] == null, reddedilenUrun.Bool("etiket_bekliyor")));
         Assert.Equal("reddedildi", app.Bul("fiyat_degisim", fd)!.Metin("onay_durumu"));
         Assert.Throws<Hata>(() => Rk.FiyatOnayla(app, fd, true));
 
         // A bulk change by a manager applies at once, with its reason in the history.
-        var yeni = Rk.TopluFiyat(app, u2, "yuzde", 10);
+        var yeni = Rk.TopluFiyat(app, reddedilenUrun, "yuzde", 10);
         Rk.Baglamda(new Dictionary<string, object?> { ["fiyat_sebep"] = "toplu" },
             () => app.Kaydet("urun", new Kayit { ["satis_fiyati"] = yeni }, reddedilen, null, KaydetSecenek.SessizSecenek));
         Assert.Equal((44m, "toplu"), (app.Bul("urun", reddedilen)!.Ondalik("satis_fiyati"),

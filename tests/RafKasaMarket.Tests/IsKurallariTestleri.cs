@@ -56,8 +56,8 @@ public class IsKurallariTestleri : IDisposable
     {
         var urun = Urun();
         var sid = Sat(urun, "3");
-        var satir = _app.Kalemler("satis", sid)[0].Id;
-        Rk.KasaGirdisi Iade(string miktar) => new() { IadeKaynakId = sid, IadeMiktarlari = new Dictionary<long, string> { [satir] = miktar }, IadeYontemi = "kart" };
+        var satirId = _app.Kalemler("satis", sid)[0].Id;
+        Rk.KasaGirdisi Iade(string miktar) => new() { IadeKaynakId = sid, IadeMiktarlari = new Dictionary<long, string> { [satirId] = miktar }, IadeYontemi = "kart" };
 
         var iade = _app.Bul("satis", Rk.KasaSatisi(_app, Iade("2"), "iade"))!;
         Assert.Equal(("iade", 200m, 200m), (iade.Metin("durum"), iade.Ondalik("toplam"), iade.Ondalik("kart")));
