@@ -44,24 +44,24 @@ public sealed class Document
         if (p.Surekli)
         {
             // Continuous page: as tall as its content.
-            double yy = p.Icerik.Olc(o, g).Y;
-            o.G = Sayfa(pdf, p.En, yy + 2 * p.Kenar);
-            p.Icerik.Ciz(o, p.Kenar, p.Kenar, g, yy);
-            o.G.Dispose();
+            double yukseklik = p.Icerik.Olc(o, g).Yukseklik;
+            o.Grafik = Sayfa(pdf, p.En, yukseklik + 2 * p.Kenar);
+            p.Icerik.Ciz(o, p.Kenar, p.Kenar, g, yukseklik);
+            o.Grafik.Dispose();
             return;
         }
         double alan = p.Boy - 2 * p.Kenar, y = 0;
         var bloklar = p.Icerik.Icerik?.Bloklar() ?? [];
         foreach (var b in bloklar)
         {
-            double h = b.Olc(o, g).Y;
+            double h = b.Olc(o, g).Yukseklik;
             if (h > alan + 0.01) throw new DocumentLayoutException("İçerik bir sayfaya sığmıyor.");
             // The tolerance lets rows that add up to exactly the page height stay on it.
-            if (o.G == null || y + h > alan + 0.01) { o.G?.Dispose(); o.G = Sayfa(pdf, p.En, p.Boy); y = 0; }
+            if (o.Grafik == null || y + h > alan + 0.01) { o.Grafik?.Dispose(); o.Grafik = Sayfa(pdf, p.En, p.Boy); y = 0; }
             b.Ciz(o, p.Kenar, p.Kenar + y, g, h);
             y += h;
         }
-        (o.G ?? Sayfa(pdf, p.En, p.Boy)).Dispose();
+        (o.Grafik ?? Sayfa(pdf, p.En, p.Boy)).Dispose();
     }
 
     private static XGraphics Sayfa(PdfDocument pdf, double en, double boy)

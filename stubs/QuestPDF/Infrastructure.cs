@@ -34,7 +34,7 @@ public sealed class TextStyle
     internal string[]? Aile;
     internal float? Boyut, Carpan;
     internal Color? Renk;
-    internal bool? Kalin, Ustu;
+    internal bool? Kalin, UstuCizili;
 
     public TextStyle FontFamily(params string[] aile) { Aile = aile; return this; }
     public TextStyle FontSize(float boyut) { Boyut = boyut; return this; }
@@ -44,7 +44,7 @@ public sealed class TextStyle
     public TextStyle Bold() { Kalin = true; return this; }
     public TextStyle SemiBold() => Bold();
     public TextStyle ExtraBold() => Bold();
-    public TextStyle Strikethrough() { Ustu = true; return this; }
+    public TextStyle Strikethrough() { UstuCizili = true; return this; }
 }
 
 internal static class Birimler

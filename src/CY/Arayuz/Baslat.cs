@@ -73,8 +73,8 @@ public static class Baslat
         using (var app = new Uygulama(klasor, d)) sonuclar = d.TestleriCalistir(app);
         Console.WriteLine();
         foreach (var (ad, hata) in sonuclar.Where(s => s.Hata != null)) Console.WriteLine("FAIL " + ad + ": " + hata);
-        var kalan = sonuclar.Count(s => s.Hata != null);
-        Console.WriteLine((sonuclar.Count - kalan) + " passed, " + kalan + " failed");
+        var hatali = sonuclar.Count(s => s.Hata != null);
+        Console.WriteLine((sonuclar.Count - hatali) + " passed, " + hatali + " failed");
         try
         {
             Directory.Delete(klasor, true);
@@ -82,7 +82,7 @@ public static class Baslat
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
         }
-        return kalan;
+        return hatali;
     }
 
     /// <summary>Draws each scenario's page off-screen at a fixed size and saves it as &lt;ad&gt;.png; returns the failures.</summary>

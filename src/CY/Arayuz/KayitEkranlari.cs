@@ -33,7 +33,7 @@ public static class KayitEkranlari
         {
             var aranan = filtre.Deger.Trim();
             var gorunen = satirlar.Where(s => aranan.Length == 0 || s.Metinler.Any(m => m.Contains(aranan, StringComparison.CurrentCultureIgnoreCase))).ToList();
-            var hucreler = gorunen.Select(s => (IReadOnlyList<object?>)alanlar.Select((a, i) => Oge(a, s.Kayit, s.Metinler[i])).Prepend(Nokta(s.Ton)).ToList());
+            var hucreler = gorunen.Select(s => alanlar.Select((a, i) => Oge(a, s.Kayit, s.Metinler[i])).Prepend(Nokta(s.Ton)).ToList());
             govde.Content = Ui.Kart(Ui.Tablo(sutunlar, hucreler, null, i => Gezgin.Ac(varlik, gorunen[i].Kayit.Id)));
         }
         filtre.Kutu.TextChanged += (_, _) => Ciz();
@@ -64,9 +64,9 @@ public static class KayitEkranlari
         if (v.KalemTablosu is { } kt)
         {
             var kv = app.Varlik(kt);
-            var ks = Sutunlar(kv, v.KalemAnahtari);
-            var kalemler = app.Kalemler(varlik, id).Select(kk => (IReadOnlyList<object?>)ks.Select(a => Oge(a, kk, Metin(app, kv, a, kk, adlar), true)).ToList());
-            y.Children.Add(Ui.Kart(Ui.Tablo(ks.Select(a => new TabloSutunu(a.Etiket, Sayisal(a))), kalemler, null, null, "Kalem yok."), kv.Cogul));
+            var kalemSutunlari = Sutunlar(kv, v.KalemAnahtari);
+            var kalemler = app.Kalemler(varlik, id).Select(kalem => kalemSutunlari.Select(a => Oge(a, kalem, Metin(app, kv, a, kalem, adlar), true)).ToList());
+            y.Children.Add(Ui.Kart(Ui.Tablo(kalemSutunlari.Select(a => new TabloSutunu(a.Etiket, Sayisal(a))), kalemler, null, null, "Kalem yok."), kv.Cogul));
         }
         // A failing section shows its error in its place; the record stays readable.
         foreach (var ek in app.Davranis.EkranKayitlari().DetayEkler.GetValueOrDefault(varlik) ?? new())

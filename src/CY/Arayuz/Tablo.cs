@@ -85,7 +85,7 @@ public sealed class TabloGorunumu : Border
             }
         }
 
-        Satir(sutunlar.Select(s => (object?)s.Baslik).ToList(), 0);
+        Satir(sutunlar.Select(s => s.Baslik).ToList(), 0);
         var sayi = 0;
         foreach (var r in satirlar)
         {

@@ -109,12 +109,12 @@ public static class Ui
         return g;
     }
 
-    public static FormIzgarasi Form(params (UIElement Alan, AlanGenisligi G)[] alanlar)
+    public static FormIzgarasi Form(params (UIElement Alan, AlanGenisligi Genislik)[] alanlar)
     {
         var f = new FormIzgarasi();
-        foreach (var (alan, g) in alanlar)
+        foreach (var (alan, genislik) in alanlar)
         {
-            FormIzgarasi.SetGenislik(alan, g);
+            FormIzgarasi.SetGenislik(alan, genislik);
             f.Children.Add(alan);
         }
         return f;

@@ -83,7 +83,7 @@ public class FormIzgarasi : Panel
     {
         var genislik = double.IsInfinity(alan.Width) ? 720 : alan.Width;
         var birim = (genislik + Bosluk) / 12;
-        var satir = new List<(UIElement Oge, double X, double G)>();
+        var satir = new List<(UIElement Oge, double X, double Genislik)>();
         double y = 0;
         var dolu = 0;
         void Bitir()
@@ -91,7 +91,7 @@ public class FormIzgarasi : Panel
             if (satir.Count == 0) return;
             var h = satir.Max(s => s.Oge.DesiredSize.Height);
             if (yerlestir)
-                foreach (var s in satir) s.Oge.Arrange(new Rect(s.X, y, s.G, h));
+                foreach (var s in satir) s.Oge.Arrange(new Rect(s.X, y, s.Genislik, h));
             y += h + Bosluk;
             satir.Clear();
             dolu = 0;

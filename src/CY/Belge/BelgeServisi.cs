@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO;
 using System.Runtime.CompilerServices;
 using CY.Veri;
 

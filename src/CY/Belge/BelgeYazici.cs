@@ -1,4 +1,3 @@
-using System.IO;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 
@@ -39,7 +38,7 @@ public sealed class BelgeYazici
             bool son = i == satirlar.Length - 1;
             Bloklar.Add(new SatirBlok([0.45, 0.33, 0.22],
                 [new(""), new(satirlar[i].Etiket, 9, son, Hiza.Sag), new(satirlar[i].Deger, son ? 10 : 9, son, Hiza.Sag)])
-            { Ust = i == 0 ? 8 : 0, Pad = 1.5 });
+            { Ust = i == 0 ? 8 : 0, Dolgu = 1.5 });
         }
     }
 
@@ -60,19 +59,19 @@ public sealed class BelgeYazici
     public byte[] Pdf()
     {
         PdfYazi.Kur();
-        const double K = 40, En = 595.28, Boy = 841.89, Alt = Boy - K - 14;
+        const double Kenar = 40, En = 595.28, Boy = 841.89, Alt = Boy - Kenar - 14;
         using var pdf = new PdfDocument();
         pdf.Info.Title = Baslik;
         pdf.Info.Creator = Firma;
         var sayfalar = new List<XGraphics>();
-        double y = 0, g = En - 2 * K;
+        double y = 0, g = En - 2 * Kenar;
         void YeniSayfa()
         {
             var s = pdf.AddPage();
             s.Width = XUnit.FromPoint(En);
             s.Height = XUnit.FromPoint(Boy);
             sayfalar.Add(XGraphics.FromPdfPage(s));
-            y = K;
+            y = Kenar;
         }
         YeniSayfa();
         var tum = Bas().Concat(Bloklar).ToList();
@@ -82,22 +81,22 @@ public sealed class BelgeYazici
             double h = b.Yukseklik(g);
             // A table header is kept with its first row.
             double gerek = h + (b is SatirBlok { Birlikte: true } && i + 1 < tum.Count ? tum[i + 1].Yukseklik(g) : 0);
-            if (y + gerek > Alt && y > K)
+            if (y + gerek > Alt && y > Kenar)
             {
                 YeniSayfa();
                 if (b is SatirBlok { Baslik: { } tb })
                 {
-                    tb.Ciz(sayfalar[^1], K, y, g);
+                    tb.Ciz(sayfalar[^1], Kenar, y, g);
                     y += tb.Yukseklik(g);
                 }
             }
-            b.Ciz(sayfalar[^1], K, y, g);
+            b.Ciz(sayfalar[^1], Kenar, y, g);
             y += h;
         }
         var f = PdfYazi.Font(Stil.Aile, 7, false);
         for (int i = 0; i < sayfalar.Count; i++)
         {
-            sayfalar[i].DrawString("Sayfa " + (i + 1) + " / " + sayfalar.Count, f, new XSolidBrush(Stil.Gri), En - K, Boy - K + 4,
+            sayfalar[i].DrawString("Sayfa " + (i + 1) + " / " + sayfalar.Count, f, new XSolidBrush(Stil.Gri), En - Kenar, Boy - Kenar + 4,
                 XStringFormats.BaseLineRight);
             sayfalar[i].Dispose();
         }
@@ -110,9 +109,9 @@ public sealed class BelgeYazici
     private IEnumerable<Blok> Bas()
     {
         if (Baslik.Length == 0) yield break;
-        yield return new SatirBlok([0.62, 0.38], [new(Baslik, 15, true), new(Firma, 10, true, Hiza.Sag)]) { Pad = 1 };
+        yield return new SatirBlok([0.62, 0.38], [new(Baslik, 15, true), new(Firma, 10, true, Hiza.Sag)]) { Dolgu = 1 };
         yield return new SatirBlok([0.62, 0.38], [new(AltBaslik, 9, false, Hiza.Sol, Stil.Gri), new(Bilgi, 9, false, Hiza.Sag, Stil.Gri)])
-        { Pad = 2, AltCizgi = Stil.Koyu };
+        { Dolgu = 2, AltCizgi = Stil.Koyu };
     }
 }
 
@@ -150,7 +149,7 @@ internal sealed record Hucre(string Metin, double Boyut = 9, bool Kalin = false,
 /// <summary>One line of cells with relative widths: paragraphs, table rows, totals.</summary>
 internal sealed class SatirBlok(double[] oranlar, Hucre[] hucreler) : Blok
 {
-    public double Ust, Pad = 2.5;
+    public double Ust, Dolgu = 2.5;
     public XColor? Zemin, AltCizgi, UstCizgi;
     /// <summary>Table header to repeat when this row starts a page.</summary>
     public SatirBlok? Baslik;
@@ -160,14 +159,14 @@ internal sealed class SatirBlok(double[] oranlar, Hucre[] hucreler) : Blok
 
     private List<YaziSatiri>[] Dizgi(double g)
     {
-        if (son is var (sg, ss) && sg == g) return ss;
+        if (son is var (sonGenislik, sonDizgi) && sonGenislik == g) return sonDizgi;
         var d = hucreler.Select((h, i) => PdfYazi.Sar(h.Parcalar(), Math.Max(1, g * oranlar[i] - 2 * Ic),
             PdfYazi.Font(Stil.Aile, h.Boyut, h.Kalin))).ToArray();
         son = (g, d);
         return d;
     }
 
-    public override double Yukseklik(double g) => Ust + 2 * Pad + Dizgi(g).Max(d => PdfYazi.Boyut(d).Y);
+    public override double Yukseklik(double g) => Ust + 2 * Dolgu + Dizgi(g).Max(d => PdfYazi.Boyut(d).Yukseklik);
 
     public override void Ciz(XGraphics c, double x, double y, double g)
     {
@@ -180,7 +179,7 @@ internal sealed class SatirBlok(double[] oranlar, Hucre[] hucreler) : Blok
         for (int i = 0; i < d.Length; i++)
         {
             double w = g * oranlar[i];
-            PdfYazi.Ciz(c, d[i], x + Ic, y + Pad, w - 2 * Ic, (int)hucreler[i].Hiza);
+            PdfYazi.Ciz(c, d[i], x + Ic, y + Dolgu, w - 2 * Ic, (int)hucreler[i].Hiza);
             x += w;
         }
     }
@@ -188,16 +187,16 @@ internal sealed class SatirBlok(double[] oranlar, Hucre[] hucreler) : Blok
 
 internal sealed class KutuBlok(string baslik, List<Blok> ic) : Blok
 {
-    private const double P = 5, Ust = 8;
-    private readonly SatirBlok bas = new([1], [new(baslik, 9, true)]) { Zemin = Stil.Zemin, Pad = 3 };
+    private const double Dolgu = 5, Ust = 8;
+    private readonly SatirBlok bas = new([1], [new(baslik, 9, true)]) { Zemin = Stil.Zemin, Dolgu = 3 };
 
-    public override double Yukseklik(double g) => Ust + bas.Yukseklik(g) + 2 * P + Yigin(ic, g - 2 * P);
+    public override double Yukseklik(double g) => Ust + bas.Yukseklik(g) + 2 * Dolgu + Yigin(ic, g - 2 * Dolgu);
 
     public override void Ciz(XGraphics c, double x, double y, double g)
     {
         bas.Ciz(c, x, y + Ust, g);
         c.DrawRectangle(new XPen(Stil.Cizgi, 0.6), x, y + Ust, g, Yukseklik(g) - Ust);
-        YiginCiz(ic, c, x + P, y + Ust + bas.Yukseklik(g) + P, g - 2 * P);
+        YiginCiz(ic, c, x + Dolgu, y + Ust + bas.Yukseklik(g) + Dolgu, g - 2 * Dolgu);
     }
 }
 
@@ -223,7 +222,7 @@ internal sealed class TanimBlok(List<(string Etiket, string? Deger)> ciftler, in
         for (int r = 0; r < ciftler.Count; r += n)
             satirlar.Add(new SatirBlok(oran, Enumerable.Range(r, n).SelectMany(i => i < ciftler.Count
                 ? new Hucre[] { new(ciftler[i].Etiket, 8, false, Hiza.Sol, Stil.Gri), new(ciftler[i].Deger ?? "—") }
-                : [new(""), new("")]).ToArray()) { Pad = 2, AltCizgi = r + n < ciftler.Count ? Stil.Cizgi : null });
+                : [new(""), new("")]).ToArray()) { Dolgu = 2, AltCizgi = r + n < ciftler.Count ? Stil.Cizgi : null });
         return satirlar;
     }
 

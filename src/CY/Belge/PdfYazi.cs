@@ -1,4 +1,3 @@
-using System.IO;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 
@@ -149,7 +148,7 @@ internal static class PdfYazi
         if (bas < metin.Length) yield return metin[bas..];
     }
 
-    public static (double G, double Y) Boyut(List<YaziSatiri> satirlar) =>
+    public static (double Genislik, double Yukseklik) Boyut(List<YaziSatiri> satirlar) =>
         (satirlar.Max(s => s.Dolu), satirlar.Sum(s => s.Yukseklik));
 
     /// <summary>Draws wrapped lines from the top edge y; hiza 0 left, 1 centre, 2 right within genislik.</summary>

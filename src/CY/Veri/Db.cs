@@ -110,12 +110,12 @@ public sealed class Db : IDisposable
     /// <summary>The column names of a table (empty when it does not exist).</summary>
     public HashSet<string> Kolonlar(string tablo)
     {
-        if (!_kolonlar.TryGetValue(tablo, out var set))
+        if (!_kolonlar.TryGetValue(tablo, out var kolonlar))
         {
-            set = Satirlar("SELECT `name` FROM pragma_table_info(?)", tablo).Select(k => k.Metin("name")).ToHashSet(StringComparer.Ordinal);
-            if (set.Count > 0) _kolonlar[tablo] = set;
+            kolonlar = Satirlar("SELECT `name` FROM pragma_table_info(?)", tablo).Select(k => k.Metin("name")).ToHashSet(StringComparer.Ordinal);
+            if (kolonlar.Count > 0) _kolonlar[tablo] = kolonlar;
         }
-        return set;
+        return kolonlar;
     }
 
     private SqliteCommand Komut(string sql, object?[]? p)

@@ -64,7 +64,7 @@ public class Uygulama : IDisposable
     {
         var v = Varlik(tablo);
         var secenek = Secenek ?? new KaydetSecenek();
-        var kid = Surerken(() => Db.Islem(() =>
+        var kaydedilenId = Surerken(() => Db.Islem(() =>
         {
             var eski = id is long i ? Db.Satir("SELECT * FROM `" + tablo + "` WHERE `id` = ?", i) : null;
             var yeni = eski?.Kopya() ?? new Kayit();
@@ -93,7 +93,7 @@ public class Uygulama : IDisposable
         }));
         // Only the save the user started notifies, not those its hooks make.
         if (!secenek.Sessiz && _suren == 0) Bildir("basari", v.Tekil + " kaydedildi.");
-        return kid;
+        return kaydedilenId;
     }
 
     // Saves under way; more than one means a hook is saving.
